@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Crumbs.Theme;
+using Crumbs.ViewModels;
+
+namespace Crumbs.Views;
+
+public partial class AppsPage : UserControl
+{
+    /// <summary>
+    /// Sets no DataContext; the bindings expect an AppsViewModel assigned by the caller.
+    /// </summary>
+    public AppsPage() => InitializeComponent();
+}

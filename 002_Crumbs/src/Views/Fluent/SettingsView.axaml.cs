@@ -1,0 +1,91 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Crumbs.ViewModels;
+using System;
+using System.ComponentModel;
+
+namespace Crumbs.Views.Fluent;
+
+/// <summary>
+/// The settings page, in one piece: appearance, start at login, cleaning,
+/// notifications, schedules, the ignore list, updates, the license, help, about.
+///
+/// "Manage notifications…" arrives through the shared model and scrolls
+/// this view to the notifications section.
+/// </summary>
+public partial class SettingsView : UserControl
+{
+    private AppModel? listening;
+
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        Listen(DataContext as AppModel);
+        // Handles a request made before this view was attached.
+        GoToSection();
+    }
+
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        // Unsubscribing stops the model from keeping the detached view alive.
+        Listen(null);
+    }
+
+    private void Listen(AppModel? m)
+    {
+        // Skips re-subscribing the same model, so handlers never run twice.
+        if (ReferenceEquals(listening, m))
+        {
+            return;
+        }
+        if (listening != null)
+        {
+            listening.PropertyChanged -= ModelChanged;
+        }
+        listening = m;
+        if (m != null)
+        {
+            m.PropertyChanged += ModelChanged;
+        }
+    }
+
+    private void ModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is "SettingsSection" or "ShowSettings")
+        {
+            GoToSection();
+        }
+    }
+
+    private void GoToSection()
+    {
+        var m = listening;
+        if (m == null || !m.ShowSettings || m.SettingsSection != "Notifications")
+        {
+            return;
+        }
+        // Clearing first makes each request scroll once; the PropertyChanged this raises re-enters
+        // GoToSection, which then returns early.
+        m.SettingsSection = null;
+        Dispatcher.UIThread.Post(() =>
+        {
+            // Moment after the page lays out, so the target is really there.
+            var pos = NotificationsSection.TranslatePoint(default, Scroller);
+            if (pos is { } loc)
+            {
+                // Position is relative to the viewport, so adding the current offset gives content
+                // coordinates, leaving 12 px above and clamped at 0. Example: offset 300, loc.Y
+                // 450 → 738.
+                Scroller.Offset = new Avalonia.Vector(0,
+                    Math.Max(0, Scroller.Offset.Y + loc.Y - 12));
+            }
+        }, DispatcherPriority.Loaded);
+    }
+}

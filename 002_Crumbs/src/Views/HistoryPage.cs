@@ -1,0 +1,22 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Crumbs.Controls;
+using Crumbs.Theme;
+
+namespace Crumbs.Views
+{
+    public partial class HistoryPage : UserControl
+    {
+        /// <summary>
+        /// Bindings expect a HistoryViewModel DataContext; this constructor never sets one.
+        /// </summary>
+        public HistoryPage()
+        {
+            InitializeComponent();
+        }
+
+    }
+}

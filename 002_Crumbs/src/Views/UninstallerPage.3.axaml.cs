@@ -1,0 +1,157 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Crumbs.Controls;
+using Crumbs.ViewModels;
+using System;
+
+namespace Crumbs.Views;
+
+/// <summary>
+/// Orchestration UI while an uninstall runs.
+/// </summary>
+public partial class UninstallerPage : UserControl
+{
+    public UninstallerPage()
+    {
+        InitializeComponent();
+    }
+
+    private partial class XamlClosure_14
+    {
+        /// <summary>
+        /// Card for the running uninstall: header with a stop button, the step list, and the finish row.
+        /// </summary>
+        public static object Build_5(IServiceProvider services)
+        {
+            // Keeps children from drawing past the card's bounds.
+            var card = new Border { ClipToBounds = true };
+            card.Classes.Add("card");
+
+            var body = new StackPanel();
+            card.Child = body;
+
+            var header = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                Margin = new Thickness(18, 16, 18, 16)
+            };
+            body.Children.Add(header);
+
+            header.Children.Add(new IconTile
+            {
+                Symbol = "DeleteDismiss",
+                Color = Crumbs.Theme.T.Accent,
+                Size = 36
+            });
+
+            var titles = new StackPanel
+            {
+                Margin = new Thickness(14, 0, 14, 0),
+                Spacing = 2,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            // Column 1 is the star column, so long titles shrink and trim with an ellipsis instead
+            // of pushing the stop button out.
+            Grid.SetColumn(titles, 1);
+            header.Children.Add(titles);
+
+            var title = new TextBlock
+            {
+                FontSize = 15,
+                FontWeight = FontWeight.SemiBold,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            titles.Children.Add(title);
+
+            var status = new TextBlock
+            {
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap
+            };
+            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            status.Classes.Add("secondary");
+            titles.Children.Add(status);
+
+            var stop = new Button();
+            Grid.SetColumn(stop, 2);
+            stop.Classes.Add("secondary");
+            stop.Classes.Add("small");
+            stop.Content = "Stop";
+            stop.Bind(Button.CommandProperty, new Binding("StopCommand"));
+            // Enabling follows CanStop separately from visibility, so the button can stay on
+            // screen but disabled while the run is unfinished.
+            stop.Bind(InputElement.IsEnabledProperty, new Binding("CanStop"));
+            // The stop button is hidden once the run is finished, while the footer below is shown
+            // only then, so the two never appear together.
+            stop.Bind(Visual.IsVisibleProperty, new Binding("!IsFinished"));
+            stop.VerticalAlignment = VerticalAlignment.Center;
+            ToolTip.SetTip(stop, "Stops once the app being uninstalled now is done.");
+            header.Children.Add(stop);
+
+            var steps = new ItemsControl();
+            steps.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
+            // The template ignores the step and its namespace scope; every row comes from Build_6,
+            // and each row takes its step as DataContext.
+            steps.ItemTemplate = new FuncDataTemplate<UninstallStep>((_, _) => (Control)Build_6(services));
+            body.Children.Add(steps);
+
+            var footer = new StackPanel();
+            // Visible only after the run finishes, so Done and Remove leftovers cannot be used
+            // while steps are still running.
+            footer.Bind(Visual.IsVisibleProperty, new Binding("IsFinished"));
+            body.Children.Add(footer);
+
+            var hairline = new Border();
+            hairline.Classes.Add("hairline");
+            footer.Children.Add(hairline);
+
+            var finishRow = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+                Margin = new Thickness(18, 12, 18, 12)
+            };
+            footer.Children.Add(finishRow);
+
+            var summary = new TextBlock
+            {
+                FontSize = 14,
+                FontWeight = FontWeight.SemiBold,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            // The summary and Remove leftovers share HasLeftovers; with no leftovers only Done
+            // remains in the finish row.
+            summary.Bind(Visual.IsVisibleProperty, new Binding("HasLeftovers"));
+            finishRow.Children.Add(summary);
+
+            var done = new Button();
+            Grid.SetColumn(done, 1);
+            done.Classes.Add("secondary");
+            done.Classes.Add("small");
+            done.Content = "Done";
+            done.Bind(Button.CommandProperty, new Binding("DismissCommand"));
+            done.VerticalAlignment = VerticalAlignment.Center;
+            finishRow.Children.Add(done);
+
+            var removeLeftovers = new Button();
+            Grid.SetColumn(removeLeftovers, 2);
+            removeLeftovers.Classes.Add("primary");
+            removeLeftovers.Classes.Add("small");
+            removeLeftovers.Content = "Remove leftovers";
+            removeLeftovers.Bind(Button.CommandProperty, new Binding("RemoveLeftoversCommand"));
+            removeLeftovers.Bind(InputElement.IsEnabledProperty, new Binding("CanRemoveLeftovers"));
+            removeLeftovers.Bind(Visual.IsVisibleProperty, new Binding("HasLeftovers"));
+            // A left margin only, which puts an 8-unit gap after Done.
+            removeLeftovers.Margin = new Thickness(8, 0, 0, 0);
+            removeLeftovers.VerticalAlignment = VerticalAlignment.Center;
+            finishRow.Children.Add(removeLeftovers);
+
+            return card;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Crumbs.Services;
+using Crumbs.Providers;
+
+namespace Crumbs.Views
+{
+    public partial class UninstallerPage : UserControl
+    {
+		public UninstallerPage()
+		{
+			// Loads the page's XAML markup; named controls are null until this runs.
+			InitializeComponent();
+		}
+	}
+}
