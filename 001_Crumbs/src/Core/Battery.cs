@@ -55,8 +55,8 @@ public sealed class StartupSpeedInfo
     public BootSource Source { get; init; }
     public const int Recent = 5;
     public List<BootTime> Boots { get; init; } = new();
-    public double? AverageSeconds { get; init; }
-    public double? PreviousAverageSeconds { get; init; }
+    public double? AverageSeconds { get; set; }
+    public double? PreviousAverageSeconds { get; set; }
     /// <summary>
     /// Takes the first entry, so Boots is expected to be ordered newest first.
     /// </summary>
@@ -66,5 +66,5 @@ public sealed class StartupSpeedInfo
     /// </summary>
     public double? ChangeSeconds => AverageSeconds.HasValue && PreviousAverageSeconds.HasValue
         ? Math.Round(AverageSeconds.Value - PreviousAverageSeconds.Value, 1) : null;
-    public List<SlowStartupItem> SlowItems { get; init; } = new();
+    public List<SlowStartupItem> SlowItems { get; set; } = new();
 }

@@ -1,6 +1,4 @@
 using System.IO;
-using Crumbs.Core.Diagnostics;
-using Crumbs.Core.Health;
 using P = System.Environment.SpecialFolder;
 
 namespace Crumbs.Core;
@@ -547,9 +545,9 @@ public static class Demo
             // Apps that die on their own, for the "Keeping apps alive" screen.
             AppEvents = new()
             {
-                new(Ago(6), "Windows Search", "Stopped responding", Treatable: true),
-                new(Ago(2), "Windows Search", "Stopped responding", Treatable: true),
-                new(Ago(9), "Windows Explorer", "Crashed", Treatable: true),
+                new(Ago(6), "Windows Search", "Stopped responding", IsSystem: true),
+                new(Ago(2), "Windows Search", "Stopped responding", IsSystem: true),
+                new(Ago(9), "Windows Explorer", "Crashed", IsSystem: true),
             },
 
             // What a Clean would remove: every rule has something to say on a lived-in PC.

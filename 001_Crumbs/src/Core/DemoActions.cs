@@ -12,10 +12,10 @@ public sealed class DemoActions : ISystemActions
     public void Reopen(IReadOnlyList<ReopenTarget> targets, bool restoreTabs) { }
 
     public RemoveOutcome Remove(CleanItem item, bool toRecycleBin)
-        => new(0, [], Clean: true);
+        => new(0, [], Ok: true);
 
     public RemoveOutcome RecyclePicked(IReadOnlyList<string> paths, PickedKind kind)
-        => new(0, [], Clean: true);
+        => new(0, [], Ok: true);
 
     public long EmptyRecycleBin(IReadOnlyList<CleanItem> items) => 0;
 
@@ -59,7 +59,7 @@ public sealed class DemoActions : ISystemActions
     /// false.
     /// </summary>
     public LeftoverOutcome RemoveLeftovers(IReadOnlyList<LeftoverPick> picks)
-        => new(new RemoveOutcome(0, [], Clean: true), [], 0);
+        => new(new RemoveOutcome(0, [], Ok: true), [], 0);
 
     public List<TidyMoveResult> ApplyTidy(IReadOnlyList<TidyMove> plan) => [];
 }

@@ -110,7 +110,7 @@ public static class BackupStatus
         return new Crumbs.Core.BackupSource(
             Crumbs.Core.BackupKind.FileHistory,
             "File History",
-            ProtectsFiles: true,
+            CoversFiles: true,
             lastBackup,
             $"Copies your files to {where}.");
     }
@@ -249,7 +249,7 @@ public static class BackupStatus
         return new Crumbs.Core.BackupSource(
             Crumbs.Core.BackupKind.OneDriveFolders,
             "OneDrive folder backup",
-            ProtectsFiles: true,
+            CoversFiles: true,
             lastSyncTime,
             $"{subject} sync to OneDrive.");
     }
@@ -321,7 +321,7 @@ public static class BackupStatus
         return new Crumbs.Core.BackupSource(
             Crumbs.Core.BackupKind.WindowsBackup,
             "Windows Backup",
-            ProtectsFiles: false,
+            CoversFiles: false,
             last,
             $"{what} saved to your Microsoft account (not your files).");
     }
@@ -374,7 +374,7 @@ public static class BackupStatus
             : new Crumbs.Core.BackupSource(
                 Crumbs.Core.BackupKind.SystemImage,
                 "Backup and Restore",
-                ProtectsFiles: true,
+                CoversFiles: true,
                 last,
                 "Makes a backup with Windows' older Backup and Restore.");
     }

@@ -175,7 +175,7 @@ public static class InstalledApps
     {
         bool Gone(string? command)
             => !string.IsNullOrWhiteSpace(command)
-               && CommandLine.IsMissing(CommandLine.Split(command).Program, exists ?? CommandLine.Exists);
+               && CommandLine.IsMissing(CommandLine.Split(command).file, exists ?? CommandLine.Exists);
 
         // Both commands must be gone. A blank uninstall command makes the whole result false.
         return Gone(uninstall) && (string.IsNullOrWhiteSpace(quiet) || Gone(quiet));

@@ -58,7 +58,7 @@ internal static class RecycleBin
         var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value;
         if (sid == null) return items;
 
-        foreach (var drive in DriveInfo.GetDrives())
+        foreach (var drive in System.IO.DriveInfo.GetDrives())
         {
             try
             {

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Crumbs.Core;
 using Microsoft.Win32;
-using Native = Crumbs.Platform.NativeMethods;
 
 namespace Crumbs.Platform;
 
@@ -37,7 +36,7 @@ internal static class SystemInfo
         {
             // GetPathRoot turns the system directory into its drive root, e.g.
             // "C:\\Windows\\system32" becomes "C:\\"; "C:\\" is used only if it returns null.
-            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\");
+            var drive = new System.IO.DriveInfo(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\");
             // AvailableFreeSpace is the space open to the current user, which under disk quotas
             // can be less than TotalFreeSpace.
             s.DiskFree = drive.AvailableFreeSpace;
