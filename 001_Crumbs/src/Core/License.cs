@@ -220,9 +220,14 @@ public static class License
 
     private static string ReadMachineGuid()
     {
-        using RegistryKey hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using RegistryKey? key = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-        return key?.GetValue("MachineGuid") as string ?? "unknown";
+        // The registry exists only on Windows; elsewhere the guid reads as missing.
+        try
+        {
+            using RegistryKey hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey? key = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+            return key?.GetValue("MachineGuid") as string ?? "unknown";
+        }
+        catch (PlatformNotSupportedException) { return "unknown"; }
     }
 
     internal static byte[]? FromBase64Url(string s)
