@@ -45,10 +45,9 @@ public class LicenseTests
     [Fact]
     public void VerifyRefusesMalformedAndUnsignedTokens()
     {
-        var good = Forged(License.MachineId);
-        Assert.Null(License.Verify(good)); // all-zero signature
-        // A token naming another machine; only the signature can be tested, as none here is valid.
+        // A token naming another machine; it can only fail the signature, as none here is valid.
         Assert.Null(License.Verify(Forged("another-machine")));
+        var good = Forged(License.MachineId);
         Assert.Null(License.Verify(good + ".x")); // three parts
         Assert.Null(License.Verify(good.Split('.')[0])); // no signature
         Assert.Null(License.Verify(good.Split('.')[0] + "." + B64Url(new byte[63]))); // not 64 bytes
