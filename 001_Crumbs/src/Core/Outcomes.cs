@@ -18,7 +18,7 @@ public sealed class LiveStats
     public double CpuPercent { get; set; }
     public ulong MemoryTotal { get; set; }
     public ulong MemoryUsed { get; set; }
-    /// <summary>Memory pressure, 0 (none) to 3 (severe).</summary>
+    /// <summary>Memory pressure: 1 normal, 2 high, 4 critical (LiveSampler.Pressure).</summary>
     public int PressureLevel { get; set; }
 }
 
