@@ -59,7 +59,7 @@ public static class AppSizes
     {
         LeftoverPlaces places = LeftoverPlaces.Current;
         var own = apps.Select(a => (App: a, Folder: InstalledApps.Folder(a, places)))
-                      .Where(x => x.Folder != null).Select(x => (x.App, x.Folder!)).ToList();
+                      .Where(x => x.Folder != null).Select(x => (x.App, Folder: x.Folder!)).ToList();
         // Grouped ignoring case, so paths differing only in case count as one folder. Three apps
         // sharing one folder all drop out, and none of them is measured.
         HashSet<string> shared = own.GroupBy(x => x.Folder, StringComparer.OrdinalIgnoreCase)

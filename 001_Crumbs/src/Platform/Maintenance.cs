@@ -142,6 +142,9 @@ public static class Maintenance
         return freed;
     }
 
+    /// <summary>The hibernation file, hiberfil.sys in the system drive's root.</summary>
+    public static string HibernationFile => Path.Combine(Path.GetPathRoot(Environment.SystemDirectory)!, "hiberfil.sys");
+
     /// <summary>
     /// Hibernation and its file together: the setting is read from HKLM, and the size of
     /// <c>hiberfil.sys</c> in the system drive's root comes from <c>GetFileAttributesEx</c>,
@@ -167,8 +170,7 @@ public static class Maintenance
         // Level 0 is GetFileExInfoStandard. It reads the attributes by name, so the size is
         // available even while the system holds the file open. If the call fails, the size stays
         // 0.
-        if (GetFileAttributesEx(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory)!,
-            "hiberfil.sys"), 0, out WIN32_FILE_ATTRIBUTE_DATA data))
+        if (GetFileAttributesEx(HibernationFile, 0, out WIN32_FILE_ATTRIBUTE_DATA data))
             bytes = ((long)data.FileSizeHigh << 32) | data.FileSizeLow;
 
         return (enabled, bytes);
