@@ -69,4 +69,16 @@ public sealed class FileWalkTests : IDisposable
         Assert.True(found[0].IsLarge && !found[0].IsOld);
         Assert.True(found[1].IsOld && !found[1].IsLarge);
     }
+
+    [Fact]
+    public async Task AWalkStopsAtTheFirstFailure()
+    {
+        int visits = 0;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => FileWalk.Run(0, (n, _) =>
+        {
+            Interlocked.Increment(ref visits);
+            return n < 3 ? [n + 1] : throw new InvalidOperationException();
+        }, default));
+        Assert.Equal(4, visits);
+    }
 }
