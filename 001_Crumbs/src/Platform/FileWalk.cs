@@ -38,23 +38,35 @@ internal static class FileWalk
         /// </summary>
         public DateTime ChangedUtc { get; init; }
         public bool IsDirectory { get; init; }
-        public bool IsLink => (Attributes & FileAttributes.ReparsePoint) != 0;
+        /// <summary>A symlink or junction (never followed); see <see cref="IsLinkAt"/>.</summary>
+        public bool IsLink { get; init; }
         public bool IsOnlineOnly => (Attributes & OnlineOnly) != 0;
 
         internal static Entry From(ref FileSystemEntry e)
         {
             DateTime write = e.LastWriteTimeUtc.UtcDateTime, created = e.CreationTimeUtc.UtcDateTime;
+            FileAttributes attributes = e.Attributes;
             return new Entry
             {
                 Name = e.FileName.ToString(),
-                Attributes = e.Attributes,
+                Attributes = attributes,
                 Length = e.IsDirectory ? 0 : e.Length,
                 WriteUtc = write,
                 ChangedUtc = created > write ? created : write,
                 IsDirectory = e.IsDirectory,
+                IsLink = (attributes & FileAttributes.ReparsePoint) != 0 && IsLinkAt(e.ToFullPath()),
             };
         }
     }
+
+    /// <summary>
+    /// Whether a reparse point is a link to another place. Off Windows every one is (a symlink);
+    /// on Windows only name surrogates are, so a cloud placeholder or a deduplicated or
+    /// WOF-compressed file still counts as itself. An unreadable tag counts as a link, so it's
+    /// never followed.
+    /// </summary>
+    private static bool IsLinkAt(string path) =>
+        !OperatingSystem.IsWindows() || Native.ReparseTag(path) is not { } tag || (tag & Native.NameSurrogate) != 0;
 
     /// <summary>
     /// Bytes per cluster on the volume holding <paramref name="path"/>; 4096 where the volume
@@ -90,6 +102,7 @@ internal static class FileWalk
                 WriteUtc = write,
                 ChangedUtc = created > write ? created : write,
                 IsDirectory = folder,
+                IsLink = (info.Attributes & FileAttributes.ReparsePoint) != 0 && IsLinkAt(path),
             };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
@@ -119,15 +132,15 @@ internal static class FileWalk
     }
 
     /// <summary>
-    /// What a file takes on disk, in whole clusters. A compressed or sparse file is asked for its
-    /// stored size on Windows, so it counts as what it really takes; every other file is its
-    /// length rounded up to the cluster.
+    /// What a file takes on disk, in whole clusters. A compressed, sparse or WOF-compressed (a
+    /// reparse point that isn't a link) file is asked for its stored size on Windows, so it counts
+    /// as what it really takes; every other file is its length rounded up to the cluster.
     /// </summary>
     public static long Allocated(in Entry entry, string dir, long cluster)
     {
         if (entry.IsDirectory || entry.IsLink) return 0;
         long bytes = entry.Length;
-        if (OperatingSystem.IsWindows() && (entry.Attributes & (FileAttributes.Compressed | FileAttributes.SparseFile)) != 0
+        if (OperatingSystem.IsWindows() && (entry.Attributes & (FileAttributes.Compressed | FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0
             && Native.CompressedSize(Path.Join(dir, entry.Name)) is { } stored)
         {
             bytes = stored;

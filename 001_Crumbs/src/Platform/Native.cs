@@ -14,6 +14,8 @@ internal static unsafe class Native
     public const uint DIGCF_PRESENT = 0x2;
     public const uint DIGCF_DEVICEINTERFACE = 0x10;
     public const nint INVALID_HANDLE_VALUE = -1;
+    /// <summary>The reparse-tag bit of links: the entry stands for another named place.</summary>
+    public const uint NameSurrogate = 0x20000000;
 
     private const uint FILE_SHARE_READ = 0x1, FILE_SHARE_WRITE = 0x2, OPEN_EXISTING = 3;
     private const uint INVALID_FILE_SIZE = 0xFFFFFFFF;
@@ -154,6 +156,36 @@ internal static unsafe class Native
         if (low == INVALID_FILE_SIZE && Marshal.GetLastPInvokeError() != 0) return null;
         return ((long)high << 32) | low;
     }
+
+    /// <summary>
+    /// A reparse point's tag, read from its directory entry; null when it can't be read. Tags
+    /// with the name-surrogate bit (symlinks, junctions) point at another place; the rest (cloud
+    /// placeholders, deduplicated or WOF-compressed files) are the file itself.
+    /// </summary>
+    public static uint? ReparseTag(string path)
+    {
+        nint find = FindFirstFileEx(path, 1, out WIN32_FIND_DATA data, 0, 0, 0); // FindExInfoBasic, FindExSearchNameMatch
+        if (find == INVALID_HANDLE_VALUE) return null;
+        FindClose(find);
+        return data.dwReserved0;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode)]
+    private struct WIN32_FIND_DATA
+    {
+        public uint dwFileAttributes;
+        public long ftCreationTime, ftLastAccessTime, ftLastWriteTime;
+        public uint nFileSizeHigh, nFileSizeLow;
+        public uint dwReserved0, dwReserved1;
+        public fixed char cFileName[260];
+        public fixed char cAlternateFileName[14];
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "FindFirstFileExW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern nint FindFirstFileEx(string path, int infoLevel, out WIN32_FIND_DATA data, int searchOp, nint filter, uint flags);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool FindClose(nint find);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern nint OpenProcess(uint access, bool inherit, uint pid);
