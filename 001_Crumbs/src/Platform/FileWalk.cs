@@ -5,7 +5,7 @@ namespace Crumbs.Platform;
 
 /// <summary>
 /// The directory walk under the Space view, large-and-old files and app sizes: one listing per
-/// folder through .NET's own enumeration, links (reparse points, symlinks) reported but never
+/// folder through .NET's own enumeration, links (symlinks, junctions) reported but never
 /// followed, and sizes counted as the disk stores them - whole clusters.
 /// </summary>
 internal static class FileWalk
@@ -25,7 +25,7 @@ internal static class FileWalk
         ReturnSpecialDirectories = false,
     };
 
-    /// <summary>One listed file or folder, read from the directory listing itself (no extra call per file).</summary>
+    /// <summary>One listed file or folder, read from the directory listing itself (an extra call only for a reparse point).</summary>
     public readonly struct Entry
     {
         public string Name { get; init; }
