@@ -19,6 +19,7 @@ internal static unsafe class Native
 
     private const uint FILE_SHARE_READ = 0x1, FILE_SHARE_WRITE = 0x2, OPEN_EXISTING = 3;
     private const uint INVALID_FILE_SIZE = 0xFFFFFFFF;
+    private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct MEMORYSTATUSEX
@@ -73,10 +74,16 @@ internal static unsafe class Native
     /// <summary>The executable path behind an open process handle (with query-limited rights at least).</summary>
     public static string? ImagePath(nint handle)
     {
-        // Long paths fit: 32K characters is the most Windows hands out.
-        char[] buffer = new char[32768];
-        int size = buffer.Length;
-        return QueryFullProcessImageName(handle, 0, buffer, ref size) && size > 0 ? new string(buffer, 0, size) : null;
+        // Most paths fit the first buffer; a long one gets the 32K characters that are the most
+        // Windows hands out.
+        foreach (int capacity in (ReadOnlySpan<int>)[1024, 32768])
+        {
+            char[] buffer = new char[capacity];
+            int size = buffer.Length;
+            if (QueryFullProcessImageName(handle, 0, buffer, ref size)) return size > 0 ? new string(buffer, 0, size) : null;
+            if (Marshal.GetLastPInvokeError() != ERROR_INSUFFICIENT_BUFFER) return null;
+        }
+        return null;
     }
 
     /// <summary>Expands an "@dll,-id" or "@{package?ms-resource:…}" string; null when it doesn't resolve.</summary>
