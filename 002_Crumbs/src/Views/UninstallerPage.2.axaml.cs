@@ -33,8 +33,8 @@ public partial class UninstallerPage : UserControl
             Padding = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // IsChecked binds two-way by default, so ticking writes back to IsSelected.
-        check.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LeftoverRow.IsSelected)));
+        // IsChecked binds two-way by default, so ticking writes back to IsChecked.
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LeftoverRow.IsChecked)));
         grid.Children.Add(check);
 
         var icon = new SymbolIcon
@@ -44,7 +44,7 @@ public partial class UninstallerPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(icon, 1);
-        icon.Bind(SymbolIcon.SymbolProperty, new Binding(nameof(LeftoverRow.Kind)) { Converter = Conv.Symbol });
+        icon.Bind(SymbolIcon.SymbolProperty, new Binding(nameof(LeftoverRow.Icon)) { Converter = Conv.Symbol });
         // Taken from a resource observable so the icon colour follows theme changes.
         icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable("TextFillColorSecondaryBrush"));
         grid.Children.Add(icon);
@@ -64,17 +64,17 @@ public partial class UninstallerPage : UserControl
             FontSize = 13,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        label.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.Label)));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.Name)));
         text.Children.Add(label);
 
         var path = new TextBlock
         {
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        path.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.Path)));
+        path.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.Detail)));
         path.Classes.Add("caption");
         // The path text may be trimmed, so the tooltip carries the full value.
-        path.Bind(ToolTip.TipProperty, new Binding(nameof(LeftoverRow.Path)));
+        path.Bind(ToolTip.TipProperty, new Binding(nameof(LeftoverRow.Detail)));
         text.Children.Add(path);
 
         grid.Children.Add(text);
@@ -84,7 +84,7 @@ public partial class UninstallerPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(size, 3);
-        size.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.SizeText)));
+        size.Bind(TextBlock.TextProperty, new Binding(nameof(LeftoverRow.Size)));
         size.Classes.Add("secondary");
         grid.Children.Add(size);
 

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Crumbs.Controls;
@@ -15,12 +16,7 @@ namespace Crumbs.Views;
 /// </summary>
 public partial class UninstallerPage : UserControl
 {
-    public UninstallerPage()
-    {
-        InitializeComponent();
-    }
-
-    private partial class XamlClosure_14
+    private partial class RunTemplates
     {
         /// <summary>
         /// Card for the running uninstall: header with a stop button, the step list, and the finish row.
@@ -152,6 +148,76 @@ public partial class UninstallerPage : UserControl
             finishRow.Children.Add(removeLeftovers);
 
             return card;
+        }
+
+        /// <summary>
+        /// Row for one app in the run: its icon, name and state, a bar while it works, and the
+        /// leftovers found for it, each with its tick.
+        /// </summary>
+        public static object Build_6(IServiceProvider services)
+        {
+            var row = new StackPanel();
+
+            var hairline = new Border();
+            hairline.Classes.Add("hairline");
+            row.Children.Add(hairline);
+
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                Margin = new Thickness(18, 10, 18, 10)
+            };
+            row.Children.Add(grid);
+
+            grid.Children.Add(new AppIcon
+            {
+                [!AppIcon.PathProperty] = new Binding("IconPath"),
+                Fallback = "Apps",
+                Size = 32
+            });
+
+            var titles = new StackPanel
+            {
+                Margin = new Thickness(14, 0, 12, 0),
+                Spacing = 1,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(titles, 1);
+            grid.Children.Add(titles);
+
+            var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            name.Classes.Add("rowTitle");
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            titles.Children.Add(name);
+
+            // The state reads in its own colour: green once done, the caution colour when the
+            // app is still installed.
+            var state = new TextBlock { FontSize = 12 };
+            state.Bind(TextBlock.TextProperty, new Binding("StateText"));
+            state.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
+            titles.Children.Add(state);
+
+            // Shown only while this app is being closed, uninstalled or searched for leftovers.
+            var working = new ProgressBar
+            {
+                IsIndeterminate = true,
+                Width = 90,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            working.Bind(Visual.IsVisibleProperty, new Binding("Working"));
+            Grid.SetColumn(working, 2);
+            grid.Children.Add(working);
+
+            var leftovers = new ItemsControl
+            {
+                ItemTemplate = LeftoverRowTemplate,
+                Margin = new Thickness(0, 0, 0, 8)
+            };
+            leftovers.Bind(ItemsControl.ItemsSourceProperty, new Binding("Leftovers"));
+            leftovers.Bind(Visual.IsVisibleProperty, new Binding("HasLeftovers"));
+            row.Children.Add(leftovers);
+
+            return row;
         }
     }
 }

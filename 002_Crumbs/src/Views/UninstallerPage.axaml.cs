@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Crumbs.Services;
-using Crumbs.Providers;
 
 namespace Crumbs.Views
 {

@@ -4,6 +4,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -17,6 +18,8 @@ namespace Crumbs.Views;
 
 public partial class UninstallerPage : UserControl
 {
+    private void InitializeComponent() => BuildLayout(this);
+
     /// <summary>
     /// Builds the whole page in code. Styles are added to the page's own Styles, so they apply only
     /// to controls inside this page.
@@ -142,7 +145,7 @@ public partial class UninstallerPage : UserControl
 
         // The leftover row template is created the first time this key is looked up, not when the
         // page is built. Lookups must use this exact key.
-        page.Resources.AddDeferred("LeftoverRowTemplate", _ => BuildLeftoverRowTemplate());
+        ((ResourceDictionary)page.Resources).AddDeferred("LeftoverRowTemplate", _ => LeftoverRowTemplate);
 
         // Row 0 takes the remaining height for the scrolling content. Row 1 sizes to the bulk bar,
         // which sits outside the ScrollViewer and so stays in view while the list scrolls.
@@ -235,8 +238,8 @@ public partial class UninstallerPage : UserControl
         var pills = new ItemsControl
         {
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel>(() => BuildPillsPanel()),
-            ItemTemplate = new FuncDataTemplate<FilterPill>((_, _) => BuildPillItem()),
+            ItemsPanel = FilterPanelTemplate,
+            ItemTemplate = new FuncDataTemplate<FilterPill>((_, _) => CreateFilterPill()),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Pills"),
         };
         filterRow.Children.Add(pills);
@@ -274,7 +277,7 @@ public partial class UninstallerPage : UserControl
         // Running uninstall
         var run = new ContentControl
         {
-            ContentTemplate = new FuncDataTemplate<UninstallRun>((_, _) => BuildRunView()),
+            ContentTemplate = new FuncDataTemplate<UninstallRun>((_, _) => (Control)RunTemplates.Build_5(null!)),
             [!ContentControl.ContentProperty] = new Binding("Content"),
             [!Visual.IsVisibleProperty] = new Binding("HasContent"),
         };
@@ -377,7 +380,7 @@ public partial class UninstallerPage : UserControl
 
         leftovers.Children.Add(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<LeftoverGroup>((_, _) => BuildLeftoverGroupItem()),
+            ItemTemplate = new FuncDataTemplate<LeftoverGroup>((_, _) => new LeftoverGroupCard()),
             [!ItemsControl.ItemsSourceProperty] = new Binding("LeftoverGroups"),
         });
 
@@ -469,5 +472,105 @@ public partial class UninstallerPage : UserControl
         removeSelected.Classes.Add("primary");
         Grid.SetColumn(removeSelected, 3);
         bulkGrid.Children.Add(removeSelected);
+    }
+
+    /// <summary>
+    /// One installed app: tick, icon, name and detail, size, and its own Uninstall button, which
+    /// the appRow styles above show only on hover or keyboard focus.
+    /// </summary>
+    private static Control BuildAppRowItem()
+    {
+        var row = new Border();
+        row.Classes.Add("appRow");
+
+        var stack = new StackPanel();
+        row.Child = stack;
+
+        // The divider sits above every row but the first.
+        var hairline = new Border
+        {
+            Margin = new Thickness(64, 0, 0, 0),
+            [!Visual.IsVisibleProperty] = new Binding("Divider"),
+        };
+        hairline.Classes.Add("hairline");
+        stack.Children.Add(hairline);
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto,Auto"),
+            Margin = new Thickness(16, 8, 16, 8),
+        };
+        stack.Children.Add(grid);
+
+        // Two-way by default, so ticking picks the app up through the row's IsChecked.
+        grid.Children.Add(new CheckBox
+        {
+            MinWidth = 0,
+            Padding = new Thickness(0),
+            VerticalAlignment = VerticalAlignment.Center,
+            [!ToggleButton.IsCheckedProperty] = new Binding("IsChecked"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanPick"),
+        });
+
+        var icon = new AppIcon
+        {
+            Fallback = "Apps",
+            Size = 32,
+            Margin = new Thickness(10, 0, 0, 0),
+            [!AppIcon.PathProperty] = new Binding("IconPath"),
+        };
+        Grid.SetColumn(icon, 1);
+        grid.Children.Add(icon);
+
+        var text = new StackPanel
+        {
+            Margin = new Thickness(14, 0, 12, 0),
+            Spacing = 1,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(text, 2);
+        grid.Children.Add(text);
+
+        var name = new TextBlock
+        {
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            [!TextBlock.TextProperty] = new Binding("Name"),
+        };
+        name.Classes.Add("rowTitle");
+        text.Children.Add(name);
+
+        var detail = new TextBlock
+        {
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            [!TextBlock.TextProperty] = new Binding("Detail"),
+            [!TextBlock.ForegroundProperty] = new Binding("DetailBrush"),
+        };
+        text.Children.Add(detail);
+
+        var size = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            [!TextBlock.TextProperty] = new Binding("Size"),
+        };
+        size.Classes.Add("secondary");
+        Grid.SetColumn(size, 3);
+        grid.Children.Add(size);
+
+        var uninstall = new Button
+        {
+            Margin = new Thickness(12, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            [!ContentControl.ContentProperty] = new Binding("ActionText"),
+            [!Button.CommandProperty] = new Binding("Uninstall"),
+            [!ToolTip.TipProperty] = new Binding("ActionTip"),
+        };
+        uninstall.Classes.Add("secondary");
+        uninstall.Classes.Add("small");
+        uninstall.Classes.Add("rowAction");
+        Grid.SetColumn(uninstall, 4);
+        grid.Children.Add(uninstall);
+
+        return row;
     }
 }

@@ -4,9 +4,9 @@ using FluentIcons.Avalonia;
 
 namespace Crumbs.Views;
 
-public partial class UninstallerPage : UserControl
+public partial class LeftoverGroupCard : UserControl
 {
-    public UninstallerPage()
+    public LeftoverGroupCard()
     {
         // Loads the markup, whose Title, Sub, Keep and LeftoverRows bindings read the DataContext.
         InitializeComponent();
