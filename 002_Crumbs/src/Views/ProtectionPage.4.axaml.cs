@@ -15,11 +15,6 @@ public partial class ProtectionPage : UserControl
 {
     private static readonly FuncTemplate<Panel> CardsPanel = new(() => new StackPanel { Spacing = 10 });
 
-    public ProtectionPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildAccessCard()
     {
         // The star middle column takes only the width left after the tile and button, so long

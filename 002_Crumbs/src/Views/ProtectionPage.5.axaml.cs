@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Crumbs.Controls;
-using Crumbs.Navigation;
 using Crumbs.ViewModels;
 
 namespace Crumbs.Views;
@@ -14,8 +13,6 @@ namespace Crumbs.Views;
 /// <summary>Privacy &amp; Security page.</summary>
 public partial class ProtectionPage : UserControl
 {
-    public ProtectionPage() => InitializeComponent();
-
     /// <summary>
     /// Builds one card whose bindings resolve by name against the card's DataContext, so they
     /// follow whatever group item it is given.
@@ -69,7 +66,7 @@ public partial class ProtectionPage : UserControl
         var kinds = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Kinds"),
-            ItemTemplate = new FuncDataTemplate<PrivacyKindRow>((_, _) => BuildKindRow()),
+            ItemTemplate = new FuncDataTemplate<PrivacyKindRow>((_, _) => BuildRuleRow()),
         };
 
         // 62 = 16 header margin + 32 icon size + 14 text margin, so the divider and note start

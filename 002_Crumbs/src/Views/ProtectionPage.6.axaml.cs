@@ -6,8 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Crumbs.Core.Protection;
-using Crumbs.Localization;
 using FluentIcons.Common;
 
 namespace Crumbs.Views;

@@ -16,7 +16,7 @@ namespace Crumbs.Views;
 
 public partial class ProtectionPage : UserControl
 {
-    private partial class XamlClosure_8
+    private partial class ExtensionTemplates
     {
         /// <summary>
         /// Expects a data context with IconPath, Name, Sub, OpenCommand, IsOpenable and Extensions.

@@ -6,21 +6,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
 using Crumbs.Controls;
-using Crumbs.Core.Protection;
 using Crumbs.Theme;
 
 namespace Crumbs.Views
 {
     public partial class ProtectionPage : UserControl
     {
-        public ProtectionPage()
-        {
-            InitializeComponent();
-            // Close any open page-menu when a click happens anywhere else in the app,
-            // so it behaves like a dropdown that retracts.
-            AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
-        }
-
         private void OnAnyPointerPressed(object? sender, PointerPressedEventArgs e)
         {
             // Only the first PageMenu found in the page is checked, and a press inside it leaves

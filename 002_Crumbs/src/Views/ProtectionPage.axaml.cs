@@ -1,5 +1,6 @@
 using Avalonia.Controls;
-using Crumbs.Core.Protection;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Crumbs.ViewModels;
 
 namespace Crumbs.Views;
@@ -10,6 +11,13 @@ public partial class ProtectionPage : UserControl
     {
         // Loads the AXAML markup; named controls stay null until this runs.
         InitializeComponent();
+        SetupSectionNav(Sections);
+        // Tunnel routing lets this run before the scroll viewer handles the wheel, so a wheel
+        // scroll drops the section highlight even when the viewer marks the event handled.
+        AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => ClearSectionHighlight(), RoutingStrategies.Tunnel);
+        // Close any open page-menu when a click happens anywhere else in the app,
+        // so it behaves like a dropdown that retracts.
+        AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
     }
 
 }

@@ -311,6 +311,8 @@ public partial class SpacePage : UserControl
 
     private StackPanel BuildBrowseSection(NameScope scope)
     {
+        // The crumb and drive templates come from SpaceCrumbBar.axaml.
+        var crumbBar = new SpaceCrumbBar();
         // The -6 left margin cancels the 6 px left padding of each crumb, so the first crumb's
         // text lines up with the text below it.
         var crumbs = new ItemsControl
@@ -318,8 +320,8 @@ public partial class SpacePage : UserControl
             [!ItemsControl.ItemsSourceProperty] = new Binding("Crumbs"),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(-6, 0, 0, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildCrumbsPanel),
-            ItemTemplate = new FuncDataTemplate<SpaceCrumb>(BuildCrumb)
+            ItemsPanel = crumbBar.Crumbs.ItemsPanel,
+            ItemTemplate = crumbBar.Crumbs.ItemTemplate
         };
 
         var chooseFolder = new Button
@@ -346,8 +348,8 @@ public partial class SpacePage : UserControl
         actions.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Drives"),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildDrivesPanel),
-            ItemTemplate = new FuncDataTemplate<string>(BuildDrive)
+            ItemsPanel = crumbBar.Drives.ItemsPanel,
+            ItemTemplate = crumbBar.Drives.ItemTemplate
         });
         actions.Children.Add(chooseFolder);
         actions.Children.Add(rescan);
@@ -384,7 +386,7 @@ public partial class SpacePage : UserControl
             Name = "Rows",
             [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
             RenderTransform = new TranslateTransform(),
-            ItemTemplate = new FuncDataTemplate<SpaceRow>(BuildRow)
+            ItemTemplate = new FuncDataTemplate<SpaceRow>((_, _) => BuildSpaceRow())
         };
         // The name is registered before scope.Complete runs in InitializeComponent, so a lookup of
         // "Rows" by name finds this control.
@@ -456,7 +458,7 @@ public partial class SpacePage : UserControl
             Child = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("LargeOldFiles"),
-                ItemTemplate = new FuncDataTemplate<SpaceFileRow>(BuildFileRow)
+                ItemTemplate = new FuncDataTemplate<SpaceFileRow>((_, _) => (Control)SpaceTemplates.Build_6(null!))
             }
         });
         return section;
@@ -503,12 +505,12 @@ public partial class SpacePage : UserControl
             [!Visual.IsVisibleProperty] = new Binding("DuplicatesEmpty"),
             Child = new TextBlock { Text = "No duplicate files found.", Classes = { "secondary" } }
         });
-        // Groups are not wrapped in a shared card. Each item is built by BuildDuplicateGroup.
+        // Groups are not wrapped in a shared card. Each item is a DuplicateGroupCard.
         section.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("DuplicateGroups"),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildDuplicatesPanel),
-            ItemTemplate = new FuncDataTemplate<DuplicateGroupRow>(BuildDuplicateGroup)
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SpaceTemplates.Build_7(null!)),
+            ItemTemplate = new FuncDataTemplate<DuplicateGroupRow>((_, _) => new DuplicateGroupCard())
         });
         return section;
     }
