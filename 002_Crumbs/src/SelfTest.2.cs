@@ -123,7 +123,7 @@ internal static partial class SelfTest
         }
     });
     private static async Task CheckUninstaller() =>
-        await Check("Uninstaller: run the app's uninstaller, leftovers, .reg backup, Undo", SelfTest2.CheckUninstaller);
+        await Check("Uninstaller: run the app's uninstaller, leftovers, .reg backup, Undo", UninstallsLeftoverApp);
 
     private static async Task CheckUninstallerPage()
     {
@@ -165,10 +165,10 @@ internal static partial class SelfTest
             Registry.CurrentUser.DeleteSubKeyTree(testKey + @"\UserAssist\{X}", false);
             return $"{read} program entries read and a folder per file type skipped, from a test copy of the key";
         });
-        await Check("Uninstaller: size of an install folder, remembered", SelfTest2.CheckUninstallerSize);
-        await Check("Uninstaller: leftovers of a made-up app, in a test folder", SelfTest2.CheckUninstallerLeftovers);
-        await Check("Uninstaller: quiet uninstall commands", SelfTest2.CheckQuietCommands);
-        await Check("Uninstaller: a broken entry is found, backed up, removed and put back", SelfTest2.CheckBrokenEntry);
+        await Check("Uninstaller: size of an install folder, remembered", MeasuresAppSizes);
+        await Check("Uninstaller: leftovers of a made-up app, in a test folder", () => Leftovers(testKey));
+        await Check("Uninstaller: quiet uninstall commands", QuietUninstallCommands);
+        await Check("Uninstaller: a broken entry is found, backed up, removed and put back", RemovesBrokenEntry);
     }
 
     // A .lnk shortcut to target, made through the Windows Script Host.
@@ -248,7 +248,7 @@ internal static partial class SelfTest
         });
     }
 
-    private static async Task CheckHeavyApp() => await Check("Heavy app: a busy program is measured and flagged", SelfTest2.CheckHeavyApp);
+    private static async Task CheckHeavyApp() => await Check("Heavy app: a busy program is measured and flagged", FlagsBusyApp);
 
     // The iPhone and iPad backups Apple Devices keeps, without any phone or the
     // program: a fake backup folder for the right kind of device, put next to
@@ -298,7 +298,7 @@ internal static partial class SelfTest
         var found = MobileDeviceBackups.Scan([existing]).SingleOrDefault(b =>
             b.Path.Equals(backup, StringComparison.OrdinalIgnoreCase));
         Ensure(found is not null && found.DeviceName == "Self-test iPhone", "the fake backup wasn't read with its device name");
-        var outcome = new WindowsActions().RecyclePicked([backup], PickedKind.Backup);
+        var outcome = new WindowsActions().RecyclePicked([backup], PickedKind.DeviceBackup);
         Ensure(outcome.Recycled.Count == 1 && !Directory.Exists(backup), "the backup didn't go to the Recycle Bin");
         Ensure(Remover.Restore(outcome.Recycled).Restored == 1 && Directory.Exists(backup), "Undo didn't put it back");
         return $"read as {found!.DeviceName} ({found.Model}, {Fmt.Bytes(found.Bytes)}), moved to the Recycle Bin and put back" +

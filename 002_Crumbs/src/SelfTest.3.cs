@@ -15,7 +15,6 @@ using AvaloniaColor = Avalonia.Media.Color;
 using Crumbs.Core;
 using Crumbs.Notify;
 using Crumbs.Platform;
-using Crumbs.Update;
 using Crumbs.Views;
 
 namespace Crumbs;
@@ -46,10 +45,6 @@ internal static partial class SelfTest
     /// </summary>
     private static readonly List<(string Label, Action Undo)> made = [];
     private static readonly CancellationTokenSource uiStop = new();
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowEx(int exStyle, string className, string title,
-        uint style, int x, int y, int w, int h, nint parent, nint menu, nint instance, nint param);
 
     /// <summary>
     /// Walks root with an explicit stack instead of recursion, so deep trees can't overflow the
@@ -255,7 +250,7 @@ internal static partial class SelfTest
 
         // Kept so the report can say whether focus stayed where it was.
         var before = GetForegroundWindow();
-        var alert = new Alert(NoticeKind.Test, "Crumbs self-test",
+        var alert = new Alert(NoticeKind.WeeklySummary, "Crumbs self-test",
             "This pop-up checks that Crumbs' own alerts appear without taking the keyboard. It closes by itself.",
             DateTime.Now, null);
         var popup = new AlertPopup(alert, _ => { }) { RequestedThemeVariant = theme };
@@ -367,7 +362,7 @@ internal static partial class SelfTest
             throw new NotTried("Windows didn't count the test's full-screen window as a full-screen app (it may not have got the foreground)");
         }
 
-        Popups.Show(new Alert(NoticeKind.Test, "Crumbs self-test: waited",
+        Popups.Show(new Alert(NoticeKind.WeeklySummary, "Crumbs self-test: waited",
             "This alert waited for the full-screen window to close.", DateTime.Now, null));
         await Task.Delay(2500);
         // Read before the full-screen window closes, while the pop-up should still be held back.

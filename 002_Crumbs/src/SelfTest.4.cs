@@ -133,7 +133,7 @@ internal static partial class SelfTest
                 .Select(g => $"{g.Count()} {g.Key} ({Fmt.Bytes(g.Sum(t => t.Bytes))})"));
     }
 
-    static string CheckPrivacy()
+    static string BrowserTraces()
     {
         List<BrowserPrivacy> browsers = Platform.Privacy.Scan();
         return browsers.Count == 0

@@ -128,7 +128,7 @@ internal static partial class SelfTest
         var thread = new Thread(() =>
         {
             setting = Crumbs.Notify.Toasts.Setting();
-            shown = Crumbs.Notify.Toasts.Show(NoticeKind.Test, "Crumbs self-test", "Notifications reach you. You can dismiss this one.");
+            shown = Crumbs.Notify.Toasts.Show(NoticeKind.WeeklySummary, "Crumbs self-test", "Notifications reach you. You can dismiss this one.");
         });
         thread.SetApartmentState(ApartmentState.STA);   thread.Start();
         // Setting and shown are written on the STA thread; they are read only after Join, and
@@ -165,7 +165,7 @@ internal static partial class SelfTest
 
     private static Task<string> PopupOverlayLight() => OnUi(() => PopupOnScreen(ThemeVariant.Light));
 
-    private static Task<string> PopupInteractionsOnUi() => OnUi(PopupInteractions);
+    private static Task<string> PopupInteractionsOnUi() => OnUi(AlertCards);
 
     private static Task<string> PopupWaitsOnUi() => OnUi(PopupWaitsForFullScreen);
 
@@ -174,19 +174,19 @@ internal static partial class SelfTest
         var log = new NoticeLog();
         var settings = new NoticeSettings();
         DateTime now = DateTime.Now;
-        Ensure(log.MayShow(NoticeKind.BrokenAfterPurge, settings, now, null, false), "a first notice was held back");
-        log.Shown(NoticeKind.BrokenAfterPurge, now, null);
+        Ensure(log.MayShow(NoticeKind.LeftoversFound, settings, now, null, false), "a first notice was held back");
+        log.Shown(NoticeKind.LeftoversFound, now, null);
         // Checked one hour after the first notice, inside the same day.
-        Ensure(!log.MayShow(NoticeKind.BrokenAfterPurge, settings, now.AddHours(1), null, false),
+        Ensure(!log.MayShow(NoticeKind.LeftoversFound, settings, now.AddHours(1), null, false),
             "the same kind showed twice in a day");
         // With these two, three notices are logged for the day, so any fourth kind must be refused
         // at the same moment.
-        log.Shown(NoticeKind.DiskFillingSoon, now, null); log.Shown(NoticeKind.JunkGrowing, now, null);
-        Ensure(!log.MayShow(NoticeKind.LowDiskSpace, settings, now, null, false),
+        log.Shown(NoticeKind.RecycleBinBig, now, null); log.Shown(NoticeKind.JunkBuiltUp, now, null);
+        Ensure(!log.MayShow(NoticeKind.DiskAlmostFull, settings, now, null, false),
             "a fourth notice in a day was allowed");
         // Checked two days later, so the daily limits can't explain a refusal; only the kind being
         // off by default can.
-        Ensure(!log.MayShow(NoticeKind.BatteryLow, settings, now.AddDays(2), null, true),
+        Ensure(!log.MayShow(NoticeKind.MemoryHigh, settings, now.AddDays(2), null, true),
             "a kind that's off by default showed");
         return "one of a kind a day, at most 3 a day, off-by-default kinds stay off";
     }
@@ -221,7 +221,7 @@ internal static partial class SelfTest
         // This reuses space/b.bin from SpaceCounts, so SpaceRecycle must run after SpaceCounts and
         // before RemoveTestFolder.
         string file = Path.Combine(HomeTest, "space", "b.bin");
-        RemoveOutcome outcome = new WindowsActions().RecyclePicked([file], PickedKind.Files);
+        RemoveOutcome outcome = new WindowsActions().RecyclePicked([file], PickedKind.SpaceItem);
         Ensure(outcome.Recycled.Count == 1 && !File.Exists(file), "the picked file didn't go to the Recycle Bin");
         // Item1 is the number of entries put back, and exactly one is expected.
         Ensure(Remover.Restore(outcome.Recycled).Item1 == 1 && File.Exists(file), "Undo didn't put it back");
@@ -247,7 +247,7 @@ internal static partial class SelfTest
         DuplicateGroup? group = result.Groups.SingleOrDefault();
         Ensure(group?.Files?.Count == 2, $"found {result.Groups.Count} groups, expected one pair");
         Ensure(group!.Removable.Single().Path == copy, "the newest copy should be the one kept");
-        RemoveOutcome outcome = new WindowsActions().RecyclePicked([copy], PickedKind.Files);
+        RemoveOutcome outcome = new WindowsActions().RecyclePicked([copy], PickedKind.SpaceItem);
         Ensure(outcome.Recycled.Count == 1, "the copy didn't go to the Recycle Bin");
         Ensure(Remover.Restore(outcome.Recycled).Item1 == 1 && File.Exists(copy), "Undo didn't put the copy back");
         return $"{result.FilesChecked} files checked, one pair found ({Fmt.Bytes(group.ReclaimableBytes)} to gain), " +

@@ -52,9 +52,9 @@ static partial class SelfTest
         Ensure(app != null, "the fake app isn't in the installed apps list");
         // The one-minute token keeps a hung uninstaller from stalling the run.
         var result = await new WindowsActions().Uninstall(app!, true, new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
-        Ensure(result == UninstallResult.Success, $"running its uninstaller ended as {result}");
+        Ensure(result == UninstallResult.Removed, $"running its uninstaller ended as {result}");
 
-        var leftovers = Leftovers.Find(app!);
+        var leftovers = Platform.Leftovers.Find(app!);
         Ensure(leftovers.Any(l => l.Path.Equals(roaming, StringComparison.OrdinalIgnoreCase)), "its AppData folder wasn't found");
         Ensure(leftovers.Any(l => l.Path.Equals(install, StringComparison.OrdinalIgnoreCase)), "its install folder wasn't found");
         Ensure(leftovers.Any(l => l.IsRegistry && l.Path.Equals(@"HKCU\" + software, StringComparison.OrdinalIgnoreCase)), "its registry key wasn't found");

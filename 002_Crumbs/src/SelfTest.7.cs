@@ -40,7 +40,7 @@ static partial class SelfTest
 		/// also throws if the label appears twice.
 		/// </summary>
 		internal StartupItem Listed()
-			=> Startup.Scan().SingleOrDefault(i => i.Label == name) ?? throw new Failed("the test entry isn't in the startup list");
+			=> Platform.Startup.Scan().SingleOrDefault(i => i.Label == name) ?? throw new Failed("the test entry isn't in the startup list");
 
 		internal bool IsOther(StartupItem i) => i.Label != name;
 	}
@@ -228,8 +228,8 @@ static partial class SelfTest
 		try
 		{
 			bool oneClosed;
-			var first = new Alert(NoticeKind.Tip, "Crumbs self-test: first", "Two alerts at once show one after the other.", DateTime.Now, null);
-			var second = new Alert(NoticeKind.DiskSpace, "Crumbs self-test: second", "This one waited for the first to go.", DateTime.Now, null);
+			var first = new Alert(NoticeKind.WeeklySummary, "Crumbs self-test: first", "Two alerts at once show one after the other.", DateTime.Now, null);
+			var second = new Alert(NoticeKind.DiskAlmostFull, "Crumbs self-test: second", "This one waited for the first to go.", DateTime.Now, null);
 			Popups.Show(first);
 			// The second alert is queued while the first is on screen, so the queue must hold it
 			// back until the first closes.
@@ -278,7 +278,7 @@ static partial class SelfTest
 			Ensure(watch.Elapsed >= TimeSpan.FromSeconds(2.5), $"it hid {watch.Elapsed.TotalSeconds:0.0} s after the pointer left, before its 3 s");
 			double hidAfter = watch.Elapsed.TotalSeconds;
 
-			var open = new Alert(NoticeKind.Leftovers, "Crumbs self-test: open", "Open goes to the page this alert is about.", DateTime.Now, null);
+			var open = new Alert(NoticeKind.LeftoversFound, "Crumbs self-test: open", "Open goes to the page this alert is about.", DateTime.Now, null);
 			Popups.Show(open);
 			await Task.Delay(1200);
 			AlertPopup openCard = Popups.Current ?? throw new Failed("the third alert didn't show");

@@ -154,55 +154,55 @@ internal static partial class SelfTest
         made.Add(("temp folder", () => Directory.Delete(Root, true)));
 
         Section("Read only, on this PC");
-        await Check("Open-source licenses ship with the app", LicensesShipped);
+        await Check("Open-source licenses ship with the app", CheckNotices);
 
-        // The Scan check fills scan through a captured out variable, and the Fix All plan reads it
-        // next. If Scan fails, scan may still be null here.
-        ScanResult? scan = null;
-        await Check("Scan", () => ScanAll(out scan));
-        await Check("Fix All plan", () => FixAllPlan(scan));
-        await Check("Ignore list", IgnoreList);
-        await Check("Live monitor", LiveMonitor);
-        await Check("Space: sizes match an independent count", SpaceCount);
-        await Check("Large and old files (home folder)", LargeOldHome);
-        await Check("Tidy suggestions (Desktop, Downloads)", TidyHome);
+        // The Scan check fills results.Scan, and the Fix All plan reads it next. If Scan fails,
+        // results.Scan may still be null here.
+        var results = new Results();
+        await Check("Scan", results.ScansEverything);
+        await Check("Fix All plan", results.PlansFixAll);
+        await Check("Ignore list", CheckIgnoreList);
+        await Check("Live monitor", CheckLiveStats);
+        await Check("Space: sizes match an independent count", CheckSpaceScan);
+        await Check("Large and old files (home folder)", CheckLargeAndOld);
+        await Check("Tidy suggestions (Desktop, Downloads)", WindowsTidy);
         await Check("Browser traces (counts only)", BrowserTraces);
-        await Check("Browser extensions", BrowserExtensions);
-        await Check("Security checkup", SecurityCheckup);
-        await Check("Camera, microphone, location, screen", DevicePermissions);
-        await Check("Backups", Backups);
-        await Check("Startup list", StartupList);
-        await Check("Startup speed", StartupSpeed);
-        await Check("Drive health", DriveHealth);
+        await Check("Browser extensions", CheckExtensions);
+        await Check("Security checkup", CheckSecurity);
+        await Check("Camera, microphone, location, screen", CheckCameraMic);
+        await Check("Backups", CheckBackups);
+        await Check("Startup list", CheckStartupItems);
+        await Check("Startup speed", CheckStartupSpeed);
+        await Check("Drive health", CheckDriveHealth);
 
         var battery = Health.Battery();
         if (battery is null)
             Skip("Battery and battery report", "no battery on this PC (a desktop)");
         else
-            await Check("Battery and battery report", () => BatteryReport(battery));
+            await Check("Battery and battery report", () => { results.Battery = battery; return results.ReadsBatteryReport(); });
 
-        await Check("Windows updates", WindowsUpdates);
-        // AppUpdates fills this list. It is read at the end only to show the winget command for
-        // its first entry.
+        await Check("Windows updates", CheckWindowsUpdate);
+        // FindsUpdates fills results.Upgrades, copied into this list. It is read at the end only to
+        // show the winget command for its first entry.
         var upgrades = new List<AppUpdate>();
-        await Check("App updates (winget)", () => AppUpdates(upgrades));
-        await Check("Installed apps (uninstaller list)", InstalledApps);
+        await Check("App updates (winget)", () => { var found = results.FindsUpdates(); upgrades.AddRange(results.Upgrades!); return found; });
+        await Check("Installed apps (uninstaller list)", Installed);
         await Check("Uninstaller: last opened, from Windows' records", LastOpened);
-        await Check("Uninstaller: Store apps Windows keeps", KeptStoreApps);
-        await Check("Maintenance (what each button would act on)", MaintenanceTargets);
-        await Check("Crumbs update check", UpdateCheck);
-        await Check("License", LicenseState);
-        await Check("Notification delivery", NotificationDelivery);
-        await Check("Quiet times (full screen, games, Do Not Disturb)", QuietTimes);
-        await Check("Crumbs pop-up, dark", PopupDark);
-        await Check("Crumbs pop-up, light", PopupLight);
-        await Check("Crumbs pop-ups: one at a time, buttons, menu, hover", PopupsTogether);
+        await Check("Uninstaller: Store apps Windows keeps", StorePrefilter);
+        await Check("Maintenance (what each button would act on)", Maintenance);
+        await Check("Crumbs update check", ServerOffers);
+        await Check("License", Activation);
+        await Check("Notification delivery", Toasts);
+        await Check("Quiet times (full screen, games, Do Not Disturb)", QuietHours);
+        await Check("Crumbs pop-up, dark", PopupOverlay);
+        await Check("Crumbs pop-up, light", PopupOverlayLight);
+        await Check("Crumbs pop-ups: one at a time, buttons, menu, hover", PopupInteractionsOnUi);
         if (fullScreen)
-            await Check("Crumbs pop-ups wait for a full-screen app", PopupsWaitForFullScreen);
+            await Check("Crumbs pop-ups wait for a full-screen app", PopupWaitsOnUi);
         else
             Skip("Crumbs pop-ups wait for a full-screen app",
                 "run with --fullscreen to try it (a black window covers the screen for up to a minute)");
-        await Check("Notification rules", NotificationRules);
+        await Check("Notification rules", NoticeRules);
 
         Section("Changes, on test data the self-test makes");
         await CheckCleanup();
@@ -269,7 +269,7 @@ internal static partial class SelfTest
             {
                 Name = "test file",
                 Paths = [file],
-                Removal = Removal.UserProfile,
+                Removal = Removal.Recycle,
                 EmptyInPlace = false,
             }, true);
             Ensure(recycled.Recycled.Count == 1 && !File.Exists(file), "the file didn't go to the Recycle Bin");
@@ -289,9 +289,9 @@ internal static partial class SelfTest
         // run before CheckTidy.
         Directory.CreateDirectory(HomeTest);
         made.Add(("test folder in the home folder", () => Directory.Delete(HomeTest, true)));
-        await Check("Space: a known folder", KnownFolderSpace);
-        await Check("Space: move to the Recycle Bin and Undo", SpaceRecycleAndUndo);
-        await Check("Duplicate finder", DuplicateFinder);
+        await Check("Space: a known folder", SpaceCounts);
+        await Check("Space: move to the Recycle Bin and Undo", SpaceRecycle);
+        await Check("Duplicate finder", Duplicates);
     }
 
     private static async Task CheckLargeOld()
@@ -347,7 +347,7 @@ internal static partial class SelfTest
             // PC.
             List<InstalledApp> apps = [new InstalledApp { Name = "Spotify", Publisher = "Spotify AB", Key = "test" }];
             var suggestions = TidySuggestions.Scan(places, apps, DateTime.UtcNow, CancellationToken.None);
-            Ensure(suggestions.Any(s => s.Path == shot && s.Kind == TidyKind.Screenshot),
+            Ensure(suggestions.Any(s => s.Path == shot && s.Kind == TidyKind.OldScreenshot),
                 "the old screenshot wasn't suggested");
             Ensure(suggestions.Any(s => s.Path == oldDownload && s.Kind == TidyKind.OldDownload),
                 "the old download wasn't suggested");
@@ -382,14 +382,14 @@ internal static partial class SelfTest
             var file = Write(Path.Combine(Folders.Downloads!, "crumbs-selftest-" + Id + ".txt"), 1000, 0);
             // Registered for removal in case Undo fails to bring the file back.
             made.Add(("test file in Downloads", () => File.Delete(file)));
-            var outcome = new WindowsActions().RecyclePicked([file], PickedKind.Tidy);
+            var outcome = new WindowsActions().RecyclePicked([file], PickedKind.TidyItem);
             Ensure(outcome.Recycled.Count == 1 && !File.Exists(file), "the file didn't go to the Recycle Bin");
             // Item1 is the number of files restored.
             Ensure(Remover.Restore(outcome.Recycled).Item1 == 1 && File.Exists(file), "Undo didn't put it back");
             // HomeTest is inside the home folder but outside Desktop and Downloads, so
             // RecyclePicked must refuse it.
             var outside = Write(Path.Combine(HomeTest, "not-downloads.txt"), 100, 0);
-            Ensure(new WindowsActions().RecyclePicked([outside], PickedKind.Tidy).Recycled.Count == 0,
+            Ensure(new WindowsActions().RecyclePicked([outside], PickedKind.TidyItem).Recycled.Count == 0,
                 "a file outside Desktop and Downloads was allowed");
             return "moved and put back; a file outside Desktop and Downloads was refused";
         });

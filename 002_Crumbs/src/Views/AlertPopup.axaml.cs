@@ -61,7 +61,7 @@ public partial class AlertPopup : Window
 
     public AlertPopup()
     {
-        alert = new Alert(Core.NoticeKind.Notice, "", "", DateTime.Now, null);
+        alert = new Alert(Core.NoticeKind.WeeklySummary, "", "", DateTime.Now, null);
         follow = _ => { };
         hideTimer = new DispatcherTimer();
 

@@ -9,16 +9,17 @@ using Crumbs.Theme;
 using Crumbs.ViewModels;
 using FluentAvalonia.UI.Controls;
 using FluentAvalonia.UI.Windowing;
+using Page = Crumbs.Core.Page;
 
 namespace Crumbs.Views;
 
-public partial class Shell : AppWindow
+public partial class Shell : FAAppWindow
 {
     Fluent.SettingsView settings;
-    ContentDialog unlock;
-    ContentDialog confirmBin;
-    ContentDialog setup;
-    ContentDialog closeApps;
+    FAContentDialog unlock;
+    FAContentDialog confirmBin;
+    FAContentDialog setup;
+    FAContentDialog closeApps;
 
     /// <summary>
     /// Throws if DataContext is not an AppModel, so the handlers that use it need the model set
@@ -30,7 +31,6 @@ public partial class Shell : AppWindow
     {
         InitializeComponent();
         TitleBar.ExtendsContentIntoTitleBar = true;
-        TitleBar.TitleBarHitTestType = TitleBarHitTestType.Complex;
 
         // Each of these wakes the render timer for a while, then it settles again.
         Activated += (_, _) => { Model.Monitor.SetActive(true); CalmRenderTimer.Wake(1000); };
@@ -181,13 +181,13 @@ public partial class Shell : AppWindow
     async System.Threading.Tasks.Task ShowSetup()
     {
         var view = new Fluent.SetupView { DataContext = Model };
-        setup = new ContentDialog
+        setup = new FAContentDialog
         {
             Content = view,
             PrimaryButtonText = "Next",
             SecondaryButtonText = "Back",
             CloseButtonText = "Skip setup",
-            DefaultButton = ContentDialogButton.Primary,
+            DefaultButton = FAContentDialogButton.Primary,
         };
         void Update()
         {
@@ -214,7 +214,7 @@ public partial class Shell : AppWindow
 
     async System.Threading.Tasks.Task ShowUnlock()
     {
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Content = new UnlockPanel { DataContext = Model },
             CloseButtonText = "Not now",
@@ -230,18 +230,18 @@ public partial class Shell : AppWindow
     // This is the one clean that empties the Bin for real, so it asks first.
     async System.Threading.Tasks.Task ConfirmBin()
     {
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Title = "Empty the Recycle Bin for good?",
             Content = "Everything in the Recycle Bin is deleted permanently. The rest of the cleanup is unaffected.",
             PrimaryButtonText = "Clean and empty",
             CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
+            DefaultButton = FAContentDialogButton.Close,
         };
         confirmBin = dialog;
         var result = await dialog.ShowAsync(this);
         confirmBin = null;
-        if (result == ContentDialogResult.Primary) Model.ConfirmCleanCommand.Execute(null);
+        if (result == FAContentDialogResult.Primary) Model.ConfirmCleanCommand.Execute(null);
         else Model.CancelConfirmCommand.Execute(null);
     }
 
@@ -249,22 +249,22 @@ public partial class Shell : AppWindow
     // holding the uninstall up.
     async System.Threading.Tasks.Task AskCloseApps(string question)
     {
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Title = question,
             Content = "Crumbs asks them to close the way you would, so they can save your work. Any that stay open are skipped.",
             PrimaryButtonText = "Close and uninstall",
             CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
+            DefaultButton = FAContentDialogButton.Primary,
         };
         closeApps = dialog;
         // A dialog that could not show is treated as a No, so the question
         // always gets an answer.
-        var result = ContentDialogResult.None;
+        var result = FAContentDialogResult.None;
         try { result = await dialog.ShowAsync(this); }
         catch (InvalidOperationException ex) { ErrorLog.Write(ex); }
         closeApps = null;
-        Model.AnswerCloseApps(result == ContentDialogResult.Primary);
+        Model.AnswerCloseApps(result == FAContentDialogResult.Primary);
     }
 
     void DownloadUpdate(object sender, RoutedEventArgs e) =>

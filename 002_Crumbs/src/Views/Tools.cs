@@ -16,6 +16,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Page = Crumbs.Core.Page;
 namespace Crumbs.Views;
 
 /// <summary>Hands-on tools run from the command line: screenshots, a page-switching bench and an idle and memory check.</summary>
@@ -67,9 +68,9 @@ public static class Tools
     // Made-up alerts, one of each kind, for the screenshots and the pop-up check.
     private static readonly Alert[] SampleAlerts =
     [
-        new(NoticeKind.Cleanup, "The Recycle Bin holds 6.4 GB",
+        new(NoticeKind.RecycleBinBig, "The Recycle Bin holds 6.4 GB",
             "Those files still take up space. Empty it from Cleanup when you're sure.", DateTime.Now),
-        new(NoticeKind.Startup, "Spotify now starts with Windows",
+        new(NoticeKind.NewStartupItem, "Spotify now starts with Windows",
             "If you don't need it at startup, you can turn it off in Startup.", DateTime.Now),
     ];
 
@@ -129,7 +130,7 @@ public static class Tools
                      new[]
                      {
                          ("simple", Page.Overview, Density.Simple), ("overview", Page.Overview, md), ("cleanup", Page.Cleanup, md),
-                         ("space", Page.Space, md), ("apps", Page.Store, md), ("uninstaller", Page.Uninstaller, md),
+                         ("space", Page.Space, md), ("apps", Page.Apps, md), ("uninstaller", Page.Uninstaller, md),
                          ("startup", Page.Startup, md), ("protection", Page.Protection, md),
                          ("health", Page.Health, md), ("history", Page.History, md)
                      })
