@@ -70,15 +70,15 @@ internal static partial class SelfTest
             }
             Ensure(FirefoxHistory.Supported(lab, recycle: false), "the profile can't tell bookmarked pages apart");
             // A count that can't be read shows as -1 in the summary.
-            var bookmarks = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", recycle: false) ?? -1;
+            var bookmarks = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", live: false) ?? -1;
             var pages = FirefoxHistory.Pages(lab, recycle: false) ?? -1;
-            var made = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", recycle: false) ?? -1;
+            var made = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) ?? -1;
             Ensure(FirefoxHistory.Clear(lab, localRoot), "clearing reported a problem");
             Ensure(FirefoxHistory.Pages(lab, recycle: false) == 0
-                   && SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", recycle: false) == 0,
+                   && SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) == 0,
                 "visits are still there");
             // Clearing must leave the number of bookmarks exactly as it was before.
-            Ensure(SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", recycle: false) == bookmarks,
+            Ensure(SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", live: false) == bookmarks,
                 "the bookmarks changed");
             return $"{source}: {pages} pages and {made} visits cleared, all {bookmarks} bookmarks kept";
         });

@@ -344,7 +344,7 @@ internal static partial class SelfTest
         var screen = new Window
         {
             Title = "Crumbs self-test: full screen",
-            SystemDecorations = SystemDecorations.None,
+            SystemDecorations = WindowDecorations.None,
             WindowState = WindowState.FullScreen,
             Background = Brushes.Black,
             Topmost = true,

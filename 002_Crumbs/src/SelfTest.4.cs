@@ -162,6 +162,8 @@ internal static partial class SelfTest
         return string.Join("; ", checks.Select(c => $"{c.Title} {c.Status}"));
     }
 
+    static bool HasLastUse(AppAccess app) => app.LastUsed is not null;
+
     static string CheckCameraMic()
     {
         List<CapabilityAccess> access = Platform.CameraMicAccess.Scan();

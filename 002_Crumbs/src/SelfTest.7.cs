@@ -24,6 +24,11 @@ static partial class SelfTest
 	private sealed partial class TestStartupEntry
 	{
 		/// <summary>
+		/// The Run value's name; the shared "CrumbsSelfTest-" prefix is what the clean-up looks for.
+		/// </summary>
+		readonly string name = "CrumbsSelfTest-" + Id;
+
+		/// <summary>
 		/// Removes the test value from both the Run key and the approved-run key; a missing key or
 		/// value is ignored, so this can run more than once.
 		/// </summary>
@@ -109,6 +114,21 @@ static partial class SelfTest
 		return "3 records decoded (ROT13 names, run counts, dates); the app in its folder, by shortcut name and the Store app matched; " +
 			"Program Files' ID expanded; worded \"" + Fmt.LastOpened(lastUsed!.Value, DateTime.Now) + "\"";
 	}
+
+	/// <summary>
+	/// A UserAssist counter: 72 bytes, zero except the run count at byte 4 and the time, as a
+	/// FILETIME, at byte 60.
+	/// </summary>
+	static byte[] nc(int runs, DateTime when)
+	{
+		var counts = new byte[72];
+		BitConverter.GetBytes(runs).CopyTo(counts, 4);
+		BitConverter.GetBytes(when.ToFileTimeUtc()).CopyTo(counts, 60);
+		return counts;
+	}
+
+	/// <summary>Makes a folder under the test tree's "places" and returns its path.</summary>
+	static string nd(string relative) => Directory.CreateDirectory(Path.Combine(Root, "places", relative)).FullName;
 
 	static string Leftovers(string testKey)
 	{

@@ -4,9 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using Avalonia.Media;
-using Crumbs.Core.Pipeline;
-using Crumbs.Services;
-using Crumbs.Localization;
 using FluentIcons.Common;
 namespace Crumbs.Views;
 
