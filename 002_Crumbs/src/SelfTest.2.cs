@@ -122,6 +122,52 @@ internal static partial class SelfTest
             root.DeleteValue(ghost, false);
         }
     });
+
+    // The startup list as the changes check reads it: each item under its Run value's name, and
+    // whether it is on, off or names a program that's gone.
+    private enum StartupState { On, Off, Missing }
+
+    private sealed class StartupEntry(StartupItem item)
+    {
+        public StartupItem Item { get; } = item;
+        public string? Id => Item.RegistryKey;
+        public StartupState State => Item.TargetMissing ? StartupState.Missing : Item.Enabled ? StartupState.On : StartupState.Off;
+        /// <summary>Set once Remove took the entry out, so it can be put back.</summary>
+        public List<StartupBackup>? Backups { get; set; }
+    }
+
+    private static class StartupScan
+    {
+        internal static List<StartupEntry> Entries() => Platform.Startup.Scan().Select(i => new StartupEntry(i)).ToList();
+    }
+
+    /// <summary>
+    /// Writes the StartupApproved value Task Manager keeps for a Run entry: 2 for on, 3 for off,
+    /// then the time it was turned off as a FILETIME.
+    /// </summary>
+    private static bool SetRunApproved(string runKey, string name, bool on)
+    {
+        var hive = runKey.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
+        using var approved = hive.CreateSubKey(ApprovedRunKey);
+        if (approved is null) return false;
+        var value = new byte[12];
+        value[0] = on ? (byte)2 : (byte)3;
+        if (!on) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(value, 4);
+        approved.SetValue(name, value, RegistryValueKind.Binary);
+        return true;
+    }
+
+    /// <summary>Turns the entry on or off; for an entry Remove took out, puts it back.</summary>
+    private static bool SetState(StartupEntry entry, bool on)
+        => entry.Backups is { } backups ? StartupChanges.Restore(backups) == 1 : StartupChanges.SetEnabled(entry.Item, on);
+
+    private static bool Remove(StartupEntry entry)
+    {
+        var outcome = StartupChanges.Remove([entry.Item], false);
+        entry.Backups = outcome.Backups;
+        return outcome.Removed == 1;
+    }
+
     private static async Task CheckUninstaller() =>
         await Check("Uninstaller: run the app's uninstaller, leftovers, .reg backup, Undo", UninstallsLeftoverApp);
 
