@@ -70,13 +70,13 @@ static partial class SelfTest
 		{
 			// Value names are stored ROT13-encoded, so each name goes through AppUsage.Rot13
 			// before it is written. The exe's value name is its full path.
-			count.SetValue(AppUsage.Rot13(exe), nc(7, opened), RegistryValueKind.Binary);
-			count.SetValue(AppUsage.Rot13("SelfTest.UsageApp_abcdefghijklm!App"), nc(2, storeOpened), RegistryValueKind.Binary);
+			count.SetValue(AppUsage.Rot13(exe), UserAssistEntry(7, opened), RegistryValueKind.Binary);
+			count.SetValue(AppUsage.Rot13("SelfTest.UsageApp_abcdefghijklm!App"), UserAssistEntry(2, storeOpened), RegistryValueKind.Binary);
 			count.SetValue(AppUsage.Rot13("UEME_CTLSESSION"), new byte[1612], RegistryValueKind.Binary);
 		}
 		// This value names a shortcut, not an exe, and is five days older than the exe's record.
 		using (RegistryKey shortcuts = Registry.CurrentUser.CreateSubKey(testKey + @"\UserAssist\{F4E57C4B-2036-45F0-A9AB-443BCFE33D9F}\Count"))
-			shortcuts.SetValue(AppUsage.Rot13(@"{A77F5D77-2E2B-44C3-A6A2-ABA601054A51}\Test Usage App.lnk"), nc(1, opened.AddDays(-5)), RegistryValueKind.Binary);
+			shortcuts.SetValue(AppUsage.Rot13(@"{A77F5D77-2E2B-44C3-A6A2-ABA601054A51}\Test Usage App.lnk"), UserAssistEntry(1, opened.AddDays(-5)), RegistryValueKind.Binary);
 
 		using RegistryKey? userAssist = Registry.CurrentUser.OpenSubKey(testKey + @"\UserAssist");
 		List<AppUsage.Record> records = AppUsage.Read(userAssist, Native.KnownFolder);
@@ -115,43 +115,28 @@ static partial class SelfTest
 			"Program Files' ID expanded; worded \"" + Fmt.LastOpened(lastUsed!.Value, DateTime.Now) + "\"";
 	}
 
-	/// <summary>
-	/// A UserAssist counter: 72 bytes, zero except the run count at byte 4 and the time, as a
-	/// FILETIME, at byte 60.
-	/// </summary>
-	static byte[] nc(int runs, DateTime when)
-	{
-		var counts = new byte[72];
-		BitConverter.GetBytes(runs).CopyTo(counts, 4);
-		BitConverter.GetBytes(when.ToFileTimeUtc()).CopyTo(counts, 60);
-		return counts;
-	}
-
-	/// <summary>Makes a folder under the test tree's "places" and returns its path.</summary>
-	static string nd(string relative) => Directory.CreateDirectory(Path.Combine(Root, "places", relative)).FullName;
-
 	static string Leftovers(string testKey)
 	{
 		// Every profile, system and program location points into the test tree, and the registry
 		// root is testKey's Software subkey, so Find never looks at the real machine.
 		var places = new LeftoverPlaces(
-			nd(@"Users\Me"),
-			nd(@"Users\Me\AppData\Local"),
-			nd(@"Users\Me\AppData\Roaming"),
-			nd(@"Users\Me\AppData\LocalLow"),
-			nd("ProgramData"),
-			[nd(@"Users\Me\AppData\Roaming\Microsoft\Windows\Start Menu\Programs")],
-			nd("Windows"),
-			[nd("Program Files")],
-			[nd(@"Users\Me\Documents"), nd(@"Users\Me\Desktop")],
+			Place(@"Users\Me"),
+			Place(@"Users\Me\AppData\Local"),
+			Place(@"Users\Me\AppData\Roaming"),
+			Place(@"Users\Me\AppData\LocalLow"),
+			Place("ProgramData"),
+			[Place(@"Users\Me\AppData\Roaming\Microsoft\Windows\Start Menu\Programs")],
+			Place("Windows"),
+			[Place("Program Files")],
+			[Place(@"Users\Me\Documents"), Place(@"Users\Me\Desktop")],
 			testKey + @"\Software",
-			[nd(@"Users\Me\Desktop"), nd(@"Users\Public\Desktop")]);
+			[Place(@"Users\Me\Desktop"), Place(@"Users\Public\Desktop")]);
 
-		string install = nd(@"Program Files\Leftover Vendor\Made Up App");
+		string install = Place(@"Program Files\Leftover Vendor\Made Up App");
 		Write(Path.Combine(install, "resources.pak"), 20000);
-		string myAppData = nd(@"Users\Me\AppData\Roaming\Made Up App");
+		string myAppData = Place(@"Users\Me\AppData\Roaming\Made Up App");
 		Write(Path.Combine(myAppData, "settings.json"), 300);
-		string otherAppData = nd(@"Users\Me\AppData\LocalLow\Leftover Vendor");
+		string otherAppData = Place(@"Users\Me\AppData\LocalLow\Leftover Vendor");
 		Write(Path.Combine(otherAppData, "Made Up App", "cache.bin"), 500);
 		// A sibling product's data sits in the same LocalLow vendor folder. That means the vendor
 		// folder itself must not be offered, only the made-up app's subfolder inside it.
@@ -185,7 +170,7 @@ static partial class SelfTest
 		var other = new InstalledApp
 		{
 			Name = "Other Tool", Publisher = "Leftover Vendor", Key = "other-tool",
-			InstallLocation = nd(@"Program Files\Leftover Vendor\Other Tool"),
+			InstallLocation = Place(@"Program Files\Leftover Vendor\Other Tool"),
 		};
 		List<Leftover> found = Crumbs.Platform.Leftovers.Find(app, [other], places, CancellationToken.None);
 		var paths = found.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
