@@ -8,7 +8,7 @@ public partial class LeftoverGroupCard : UserControl
 {
     public LeftoverGroupCard()
     {
-        // Loads the markup, whose Title, Sub, Keep and LeftoverRows bindings read the DataContext.
+        // Loads the markup, whose Title, Detail, Keep and Items bindings read the DataContext (a LeftoverGroup).
         InitializeComponent();
     }
 }
