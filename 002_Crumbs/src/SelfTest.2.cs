@@ -70,15 +70,15 @@ internal static partial class SelfTest
             }
             Ensure(FirefoxHistory.Supported(lab, recycle: false), "the profile can't tell bookmarked pages apart");
             // A count that can't be read shows as -1 in the summary.
-            var bookmarks = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", recycle: false) ?? -1;
+            var bookmarks = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", live: false) ?? -1;
             var pages = FirefoxHistory.Pages(lab, recycle: false) ?? -1;
-            var made = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", recycle: false) ?? -1;
+            var made = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) ?? -1;
             Ensure(FirefoxHistory.Clear(lab, localRoot), "clearing reported a problem");
             Ensure(FirefoxHistory.Pages(lab, recycle: false) == 0
-                   && SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", recycle: false) == 0,
+                   && SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) == 0,
                 "visits are still there");
             // Clearing must leave the number of bookmarks exactly as it was before.
-            Ensure(SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", recycle: false) == bookmarks,
+            Ensure(SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", live: false) == bookmarks,
                 "the bookmarks changed");
             return $"{source}: {pages} pages and {made} visits cleared, all {bookmarks} bookmarks kept";
         });
@@ -122,8 +122,54 @@ internal static partial class SelfTest
             root.DeleteValue(ghost, false);
         }
     });
+
+    // The startup list as the changes check reads it: each item under its Run value's name, and
+    // whether it is on, off or names a program that's gone.
+    private enum StartupState { On, Off, Missing }
+
+    private sealed class StartupEntry(StartupItem item)
+    {
+        public StartupItem Item { get; } = item;
+        public string? Id => Item.RegistryKey;
+        public StartupState State => Item.TargetMissing ? StartupState.Missing : Item.Enabled ? StartupState.On : StartupState.Off;
+        /// <summary>Set once Remove took the entry out, so it can be put back.</summary>
+        public List<StartupBackup>? Backups { get; set; }
+    }
+
+    private static class StartupScan
+    {
+        internal static List<StartupEntry> Entries() => Platform.Startup.Scan().Select(i => new StartupEntry(i)).ToList();
+    }
+
+    /// <summary>
+    /// Writes the StartupApproved value Task Manager keeps for a Run entry: 2 for on, 3 for off,
+    /// then the time it was turned off as a FILETIME.
+    /// </summary>
+    private static bool SetRunApproved(string runKey, string name, bool on)
+    {
+        var hive = runKey.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
+        using var approved = hive.CreateSubKey(ApprovedRunKey);
+        if (approved is null) return false;
+        var value = new byte[12];
+        value[0] = on ? (byte)2 : (byte)3;
+        if (!on) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(value, 4);
+        approved.SetValue(name, value, RegistryValueKind.Binary);
+        return true;
+    }
+
+    /// <summary>Turns the entry on or off; for an entry Remove took out, puts it back.</summary>
+    private static bool SetState(StartupEntry entry, bool on)
+        => entry.Backups is { } backups ? StartupChanges.Restore(backups) == 1 : StartupChanges.SetEnabled(entry.Item, on);
+
+    private static bool Remove(StartupEntry entry)
+    {
+        var outcome = StartupChanges.Remove([entry.Item], false);
+        entry.Backups = outcome.Backups;
+        return outcome.Removed == 1;
+    }
+
     private static async Task CheckUninstaller() =>
-        await Check("Uninstaller: run the app's uninstaller, leftovers, .reg backup, Undo", SelfTest2.CheckUninstaller);
+        await Check("Uninstaller: run the app's uninstaller, leftovers, .reg backup, Undo", UninstallsLeftoverApp);
 
     private static async Task CheckUninstallerPage()
     {
@@ -165,10 +211,10 @@ internal static partial class SelfTest
             Registry.CurrentUser.DeleteSubKeyTree(testKey + @"\UserAssist\{X}", false);
             return $"{read} program entries read and a folder per file type skipped, from a test copy of the key";
         });
-        await Check("Uninstaller: size of an install folder, remembered", SelfTest2.CheckUninstallerSize);
-        await Check("Uninstaller: leftovers of a made-up app, in a test folder", SelfTest2.CheckUninstallerLeftovers);
-        await Check("Uninstaller: quiet uninstall commands", SelfTest2.CheckQuietCommands);
-        await Check("Uninstaller: a broken entry is found, backed up, removed and put back", SelfTest2.CheckBrokenEntry);
+        await Check("Uninstaller: size of an install folder, remembered", MeasuresAppSizes);
+        await Check("Uninstaller: leftovers of a made-up app, in a test folder", () => Leftovers(testKey));
+        await Check("Uninstaller: quiet uninstall commands", QuietUninstallCommands);
+        await Check("Uninstaller: a broken entry is found, backed up, removed and put back", RemovesBrokenEntry);
     }
 
     // A .lnk shortcut to target, made through the Windows Script Host.
@@ -248,7 +294,7 @@ internal static partial class SelfTest
         });
     }
 
-    private static async Task CheckHeavyApp() => await Check("Heavy app: a busy program is measured and flagged", SelfTest2.CheckHeavyApp);
+    private static async Task CheckHeavyApp() => await Check("Heavy app: a busy program is measured and flagged", FlagsBusyApp);
 
     // The iPhone and iPad backups Apple Devices keeps, without any phone or the
     // program: a fake backup folder for the right kind of device, put next to
@@ -298,7 +344,7 @@ internal static partial class SelfTest
         var found = MobileDeviceBackups.Scan([existing]).SingleOrDefault(b =>
             b.Path.Equals(backup, StringComparison.OrdinalIgnoreCase));
         Ensure(found is not null && found.DeviceName == "Self-test iPhone", "the fake backup wasn't read with its device name");
-        var outcome = new WindowsActions().RecyclePicked([backup], PickedKind.Backup);
+        var outcome = new WindowsActions().RecyclePicked([backup], PickedKind.DeviceBackup);
         Ensure(outcome.Recycled.Count == 1 && !Directory.Exists(backup), "the backup didn't go to the Recycle Bin");
         Ensure(Remover.Restore(outcome.Recycled).Restored == 1 && Directory.Exists(backup), "Undo didn't put it back");
         return $"read as {found!.DeviceName} ({found.Model}, {Fmt.Bytes(found.Bytes)}), moved to the Recycle Bin and put back" +

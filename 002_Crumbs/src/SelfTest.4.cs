@@ -133,7 +133,7 @@ internal static partial class SelfTest
                 .Select(g => $"{g.Count()} {g.Key} ({Fmt.Bytes(g.Sum(t => t.Bytes))})"));
     }
 
-    static string CheckPrivacy()
+    static string BrowserTraces()
     {
         List<BrowserPrivacy> browsers = Platform.Privacy.Scan();
         return browsers.Count == 0
@@ -161,6 +161,8 @@ internal static partial class SelfTest
         Ensure(checks.All(c => !string.IsNullOrEmpty(c.SettingsUri)), "a check has no settings page to open");
         return string.Join("; ", checks.Select(c => $"{c.Title} {c.Status}"));
     }
+
+    static bool HasLastUse(AppAccess app) => app.LastUsed is not null;
 
     static string CheckCameraMic()
     {
