@@ -11,14 +11,12 @@ public sealed partial class AppModel : ObservableObject
     [ObservableProperty]
     private bool scanning;
 
-    [ObservableProperty]
-    private string scanStage = "";
 
     [ObservableProperty]
     private string? toast;
 
     [ObservableProperty]
-    private InspectorKind inspector;
+    private InspectorKind inspector = InspectorKind.None;
 
     [ObservableProperty] private bool showUnlock;
     [ObservableProperty]
@@ -33,7 +31,6 @@ public sealed partial class AppModel : ObservableObject
     [ObservableProperty] private string? settingsSection = "look";
 
     [ObservableProperty] private bool confirmEmptyBin;
-    [ObservableProperty] private bool appsByMemory;
     [ObservableProperty] private bool showSystemProcesses;
     [ObservableProperty] private bool showSetup;
 
@@ -41,13 +38,9 @@ public sealed partial class AppModel : ObservableObject
     private int spaceView;
 
     [ObservableProperty]
-    private string spaceProgress;
-    [ObservableProperty]
     private UninstallerFilter uninstallerFilter;
     [ObservableProperty]
     private int uninstallerSortIndex;
-    [ObservableProperty]
-    private string uninstallerSearch;
 
     [ObservableProperty]
     private string? closeAppsQuestion;

@@ -15,23 +15,18 @@ public sealed partial class AppModel : ObservableObject
 	private long progressShownAt;
 	private bool changingStartup;
 
-	[ObservableProperty] private bool scanning;
 
 	// click anything again mid-scan and it stacks. newest is what's showing.
 	private int toastId;
 
-	[ObservableProperty] private string? toast;
 	private bool replayingScore;
 	private Action? afterScan;
 
 	// --- inspector pane --------------------------------------
-	[ObservableProperty] private InspectorKind inspector = InspectorKind.None;
 
-	[ObservableProperty] private bool showUnlock;
 
 	// Settings lives beside the inspector, not after it, 
 	// it is a window's options, not another step of cleaning, and it follows you
-	[ObservableProperty] private bool showSettings;
 
 	// --- theme -----------------------------------------------
 
@@ -42,20 +37,16 @@ public sealed partial class AppModel : ObservableObject
 
 	// --- update ----------------------------------------------
 
-	[ObservableProperty] private string? crumbsUpdate;
 	public const string WindowsUpdateUri = "ms-settings:windowsupdate";
 
 	private List<Finding>? findingsCache;
 
 	private (bool Enabled, long Size)? hibernation;
 
-	[ObservableProperty] private string settingsSection;
 	private bool rangeChosen;
 
 	private List<UsagePoint>? activityCache;
 
-	[ObservableProperty] private bool confirmEmptyBin;
-	[ObservableProperty] private bool showSystemProcesses;
 
 	private bool protectionLoading;
 
@@ -69,10 +60,8 @@ public sealed partial class AppModel : ObservableObject
 
 	private BatteryReportInfo? batteryReport;
 
-	[ObservableProperty] private bool showSetup;
 	public const string SupportUrl = "https://vendor-site.example/crumbs/#contact";
 
-	[ObservableProperty] private int spaceView = -1;
 	private CancellationTokenSource spaceCancel;
 	private bool spaceBusy;
 	private SpaceNode spaceNode;
@@ -97,14 +86,11 @@ public sealed partial class AppModel : ObservableObject
 
 	private bool sizesSettling;
 
-	[ObservableProperty] private UninstallerFilter uninstallerFilter;
-	[ObservableProperty] private int uninstallerSortIndex;
 
 	// Run-leftover scan (§4)
 	private UninstallRun uninstallRun;
 	private bool startingUninstall;
 	private TaskCompletionSource<bool> closeAnswer;
-	[ObservableProperty] private string? closeAppsQuestion;
 	private bool removingLeftovers;
 
 	// --- clean -----------------------------------------------
