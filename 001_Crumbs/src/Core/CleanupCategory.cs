@@ -22,4 +22,9 @@ public sealed class CleanupCategory
     /// Recomputed from Items on every read; a category with no items reports 0 bytes.
     /// </summary>
     public long Bytes => Items.Sum(i => i.Bytes);
+
+    /// <summary>
+    /// The share of Bytes that no open app holds, so it can go now; 0 for a category of 0 bytes.
+    /// </summary>
+    public double Fraction => Bytes > 0 ? (double)Items.Where(i => i.Owner == null).Sum(i => i.Bytes) / Bytes : 0;
 }

@@ -218,7 +218,7 @@ public sealed class HistoryStore
             .OrderBy(p => p.T).ToList();
 
     /// <summary>Average CPU and memory over today so far, for the stats line.</summary>
-    public (double cpu, double mem)? TodayAverage
+    public (double Cpu, double Mem)? TodayAverage
     {
         get
         {

@@ -193,6 +193,31 @@ public static class License
         return reply?.GetValueOrDefault("status") ?? "";
     }
 
+    /// <summary>
+    /// Asks the server about the licence at most once a week (the time of the last answer is kept in
+    /// license-checked). False only when the server answers that it no longer stands: it refused, or
+    /// the key is unknown or refunded. An unreachable server keeps the licence, since everything works
+    /// offline once a token exists.
+    /// </summary>
+    public static async Task<bool> StillValid(Token token, string version)
+    {
+        if (File.Exists(CheckedPath) && DateTime.Now - File.GetLastWriteTime(CheckedPath) < TimeSpan.FromDays(7))
+            return true;
+        string? status;
+        try { status = await ServerStatus(token, version); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
+        {
+            return true;
+        }
+        try
+        {
+            Directory.CreateDirectory(AppPaths.Data);
+            File.WriteAllText(CheckedPath, DateTime.Now.ToString("O"));
+        }
+        catch (IOException) { }
+        return status is not (null or "unknown_key" or "refunded");
+    }
+
     public static async Task<bool> Remove(Token token)
     {
         // The local token goes first, so the licence is gone on this machine even when the server

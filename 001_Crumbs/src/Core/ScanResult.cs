@@ -13,6 +13,9 @@ public sealed class ScanResult
     public int CrashCount { get; set; }
     public int UnexpectedShutdowns { get; set; }
 
+    /// <summary>False when the machine readings (memory and system drive) did not come back.</summary>
+    public bool Complete => Snapshot.RamBytes > 0 && Snapshot.DiskTotal > 0;
+
     /// <summary>
     /// Penalties are added up and subtracted from 100, with a floor of 5. For example, penalties of
     /// 40, 30 and 50 give 100 - 120 = -20, which shows as 5.

@@ -66,7 +66,7 @@ public sealed partial class AppModel
     {
         if (!RequireLicense()) return;
         if (Demo.Active) { Toast = "Demo mode: nothing is moved."; return; }
-        var outcome = await Task.Run(() => Actions.RecyclePicked([b.Path], PickedKind.Backup));
+        var outcome = await Task.Run(() => Actions.RecyclePicked([b.Path], PickedKind.DeviceBackup));
         if (outcome.Recycled.Count > 0)
         {
             Report = new CleanReport { Freed = outcome.Freed, ItemCount = 1, Recycled = outcome.Recycled };
@@ -313,7 +313,7 @@ public sealed partial class AppModel
             Settings.Notices.ShowAlertsAs = value == 1 ? "Windows" : "Popups";
             Settings.Save();
             // The Windows setting is re-read only when switching to Windows notifications.
-            if (value == 1) windowsNotifications = Notify.Toasts.Setting();
+            if (value == 1) windowsNotifications = Crumbs.Notify.Toasts.Setting();
             OnPropertyChanged();
             OnPropertyChanged(nameof(WindowsBlocksNotifications));
             OnPropertyChanged(nameof(WindowsNotificationsText));
@@ -501,7 +501,7 @@ public sealed partial class AppModel
         }
     }
 
-    public List<string> SpaceDrives => DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed)
+    public List<string> SpaceDrives => System.IO.DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed)
         .Select(d => d.Name).ToList();
 
     public void LoadSpace()

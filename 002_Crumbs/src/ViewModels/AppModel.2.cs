@@ -57,7 +57,7 @@ public sealed partial class AppModel : ObservableObject
 
     public DateTime? LastScan { get; private set; }
 
-    public (TimeSpan, TimeSpan) LastScanCost { get; private set; }
+    public (TimeSpan cpu, TimeSpan work) LastScanCost { get; private set; }
 
     public event Action? Changed;
 
@@ -203,7 +203,7 @@ public sealed partial class AppModel : ObservableObject
             // refresh.
             if (value == Density.Simple && !Pages.Simple.Contains(Page))
             {
-                Page = Page.Home;
+                Page = Page.Overview;
             }
 
             Refresh();

@@ -88,7 +88,7 @@ public sealed partial class AppModel : ObservableObject
         {
             // Analysis and health gathering run side by side. After WhenAll, the two awaits below
             // only unwrap results that are already finished.
-            var analysisTask = Backend.Analyze(null);
+            var analysisTask = Task.Run(() => Backend.FullScan(live, stage => Dispatcher.UIThread.Post(() => ScanStage = stage)));
             var healthTask = Task.Run(() => Backend.GatherHealth(previous, refreshUpdates));
             await Task.WhenAll(analysisTask, healthTask);
             var analysis = await analysisTask;
@@ -102,16 +102,45 @@ public sealed partial class AppModel : ObservableObject
             // time. For example, 8000 ms taking 200 ms of CPU is over, because 200 > 160, so
             // overBudget = 8000. A 4 s scan is never flagged, however much CPU it used.
             var overBudget = tookMs > 5000 && cpuUsedMs > 0.02 * tookMs ? tookMs : 0;
+            LastScanCost = (TimeSpan.FromMilliseconds(cpuUsedMs), TimeSpan.FromMilliseconds(tookMs));
 
             // ??= keeps a toast already showing. The over-budget message on the next line replaces
             // either one.
-            if (analysis.Apps.Count > 0 && !Result.Complete) Toast ??= "This scan is partial, and the next one starts fresh.";
+            if (analysis.Processes.Count > 0 && !analysis.Complete) Toast ??= "This scan is partial, and the next one starts fresh.";
             if (overBudget > 0) Toast = $"Crumbs used more of your PC than it meant to ({cpuUsedMs / 1000:0.#}s of CPU in {overBudget / 1000:0.#}s). Scan again; if this repeats, it is a bug.";
 
             // The last argument is true only when the scan stayed within budget.
             Apply(analysis, health, live, overBudget == 0);
         });
     }
+
+    /// <summary>True once a scan has landed.</summary>
+    public bool HasScanned => LastScan is not null;
+
+    /// <summary>
+    /// Takes in a finished scan and health reading, on the UI thread. The ignore list is applied to
+    /// the new result, against the same live reading the scan was diagnosed with, and the default
+    /// items are picked for cleaning. Only a scan that stayed within budget is remembered in history:
+    /// one over it is probably stuck, and no point to compare against. A clean or Fix All waiting for
+    /// fresh results runs last.
+    /// </summary>
+    void Apply(ScanResult analysis, HealthInfo health, LiveStats live, bool withinBudget) =>
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (IgnoreList.Apply(analysis, Settings.IgnoreList)) analysis.Findings = Diagnosis.Findings(analysis, live);
+            Result = analysis;
+            Health = health;
+            LastScan = DateTime.Now;
+            SelectedClean.Clear();
+            SelectedClean.UnionWith(DefaultCleanIds);
+            Scanning = false;
+            ScanStage = "";
+            replayingScore = false;
+            Refresh();
+            if (withinBudget) History.RecordScan(Score, Result.DefaultCleanBytes, Result.Snapshot.DiskFree);
+            ScanCompleted?.Invoke();
+            if (afterScan is { } next) { afterScan = null; next(); }
+        });
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     public void LoadHealth() => LoadHealth(true);
@@ -230,18 +259,18 @@ public sealed partial class AppModel : ObservableObject
             // Only health under 80% is reported: under 60 is High, 60–79 Medium. For example, 72%
             // gives Medium.
             if (Health.Battery is { HealthPercent: { } percent and < 80 } battery)
-                extra.Add(new Finding { Severity = percent < 60 ? Severity.High : Severity.Medium, Icon = "Battery5",
+                extra.Add(new Finding { Severity = percent < 60 ? Severity.Warning : Severity.Notice, Icon = "Battery5",
                     Title = $"Battery health is {percent}%", Subtitle = "It holds less charge than when new",
                     FixLabel = "Details", Fix = new FixAction.Open(Page.Health) });
             if (Health.Windows?.WindowsUpdate is { } windowsUpdate)
-                extra.Add(new Finding { Severity = Severity.Medium, Icon = "ArrowCircleDown",
+                extra.Add(new Finding { Severity = Severity.Notice, Icon = "ArrowCircleDown",
                     Title = UpdateName(windowsUpdate) + " is ready", Subtitle = "Security fixes and improvements",
                     FixLabel = "Update", Fix = new FixAction.OpenUri(WindowsUpdateUri), Penalty = 3 });
             if (Health.AppUpdates.Count > 0)
             {
                 var count = Health.AppUpdates.Count;
                 // The subtitle names at most the first three apps.
-                extra.Add(new Finding { Severity = Severity.Medium, Icon = "Apps",
+                extra.Add(new Finding { Severity = Severity.Notice, Icon = "Apps",
                     Title = $"{count} app update{Fmt.S(count)} available",
                     Subtitle = string.Join(", ", Health.AppUpdates.Take(3).Select(a => a.Name)),
                     FixLabel = "View", Fix = new FixAction.Open(Page.Health), Penalty = 1 });
@@ -295,8 +324,8 @@ public sealed partial class AppModel : ObservableObject
 
     // -------- Attention / background --------
 
-    public List<Finding> Issues => AllFindings.Where(f => f.Severity >= Severity.Medium).ToList();
-    public List<Finding> BackgroundActivity => AllFindings.Where(f => f.Severity == Severity.Low).ToList();
+    public List<Finding> Issues => AllFindings.Where(f => f.Severity >= Severity.Notice).ToList();
+    public List<Finding> BackgroundActivity => AllFindings.Where(f => f.Severity == Severity.Info).ToList();
 
     public void Perform(FixAction fix)
     {
@@ -551,7 +580,7 @@ public sealed partial class AppModel : ObservableObject
         var declined = false;
         // declined records a cancelled prompt. A cancel then gets no failure toast, and the
         // message above stays.
-        var ok = await Task.Run(() => CleanableCheck(_ => Maintenance.SetHibernation(turnOn),
+        var ok = await Task.Run(() => CleanableCheck((_, out d) => Maintenance.SetHibernation(turnOn, out d),
             [new ReclaimTarget { Kind = ReclaimKind.SystemFile, Description = "Removes hibernate.mem", Path = Maintenance.HibernationFile }],
             result => declined = result.Cancelled));
         // Read again: the size, and whether the command actually went through.
@@ -560,6 +589,20 @@ public sealed partial class AppModel : ObservableObject
         else if (!declined) Toast = "Windows didn't change hibernation.";
         OnPropertyChanged(nameof(HibernationText));
         OnPropertyChanged(nameof(HibernationButton));
+    }
+
+    /// <summary>An action that removes system files; declined is set when the Windows prompt before it is cancelled.</summary>
+    delegate bool CleanableRun(IReadOnlyList<ReclaimTarget> targets, out bool declined);
+
+    /// <summary>
+    /// Runs an action that removes the given system files, the consent being Windows's own prompt,
+    /// and tells done whether it went through and whether that prompt was cancelled.
+    /// </summary>
+    bool CleanableCheck(CleanableRun run, IReadOnlyList<ReclaimTarget> targets, Action<(bool Ok, bool Cancelled)> done)
+    {
+        var ok = run(targets, out var declined);
+        done((ok, declined));
+        return ok;
     }
 
     // -------- Notifications --------

@@ -86,7 +86,7 @@ public sealed partial class AppModel : ObservableObject
     public List<SidebarRow> SidebarRows =>
         (IsSimple ? Pages.Simple : Pages.All).Select(p => new SidebarRow(
             p, p.ToString(), Pages.Icon(p), Status(p),
-            Loading: !HasScanned, Attention(p), IsActive: Page == p, GoCommand)).ToList();
+            Checking: !HasScanned, Attention(p), Selected: Page == p, GoCommand)).ToList();
 
     public double SidebarRowMax => IsSimple ? 92 : 78;
 
@@ -99,7 +99,7 @@ public sealed partial class AppModel : ObservableObject
         {
             case Page.Overview: return ShowScore ? $"Health {Score} · {T.Status(Score)}" : "Checking…";
             case Page.Cleanup: return r.DefaultCleanBytes > 0 ? Fmt.Bytes(r.DefaultCleanBytes) + " to clean" : "Nothing to clean";
-            case Page.Memory:
+            case Page.Apps:
                 // System processes and this app's own process are excluded, so the top entry is
                 // something the user can act on.
                 var top = r.Processes.Where(g => !g.IsSystem && !Diagnosis.IsCrumbs(g)).MaxBy(g => g.MemoryBytes);
@@ -113,9 +113,9 @@ public sealed partial class AppModel : ObservableObject
             case Page.Startup:
                 int broken = r.Startup.Count(s => s.TargetMissing);
                 return $"{r.Startup.Count} items" + (broken > 0 ? $" · {broken} broken" : "");
-            case Page.Storage: return r.Snapshot.DiskTotal > 0 ? Fmt.Bytes(r.Snapshot.DiskFree) + " free" : "Checking…";
-            case Page.Security: return ProtectionStatus;
-            case Page.Updates:
+            case Page.Space: return r.Snapshot.DiskTotal > 0 ? Fmt.Bytes(r.Snapshot.DiskFree) + " free" : "Checking…";
+            case Page.Protection: return ProtectionStatus;
+            case Page.Health:
                 var drive = Health.Drive;
                 if (drive is { IsHealthy: false }) return "Drive needs attention";
                 if (UpdateCount > 0) return $"{UpdateCount} update{Fmt.S(UpdateCount)} ready";
@@ -137,8 +137,8 @@ public sealed partial class AppModel : ObservableObject
             Page.Cleanup => Result.DefaultCleanBytes >= 500 * (1 << 20),
             Page.Uninstaller => leftoverGroups.Count > 0,
             Page.Startup => Result.Startup.Any(s => s.TargetMissing && s.IsUserScope),
-            Page.Updates => UpdateCount > 0 || Health.Drive is { IsHealthy: false },
-            Page.Security => SecurityAttention > 0 || BackupIsOld,
+            Page.Health => UpdateCount > 0 || Health.Drive is { IsHealthy: false },
+            Page.Protection => SecurityAttention > 0 || BackupIsOld,
             _ => false,
         };
 
@@ -315,7 +315,7 @@ public sealed partial class AppModel : ObservableObject
     /// has a few points of its own.
     /// </summary>
     public HistoryStore.Range ActivityRange
-        => !rangeChosen && History.Series(HistoryStore.Range.Day).Count < 3 ? HistoryStore.Range.LastHour : activityRange;
+        => !rangeChosen && History.Series(HistoryStore.Range.Day).Count < 3 ? HistoryStore.Range.Hour : activityRange;
 
     /// <summary>
     /// The toolkit generates SetRangeCommand from this method.
@@ -340,7 +340,7 @@ public sealed partial class AppModel : ObservableObject
     {
         var saved = History.Series(ActivityRange);
         // A fresh install has none of its own - borrow the live buffer rather than show nothing.
-        if (ActivityRange != HistoryStore.Range.LastHour || saved.Count >= 3) return saved;
+        if (ActivityRange != HistoryStore.Range.Hour || saved.Count >= 3) return saved;
         var now = DateTime.Now;
         int n = Monitor.CpuHistory.Count;
         // The live buffer has no timestamps, so samples are stamped two seconds apart, ending at
@@ -357,8 +357,8 @@ public sealed partial class AppModel : ObservableObject
     /// <summary>
     /// Only the last-hour range, while it has no saved history of its own, moves on live ticks.
     /// </summary>
-    private bool LiveHour => ActivityRange == HistoryStore.Range.LastHour
-        && History.Series(HistoryStore.Range.LastHour).Count < 3;
+    private bool LiveHour => ActivityRange == HistoryStore.Range.Hour
+        && History.Series(HistoryStore.Range.Hour).Count < 3;
 
     private void OnLiveTick()
     {
@@ -383,7 +383,7 @@ public sealed partial class AppModel : ObservableObject
 
     // -- Storage -------------------------------------------------------------
 
-    private (double Total, double Apps, double Reclaimable) StorageParts
+    private (double Total, double Apps, double trash) StorageParts
     {
         get
         {

@@ -15,6 +15,7 @@ using Crumbs.Core;
 using Crumbs.Theme;
 using FluentIcons.Common;
 using WinReg = Microsoft.Win32.Registry;
+using Page = Crumbs.Core.Page;
 
 namespace Crumbs.ViewModels
 {

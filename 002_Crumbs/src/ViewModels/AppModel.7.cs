@@ -217,7 +217,7 @@ public sealed partial class AppModel : ObservableObject
             {
                 step.State = StepState.Closing;
                 var closed = await Actions.CloseForUninstall([.. pids.Select(p => p.Pid)]);
-                if (closed == AppCloseState.Refused)
+                if (closed == AppCloseState.StillOpen)
                 { step.Skip("it's still open"); return; }
                 // An app that had to be closed uninstalls with its uninstaller shown, even when
                 // QuietUninstall is on.
@@ -257,7 +257,7 @@ public sealed partial class AppModel : ObservableObject
 
             switch (result)
             {
-                case UninstallResult.Started:
+                case UninstallResult.Removed:
                     UninstalledHere.Add(app.Key);
                     // A Store app leaves nothing on disk to find.
                     if (!app.IsStore)
@@ -274,12 +274,8 @@ public sealed partial class AppModel : ObservableObject
                     step.State = StepState.StillInstalled;
                     break;
 
-                case UninstallResult.NeedsAdmin:
+                case UninstallResult.Declined:
                     step.Skip("an administrator is needed");
-                    break;
-
-                case UninstallResult.Cancelled:
-                    step.Skip("cancelled in its uninstaller");
                     break;
 
                 default:

@@ -37,7 +37,7 @@ public sealed partial class AppModel
         SpaceProgress = "Starting…";
         // Progress<T> reports through the context captured when it is made, so when it is made on
         // the UI thread the text is set there.
-        var progress = new Progress<SpaceProgress>(p =>
+        var progress = new Progress<Core.SpaceProgress>(p =>
             SpaceProgress = $"{p.Items:N0} files · {Fmt.Bytes(p.Bytes)} · {p.Folder}");
 
         try
@@ -97,7 +97,7 @@ public sealed partial class AppModel
     // What the page's bar says, and whether its button works.
     public string SpaceSelectedText => spacePicked.Count == 0
         ? "Move to Recycle Bin"
-        : $"Move {Fmt.Plural(spacePicked.Count)} ({Fmt.Bytes(spacePickedInfo.Values.Sum(v => v.bytes))}) to the Recycle Bin";
+        : $"Move {Fmt.Plural(spacePicked.Count, "item")} ({Fmt.Bytes(spacePickedInfo.Values.Sum(v => v.size))}) to the Recycle Bin";
     public bool CanRecycleSpace => spacePicked.Count > 0;
 
     /// <summary>
@@ -124,7 +124,7 @@ public sealed partial class AppModel
         // Duplicate picks carry no node and are dropped here, so only entries from the tree are
         // detached.
         var nodes = paths.Select(p => spacePickedInfo[p].node).OfType<SpaceNode>().ToList();
-        var result = await Task.Run(() => Actions.RecyclePicked(paths));
+        var result = await Task.Run(() => Actions.RecyclePicked(paths, PickedKind.SpaceItem));
 
         // Whether a node leaves the tree depends on the path being gone from disk, not on the
         // result, so an item that stayed keeps its place.
@@ -199,7 +199,7 @@ public sealed partial class AppModel
 
         spaceCancel = new CancellationTokenSource();
         SetSpaceBusy(true);
-        var progress = new Progress<SpaceProgress>(p => SpaceProgress = $"{p.Items:N0} files · {p.Folder}");
+        var progress = new Progress<Core.SpaceProgress>(p => SpaceProgress = $"{p.Items:N0} files · {p.Folder}");
 
         // On cancel, largeOld keeps its previous value.
         try { largeOld = await LargeOldFiles.FindAsync(progress, spaceCancel.Token); }

@@ -65,7 +65,7 @@ public sealed partial class AppModel
     {
         if (Demo.Active) { Toast = "Demo mode: nothing is moved."; return; }
 
-        var result = await Task.Run(() => Actions.RecyclePicked([s.Path], PickedKind.Tidy));
+        var result = await Task.Run(() => Actions.RecyclePicked([s.Path], PickedKind.TidyItem));
         if (result.Recycled.Count > 0)
         {
             // If nothing moved, the suggestion stays in the list.

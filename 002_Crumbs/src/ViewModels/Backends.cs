@@ -3,6 +3,15 @@ using Crumbs.Platform;
 
 namespace Crumbs.ViewModels;
 
+/// <summary>Where the readings come from: this PC, or the demo data.</summary>
+public interface IBackend
+{
+    LiveStats SampleLive();
+    ScanResult FullScan(LiveStats live, Action<string> progress);
+    HealthInfo GatherHealth(HealthInfo? previous, bool refreshUpdates);
+    HealthInfo? CachedHealth();
+}
+
 public static class Backends
 {
     /// <summary>

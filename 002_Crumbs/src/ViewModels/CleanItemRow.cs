@@ -40,7 +40,7 @@ public sealed class CleanItemRow
 	public CheckMark.States State => m.SelectedClean.Contains(item.Id) ? CheckMark.States.On : CheckMark.States.Off;
 
 	/// <summary>Goes to the Recycle Bin, so cleaning it is reversible.</summary>
-	public bool ToRecycleBin => item.Removal == Removal.Trash;
+	public bool ToRecycleBin => item.Removal == Removal.Recycle;
 
 	public bool HasOwner => item.Owner != null;
 	public string? OwnerPath => item.Owner?.ExePath;

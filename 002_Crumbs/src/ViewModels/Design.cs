@@ -182,10 +182,10 @@ public sealed class PrivacyKindRow : CommunityToolkit.Mvvm.ComponentModel.Observ
     public string Size => Item.Entries is int n ? (n == 1 ? "1 page" : n.ToString("N0") + " pages") : Crumbs.Core.Fmt.Bytes(Item.Bytes);
 
     public string Hint => Kind_ switch {
-        Crumbs.Core.PrivacyKind.History => Item.Removal == Crumbs.Core.Removal.Whole
+        Crumbs.Core.PrivacyKind.History => Item.Removal == Crumbs.Core.Removal.Delete
             ? "Pages you visited and the downloads list. Bookmarked pages stay; this can't be undone"
             : "Pages you visited and the downloads list",
-        Crumbs.Core.PrivacyKind.Cookies => "Signs you out of websites",
+        Crumbs.Core.PrivacyKind.SiteData => "Signs you out of websites",
         _ => "Saved copies of pages; they come back as you browse"
     };
 
@@ -218,10 +218,10 @@ public sealed class SecurityRow {
     /// Any status other than Good or Caution falls back to the question icon and the neutral
     /// colour.
     /// </summary>
-    public string Icon => S.Status == Crumbs.Core.CheckStatus.Good ? "CheckmarkCircle" :
-        S.Status == Crumbs.Core.CheckStatus.Caution ? "Warning" : "QuestionCircle";
-    public Avalonia.Media.Color Color => S.Status == Crumbs.Core.CheckStatus.Good ? Crumbs.Theme.T.Good :
-        S.Status == Crumbs.Core.CheckStatus.Caution ? Crumbs.Theme.T.Caution : Crumbs.Theme.T.Neutral;
+    public string Icon => S.Status == Crumbs.Core.CheckStatus.Ok ? "CheckmarkCircle" :
+        S.Status == Crumbs.Core.CheckStatus.Attention ? "Warning" : "QuestionCircle";
+    public Avalonia.Media.Color Color => S.Status == Crumbs.Core.CheckStatus.Ok ? Crumbs.Theme.T.Good :
+        S.Status == Crumbs.Core.CheckStatus.Attention ? Crumbs.Theme.T.Caution : Crumbs.Theme.T.Neutral;
 
     public bool HasSettings => !string.IsNullOrEmpty(S.SettingsUri);
     public System.Windows.Input.ICommand OpenSettings { get; }

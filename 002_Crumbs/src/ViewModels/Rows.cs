@@ -490,3 +490,9 @@ public sealed record LegendRow(string Label, Avalonia.Media.Color Color, string 
 }
 public sealed record InfoRow(string Label, string Value);
 public sealed record ProcessRow(string Name, string ExePath, string Value, bool CanQuit, ICommand Quit);
+/// <summary>One of the History page's three counts: crashes, unexpected shutdowns, apps crashing.</summary>
+public sealed record StatusCard(string Title, int Count, string Icon, string Caption);
+/// <summary>One cleanup category in the Cleanup page's legend; Selected while any of its items is picked.</summary>
+public sealed record CleanLegendRow(string Name, Avalonia.Media.Color Color, bool Selected, string Bytes);
+/// <summary>A change against an older reading: the amount, whether the change is for the better, and whether it went up.</summary>
+public sealed record Delta(string Amount, bool Good, bool Up);

@@ -226,7 +226,7 @@ public sealed partial class LeftoverRow : ObservableObject
     public string Name => Item.IsRegistry ? Item.Path : Path.GetFileName(Item.Path.TrimEnd('\\'));
     public string Detail => Item.IsRegistry ? Item.Reason : Item.Reason + " · " + Item.Path + (Item.NeedsAdmin ? " · needs an administrator" : "");
     public string Size => Fmt.Bytes(Item.Bytes);
-    public string Icon => Item.Kind switch { LeftoverKind.Registry => "Code", LeftoverKind.Shortcut or LeftoverKind.Junction => "Link", LeftoverKind.Tooling => "FolderOpen", _ => "Folder" };
+    public string Icon => Item.Kind switch { LeftoverKind.RegistryKey => "Code", LeftoverKind.Shortcut or LeftoverKind.Junction => "Link", LeftoverKind.Tooling => "FolderOpen", _ => "Folder" };
 
     /// <summary>
     /// Every leftover starts ticked.
