@@ -33,7 +33,7 @@ public sealed partial class AppModel : ObservableObject
 	private Page page;
 
 	private Density density;
-	private Style style = Style.Aero;
+	private Style style = Crumbs.Theme.Style.Aero;
 
 	// --- update ----------------------------------------------
 
