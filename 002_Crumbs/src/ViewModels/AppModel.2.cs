@@ -199,7 +199,7 @@ public sealed partial class AppModel : ObservableObject
             density = value;
             Settings.Density = value.ToString();
             Settings.Save();
-            // Simple density only has some pages, so it moves off any other one to Home before the
+            // Simple density only has some pages, so it moves off any other one to Overview before the
             // refresh.
             if (value == Density.Simple && !Pages.Simple.Contains(Page))
             {

@@ -121,7 +121,7 @@ public sealed partial class AppModel : ObservableObject
     /// Takes in a finished scan and health reading, on the UI thread. The ignore list is applied to
     /// the new result, against the same live reading the scan was diagnosed with, and the default
     /// items are picked for cleaning. Only a scan that stayed within budget is remembered in history:
-    /// one over it is probably stuck, and no point to compare against. A clean or Fix All waiting for
+    /// one over it is probably stuck, and no reading to compare against. A clean or Fix All waiting for
     /// fresh results runs last.
     /// </summary>
     void Apply(ScanResult analysis, HealthInfo health, LiveStats live, bool withinBudget) =>
@@ -256,8 +256,8 @@ public sealed partial class AppModel : ObservableObject
                 extra.Add(new Finding { Severity = Severity.Critical, Icon = "HardDrive",
                     Title = "Your drive reports a problem", Subtitle = "Back up your files soon",
                     FixLabel = "Details", Fix = new FixAction.Open(Page.Health) });
-            // Only health under 80% is reported: under 60 is High, 60–79 Medium. For example, 72%
-            // gives Medium.
+            // Only health under 80% is reported: under 60 is Warning, 60–79 Notice. For example, 72%
+            // gives Notice.
             if (Health.Battery is { HealthPercent: { } percent and < 80 } battery)
                 extra.Add(new Finding { Severity = percent < 60 ? Severity.Warning : Severity.Notice, Icon = "Battery5",
                     Title = $"Battery health is {percent}%", Subtitle = "It holds less charge than when new",
