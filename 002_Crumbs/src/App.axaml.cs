@@ -205,7 +205,7 @@ public class App : Application
             Dispatcher.UIThread.Post(() => { if (TaskbarIsLight() != trayLight) tray.Icon = TrayGlyph(); });
         try
         {
-            if (Registry.CurrentUser.OpenSubKey(PersonalizeKey) is { } key)
+            if (Registry.CurrentUser?.OpenSubKey(PersonalizeKey) is { } key)
                 modeWatch = new KeyWatch(key, () => { if (TaskbarIsLight() != trayLight) tray.Icon = TrayGlyph(); },
                     a => Dispatcher.UIThread.Post(a));
         }
@@ -226,7 +226,7 @@ public class App : Application
     {
         // The value is compared with 1, so a missing value, another number or another type reads
         // as dark.
-        try { using var key = Registry.CurrentUser.OpenSubKey(PersonalizeKey); return key?.GetValue("SystemUsesLightTheme") is 1; }
+        try { using var key = Registry.CurrentUser?.OpenSubKey(PersonalizeKey); return key?.GetValue("SystemUsesLightTheme") is 1; }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException) { return false; }
     }
 
