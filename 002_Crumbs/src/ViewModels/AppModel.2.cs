@@ -57,7 +57,7 @@ public sealed partial class AppModel : ObservableObject
 
     public DateTime? LastScan { get; private set; }
 
-    public (TimeSpan, TimeSpan) LastScanCost { get; private set; }
+    public (TimeSpan cpu, TimeSpan work) LastScanCost { get; private set; }
 
     public event Action? Changed;
 
@@ -199,11 +199,11 @@ public sealed partial class AppModel : ObservableObject
             density = value;
             Settings.Density = value.ToString();
             Settings.Save();
-            // Simple density only has some pages, so it moves off any other one to Home before the
+            // Simple density only has some pages, so it moves off any other one to Overview before the
             // refresh.
             if (value == Density.Simple && !Pages.Simple.Contains(Page))
             {
-                Page = Page.Home;
+                Page = Page.Overview;
             }
 
             Refresh();
