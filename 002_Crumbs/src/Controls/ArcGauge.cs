@@ -15,9 +15,9 @@ public class ArcGauge : Control
     public static readonly StyledProperty<double> FractionProperty =
         AvaloniaProperty.Register<ArcGauge, double>(nameof(Fraction), 0);
     public static readonly StyledProperty<Color> ColorAProperty =
-        AvaloniaProperty.Register<ArcGauge, Color>(nameof(ColorA), Theme.T.Hex(0x7DEB97));
+        AvaloniaProperty.Register<ArcGauge, Color>(nameof(ColorA), Crumbs.Theme.T.Hex(0x7DEB97));
     public static readonly StyledProperty<Color> ColorBProperty =
-        AvaloniaProperty.Register<ArcGauge, Color>(nameof(ColorB), Theme.T.Good);
+        AvaloniaProperty.Register<ArcGauge, Color>(nameof(ColorB), Crumbs.Theme.T.Good);
     public static readonly StyledProperty<bool> SweepingProperty =
         AvaloniaProperty.Register<ArcGauge, bool>(nameof(Sweeping), false);
     public double Fraction { get => GetValue(FractionProperty); set => SetValue(FractionProperty, value); }
@@ -64,7 +64,7 @@ public class ArcGauge : Control
         double f = Math.Clamp(Fraction, 0, 1);
 
         // Track dots: 36 radial segments, unfilled ones only.
-        var dot = new Pen(new SolidColorBrush(Theme.T.Ink(0.16)), 2, null, PenLineCap.Round);
+        var dot = new Pen(new SolidColorBrush(Crumbs.Theme.T.Ink(0.16)), 2, null, PenLineCap.Round);
         for (int i = 0; i < 36; i++)
         {
             // Dot 0 sits at the start and dot 35 at the end. Dots with t at or below f would sit
@@ -95,10 +95,10 @@ public class ArcGauge : Control
             };
             var arcGeo = Arc.Geometry(c, r, Start, Span * f);
             // Glow only in the expressive theme.
-            if (Theme.T.Expressive)
+            if (Crumbs.Theme.T.Expressive)
                 using (ctx.PushOpacity(0.35))
                     ctx.DrawGeometry(null,
-                        new Pen(new SolidColorBrush(Theme.T.WithOpacity(ColorB, 0.35)), Lw + 10, null, PenLineCap.Round),
+                        new Pen(new SolidColorBrush(Crumbs.Theme.T.WithOpacity(ColorB, 0.35)), Lw + 10, null, PenLineCap.Round),
                         arcGeo);
             ctx.DrawGeometry(null, new Pen(grad, Lw, null, PenLineCap.Round), arcGeo);
         }
@@ -121,8 +121,8 @@ public class ArcGauge : Control
                 EndPoint   = new RelativePoint(Arc.At(c, r, a + sweepDeg), RelativeUnit.Absolute),
                 GradientStops =
                 {
-                    new GradientStop(Theme.T.WithOpacity(Theme.T.Accent, 0.1), 0),
-                    new GradientStop(Theme.T.AccentLight, 1),
+                    new GradientStop(Crumbs.Theme.T.WithOpacity(Crumbs.Theme.T.Accent, 0.1), 0),
+                    new GradientStop(Crumbs.Theme.T.AccentLight, 1),
                 },
             };
             ctx.DrawGeometry(null, new Pen(grad, Lw, null, PenLineCap.Round), Arc.Geometry(c, r, a, sweepDeg));

@@ -21,7 +21,7 @@ public class CrumbsDissolving : Control
         var home = new Rect(s);
 
         // The card the motif sits on.
-        ctx.DrawRectangle(new SolidColorBrush(Theme.T.Ink(0.05)), null, home, 9, 9);
+        ctx.DrawRectangle(new SolidColorBrush(Crumbs.Theme.T.Ink(0.05)), null, home, 9, 9);
 
         // The clip cuts pieces off at the card's rounded edge as they leave it.
         using (ctx.PushClip(new RoundedRect(home, 9)))
@@ -50,7 +50,7 @@ public class CrumbsDissolving : Control
                     {
                         StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
                         EndPoint   = new RelativePoint(1, 1, RelativeUnit.Relative),
-                        GradientStops = { new GradientStop(Theme.T.Hex(0xFFDCA0), 0), new GradientStop(Theme.T.Hex(0xE8963A), 1) },
+                        GradientStops = { new GradientStop(Crumbs.Theme.T.Hex(0xFFDCA0), 0), new GradientStop(Crumbs.Theme.T.Hex(0xE8963A), 1) },
                     };
                     // Rotation comes before translation, so each piece spins about its own centre.
                     using (ctx.PushOpacity(alpha))
@@ -64,11 +64,11 @@ public class CrumbsDissolving : Control
 
             // Three rear copies give each rhombus a stacked shadow.
             for (double dy = 3; dy >= 0; dy--)
-                ctx.DrawGeometry(new SolidColorBrush(dy > 0 ? Theme.T.Hex(0xC9461A) : Theme.T.Hex(0xF2802F)), null, Rhombus(cx, s.Height * 0.36 + dy, 10, 5.6));
+                ctx.DrawGeometry(new SolidColorBrush(dy > 0 ? Crumbs.Theme.T.Hex(0xC9461A) : Crumbs.Theme.T.Hex(0xF2802F)), null, Rhombus(cx, s.Height * 0.36 + dy, 10, 5.6));
             // The upper rhombus is drawn second so it overlaps the lower one. In each loop dy = 0
             // is drawn last, in the light face colour.
             for (double dy = 3; dy >= 0; dy--)
-                ctx.DrawGeometry(new SolidColorBrush(dy > 0 ? Theme.T.Hex(0xE9B98E) : Theme.T.Hex(0xFFE9D2)), null, Rhombus(cx, s.Height * 0.24 + dy, 10, 5.6));
+                ctx.DrawGeometry(new SolidColorBrush(dy > 0 ? Crumbs.Theme.T.Hex(0xE9B98E) : Crumbs.Theme.T.Hex(0xFFE9D2)), null, Rhombus(cx, s.Height * 0.24 + dy, 10, 5.6));
         }
     }
 
