@@ -22,4 +22,8 @@ public static class Conv
     /// <summary>An icon name (or anything whose text is one) to the icon.</summary>
     public static readonly Avalonia.Data.Converters.IValueConverter Symbol =
         new Avalonia.Data.Converters.FuncValueConverter<object?, FluentIcons.Common.Symbol>(v => Symbols.Parse(v?.ToString()));
+
+    /// <summary>A colour to a brush of it, for rows that carry only the colour.</summary>
+    public static readonly Avalonia.Data.Converters.IValueConverter Brush =
+        new Avalonia.Data.Converters.FuncValueConverter<Color, IBrush>(c => new SolidColorBrush(c));
 }
