@@ -72,18 +72,18 @@ public static class CalmRenderTimer
         if (asleep) return;
         awakeUntilMs = Math.Max(awakeUntilMs, clock.Elapsed.TotalMilliseconds + ms);
         if (pumping) return;
-        pumping = true;
-        Wakes++;
         lastTickMs = -1;
-        Request();
+        if (Request()) Wakes++;
     }
 
-    private static void Request()
+    /// <summary>Asks for the next frame; false when no window is open to draw one.</summary>
+    private static bool Request()
     {
         var windows = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows;
         // Only one window carries the frame clock; the render loop is shared by all of them.
-        if (windows?.FirstOrDefault(w => w.IsVisible) is { } window) window.RequestAnimationFrame(OnFrame);
-        else pumping = false;
+        var window = windows?.FirstOrDefault(w => w.IsVisible);
+        window?.RequestAnimationFrame(OnFrame);
+        return pumping = window != null;
     }
 
     private static void OnFrame(TimeSpan _)

@@ -152,6 +152,8 @@ public class ActivityLine : Control
     {
         Height = 2;
         IsHitTestVisible = false;
+        // The highlight enters and leaves past the ends, which the clip hides.
+        ClipToBounds = true;
         Ticker.Watch(this);
     }
 
