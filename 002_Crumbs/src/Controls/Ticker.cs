@@ -13,7 +13,7 @@ namespace Crumbs.Controls;
 /// The frame clock for drawn animations. A control asks to be watched, with an optional test of
 /// whether it is moving right now; while any watched control on screen is moving, each frame
 /// redraws it and keeps the render timer awake. With nothing moving the ticker only polls, four
-/// times a second, so an idle window costs next to nothing.
+/// times a second, so an idle window costs next to nothing; with no window it stops.
 /// </summary>
 public static class Ticker
 {
@@ -85,6 +85,13 @@ public static class Ticker
 
     private static void Tick()
     {
+        // Nothing watched on screen (the window closed): the ticker stops until a control comes back.
+        if (shown.Count == 0)
+        {
+            timer?.Stop();
+            timer = null;
+            return;
+        }
         Polls++;
         bool moved = false;
         // A copy, because redrawing may add or drop watched controls.
