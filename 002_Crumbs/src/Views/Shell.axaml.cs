@@ -109,7 +109,8 @@ public partial class Shell : FAAppWindow
         if (page == Page.Health) Model.LoadHealth(false);
         if (page == Page.Apps) Model.CheckHungApps();
         if (page == Page.Uninstaller) Model.UninstallerShown();
-        if (page == Page.Tidy) Model.LoadTidy(false);
+        // The Cleanup page holds the Tidy up section too.
+        if (page is Page.Tidy or Page.Cleanup) Model.LoadTidy(false);
         if (page == Page.Protection) Model.LoadProtection();
         if (page == Page.Space) Model.LoadSpace();
         if (page == Page.Startup) Model.LoadStartupSpeed();
@@ -122,6 +123,7 @@ public partial class Shell : FAAppWindow
     static Control Build(Page p) => p switch
     {
         Page.Overview => new Fluent.OverviewView(),
+        Page.Cleanup => Legacy(new CleanupPage()),
         Page.Space => Legacy(new SpacePage()),
         Page.Protection => Legacy(new ProtectionPage()),
         Page.Tidy => Legacy(new CleanupPage()),
