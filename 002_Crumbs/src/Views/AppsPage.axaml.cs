@@ -8,7 +8,7 @@ namespace Crumbs.Views;
 public partial class AppsPage : UserControl
 {
     /// <summary>
-    /// Sets no DataContext; the bindings expect an AppsViewModel assigned by the caller.
+    /// Sets no DataContext; the bindings read the AppModel inherited from Shell.
     /// </summary>
     public AppsPage() => InitializeComponent();
 }

@@ -11,7 +11,7 @@ namespace Crumbs.Views
     public partial class HistoryPage : UserControl
     {
         /// <summary>
-        /// Bindings expect a HistoryViewModel DataContext; this constructor never sets one.
+        /// Bindings read the AppModel inherited from Shell; this constructor never sets one.
         /// </summary>
         public HistoryPage()
         {

@@ -6,7 +6,7 @@ namespace Crumbs.Views;
 public partial class InspectorPanel : UserControl
 {
     /// <summary>
-    /// DataContext must be an InspectorViewModel; bindings are compiled against it.
+    /// DataContext is the AppModel inherited from Shell; bindings are compiled against it.
     /// </summary>
     public InspectorPanel()
     {
