@@ -49,9 +49,9 @@ public partial class SpacePage : UserControl
         {
             Classes = { "secondary" },
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!ContentControl.ContentProperty] = new Binding("RecycleLabel"),
-            [!Button.CommandProperty] = new Binding("RecycleCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanRecycle")
+            [!ContentControl.ContentProperty] = new Binding("SpaceSelectedText"),
+            [!Button.CommandProperty] = new Binding("RecycleSpaceCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanRecycleSpace")
         });
 
         Content = new ScrollViewer
@@ -221,18 +221,18 @@ public partial class SpacePage : UserControl
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center
         });
-        // The "!" in the binding negates IsPro, so the tag shows only while IsPro is false.
+        // The "!" in the binding negates IsLicensed, so the tag shows only while IsLicensed is false.
         duplicatesContent.Children.Add(new Border
         {
             Classes = { "ProTag" },
-            [!Visual.IsVisibleProperty] = new Binding("!IsPro"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsLicensed"),
             Child = new TextBlock { Text = "Pro" }
         });
 
         var modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        modes.Children.Add(ModeButton(90, "Browse", "IsBrowse", "0"));
-        modes.Children.Add(ModeButton(140, "Large and old files", "IsLargeOld", "1"));
-        modes.Children.Add(ModeButton(110, duplicatesContent, "IsDuplicates", "2"));
+        modes.Children.Add(ModeButton(90, "Browse", "SpaceBrowsing", "0"));
+        modes.Children.Add(ModeButton(140, "Large and old files", "SpaceLargeOld", "1"));
+        modes.Children.Add(ModeButton(110, duplicatesContent, "SpaceDuplicates", "2"));
 
         // The switcher is bottom-aligned so it sits level with the subtitle line.
         var switcher = new Border
@@ -257,7 +257,7 @@ public partial class SpacePage : UserControl
     }
 
     /// <summary>
-    /// The mode argument goes to SetModeCommand as a string, "0" to "2" in button order. The "on"
+    /// The mode argument goes to ShowSpaceViewCommand as a string, "0" to "2" in button order. The "on"
     /// class follows the bound flag, so the highlighted segment comes from the view model's state,
     /// not from the click.
     /// </summary>
@@ -268,7 +268,7 @@ public partial class SpacePage : UserControl
             Width = width,
             Content = content,
             Classes = { "seg" },
-            [!Button.CommandProperty] = new Binding("SetModeCommand"),
+            [!Button.CommandProperty] = new Binding("ShowSpaceViewCommand"),
             CommandParameter = mode
         };
         button.BindClass("on", new Binding(flag), null!);
@@ -280,12 +280,12 @@ public partial class SpacePage : UserControl
         var status = new StackPanel { Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
         status.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ScanStatus"),
+            [!TextBlock.TextProperty] = new Binding("SpaceProgress"),
             Classes = { "secondary" },
             TextTrimming = TextTrimming.CharacterEllipsis
         });
         // The bar is always indeterminate, so no percentage is shown. The whole card is hidden
-        // while IsScanning is false.
+        // while SpaceBusy is false.
         status.Children.Add(new ProgressBar { IsIndeterminate = true });
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -295,7 +295,7 @@ public partial class SpacePage : UserControl
             [Grid.ColumnProperty] = 1,
             Classes = { "secondary", "small" },
             Content = "Stop",
-            [!Button.CommandProperty] = new Binding("StopScanCommand"),
+            [!Button.CommandProperty] = new Binding("CancelSpaceCommand"),
             Margin = new Thickness(16, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         });
@@ -304,7 +304,7 @@ public partial class SpacePage : UserControl
         {
             Classes = { "card" },
             Padding = new Thickness(16, 12, 16, 12),
-            [!Visual.IsVisibleProperty] = new Binding("IsScanning"),
+            [!Visual.IsVisibleProperty] = new Binding("SpaceBusy"),
             Child = grid
         };
     }
@@ -317,7 +317,7 @@ public partial class SpacePage : UserControl
         // text lines up with the text below it.
         var crumbs = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Crumbs"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("SpaceCrumbs"),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(-6, 0, 0, 0),
             ItemsPanel = crumbBar.Crumbs.ItemsPanel,
@@ -334,7 +334,7 @@ public partial class SpacePage : UserControl
         var rescan = new Button
         {
             Classes = { "secondary", "small" },
-            [!Button.CommandProperty] = new Binding("RescanCommand"),
+            [!Button.CommandProperty] = new Binding("RescanSpaceCommand"),
             Content = new SymbolIcon { Symbol = Symbol.ArrowSync, FontSize = 13 }
         };
         ToolTip.SetTip(rescan, "Scan again");
@@ -347,7 +347,7 @@ public partial class SpacePage : UserControl
         };
         actions.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Drives"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("SpaceDrives"),
             ItemsPanel = crumbBar.Drives.ItemsPanel,
             ItemTemplate = crumbBar.Drives.ItemTemplate
         });
@@ -384,7 +384,7 @@ public partial class SpacePage : UserControl
         Rows = new ItemsControl
         {
             Name = "Rows",
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("SpaceRows"),
             RenderTransform = new TranslateTransform(),
             ItemTemplate = new FuncDataTemplate<SpaceRow>((_, _) => BuildSpaceRow())
         };
@@ -399,22 +399,22 @@ public partial class SpacePage : UserControl
         var section = new StackPanel
         {
             Spacing = 10,
-            [!Visual.IsVisibleProperty] = new Binding("IsBrowse")
+            [!Visual.IsVisibleProperty] = new Binding("SpaceBrowsing")
         };
         section.Children.Add(bar);
         section.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Summary"),
+            [!TextBlock.TextProperty] = new Binding("SpaceSummary"),
             Classes = { "secondary" },
             Margin = new Thickness(1, 0, 0, 0)
         });
-        // The table card shows only while HasRows is true, so an empty folder shows just the
-        // summary.
+        // The table card shows only while SpaceRows has rows ("!!" turns the count into a bool),
+        // so an empty folder shows just the summary.
         section.Children.Add(new Border
         {
             Classes = { "card" },
             ClipToBounds = true,
-            [!Visual.IsVisibleProperty] = new Binding("HasRows"),
+            [!Visual.IsVisibleProperty] = new Binding("!!SpaceRows.Count"),
             Child = table
         });
         return section;
@@ -433,7 +433,7 @@ public partial class SpacePage : UserControl
         var section = new StackPanel
         {
             Spacing = 10,
-            [!Visual.IsVisibleProperty] = new Binding("IsLargeOld")
+            [!Visual.IsVisibleProperty] = new Binding("SpaceLargeOld")
         };
         section.Children.Add(new TextBlock
         {
@@ -441,13 +441,13 @@ public partial class SpacePage : UserControl
             TextWrapping = TextWrapping.Wrap,
             Text = "Files over 100 MB, or that haven't changed in a year, across your folders. Pick any you don't need."
         });
-        // The empty message and the list each have their own visibility flag, LargeOldEmpty and
+        // The empty message and the list each have their own visibility flag, NoLargeOld and
         // HasLargeOld.
         section.Children.Add(new Border
         {
             Classes = { "card" },
             Padding = new Thickness(22),
-            [!Visual.IsVisibleProperty] = new Binding("LargeOldEmpty"),
+            [!Visual.IsVisibleProperty] = new Binding("NoLargeOld"),
             Child = new TextBlock { Text = "Nothing large or old in your folders.", Classes = { "secondary" } }
         });
         section.Children.Add(new Border
@@ -457,7 +457,7 @@ public partial class SpacePage : UserControl
             [!Visual.IsVisibleProperty] = new Binding("HasLargeOld"),
             Child = new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("LargeOldFiles"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("LargeOldRows"),
                 ItemTemplate = new FuncDataTemplate<SpaceFileRow>((_, _) => (Control)SpaceTemplates.Build_6(null!))
             }
         });
@@ -486,7 +486,7 @@ public partial class SpacePage : UserControl
         var section = new StackPanel
         {
             Spacing = 10,
-            [!Visual.IsVisibleProperty] = new Binding("IsDuplicates")
+            [!Visual.IsVisibleProperty] = new Binding("SpaceDuplicates")
         };
         section.Children.Add(intro);
         section.Children.Add(new TextBlock
@@ -494,21 +494,21 @@ public partial class SpacePage : UserControl
             [!TextBlock.TextProperty] = new Binding("DuplicatesSummary"),
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
-            [!Visual.IsVisibleProperty] = new Binding("HasDuplicatesSummary")
+            [!Visual.IsVisibleProperty] = new Binding("HasDuplicates")
         });
-        // The empty message depends only on DuplicatesEmpty, separately from the summary line's
-        // HasDuplicatesSummary.
+        // The empty message depends only on NoDuplicates, separately from the summary line's
+        // HasDuplicates.
         section.Children.Add(new Border
         {
             Classes = { "card" },
             Padding = new Thickness(22),
-            [!Visual.IsVisibleProperty] = new Binding("DuplicatesEmpty"),
+            [!Visual.IsVisibleProperty] = new Binding("NoDuplicates"),
             Child = new TextBlock { Text = "No duplicate files found.", Classes = { "secondary" } }
         });
         // Groups are not wrapped in a shared card. Each item is a DuplicateGroupCard.
         section.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("DuplicateGroups"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("DuplicateRows"),
             ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SpaceTemplates.Build_7(null!)),
             ItemTemplate = new FuncDataTemplate<DuplicateGroupRow>((_, _) => new DuplicateGroupCard())
         });

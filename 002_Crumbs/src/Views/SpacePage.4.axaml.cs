@@ -42,13 +42,13 @@ public partial class SpacePage : UserControl
         row.Child = grid;
 
         var openButton = new Button();
-        // Spanning all nine columns makes the whole row one click target for OpenCommand. The
+        // Spanning all nine columns makes the whole row one click target for Open. The
         // checkbox and reveal button are added later, so they draw over it and take their own
         // clicks.
         Grid.SetColumnSpan(openButton, 9);
         openButton.Classes.Add("plain");
         openButton.Classes.Add("openRow");
-        openButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+        openButton.Bind(Button.CommandProperty, new Binding("Open"));
         openButton.Bind(InputElement.IsEnabledProperty, new Binding("CanOpen"));
         grid.Children.Add(openButton);
 
@@ -71,7 +71,7 @@ public partial class SpacePage : UserControl
         content.Children.Add(nameGrid);
 
         var kindIcon = new SymbolIcon();
-        kindIcon.Bind(SymbolIcon.SymbolProperty, new Binding("Kind") { Converter = Conv.Symbol });
+        kindIcon.Bind(SymbolIcon.SymbolProperty, new Binding("Icon") { Converter = Conv.Symbol });
         kindIcon.FontSize = 16;
         nameGrid.Children.Add(kindIcon);
 
@@ -95,7 +95,7 @@ public partial class SpacePage : UserControl
 
         var sizeText = new TextBlock();
         Grid.SetColumn(sizeText, 3);
-        sizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+        sizeText.Bind(TextBlock.TextProperty, new Binding("Size"));
         sizeText.FontSize = 13;
         sizeText.HorizontalAlignment = HorizontalAlignment.Right;
         sizeText.VerticalAlignment = VerticalAlignment.Center;
@@ -103,7 +103,7 @@ public partial class SpacePage : UserControl
 
         var shareText = new TextBlock();
         Grid.SetColumn(shareText, 4);
-        shareText.Bind(TextBlock.TextProperty, new Binding("ShareText"));
+        shareText.Bind(TextBlock.TextProperty, new Binding("Share"));
         shareText.Classes.Add("col");
         shareText.HorizontalAlignment = HorizontalAlignment.Right;
         shareText.VerticalAlignment = VerticalAlignment.Center;
@@ -111,7 +111,7 @@ public partial class SpacePage : UserControl
 
         var filesText = new TextBlock();
         Grid.SetColumn(filesText, 5);
-        filesText.Bind(TextBlock.TextProperty, new Binding("FilesText"));
+        filesText.Bind(TextBlock.TextProperty, new Binding("Items"));
         filesText.Classes.Add("col");
         filesText.HorizontalAlignment = HorizontalAlignment.Right;
         filesText.VerticalAlignment = VerticalAlignment.Center;
@@ -119,7 +119,7 @@ public partial class SpacePage : UserControl
 
         var modifiedText = new TextBlock();
         Grid.SetColumn(modifiedText, 6);
-        modifiedText.Bind(TextBlock.TextProperty, new Binding("ModifiedText"));
+        modifiedText.Bind(TextBlock.TextProperty, new Binding("Modified"));
         modifiedText.Classes.Add("col");
         modifiedText.HorizontalAlignment = HorizontalAlignment.Right;
         modifiedText.VerticalAlignment = VerticalAlignment.Center;
@@ -139,18 +139,18 @@ public partial class SpacePage : UserControl
 
         var tipArea = new Border();
         // A transparent background, unlike no background, makes the border hit-testable. Column 0
-        // then shows the path tooltip, and clicks there go to the border instead of the open
+        // then shows the pick tooltip, and clicks there go to the border instead of the open
         // button.
         tipArea.Background = Brushes.Transparent;
-        tipArea.Bind(ToolTip.TipProperty, new Binding("Path"));
+        tipArea.Bind(ToolTip.TipProperty, new Binding("PickTip"));
         grid.Children.Add(tipArea);
 
         // With no column set, this lands in column 0 on top of the tooltip area, which was added
         // first.
         var select = new CheckBox();
-        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
-        select.Bind(InputElement.IsEnabledProperty, new Binding("CanSelect"));
-        select.Bind(ToolTip.TipProperty, new Binding("Path"));
+        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPicked"));
+        select.Bind(InputElement.IsEnabledProperty, new Binding("CanPick"));
+        select.Bind(ToolTip.TipProperty, new Binding("PickTip"));
         select.MinWidth = 0;
         select.Padding = new Thickness(0);
         select.HorizontalAlignment = HorizontalAlignment.Center;
@@ -162,7 +162,7 @@ public partial class SpacePage : UserControl
         revealButton.Width = 30;
         revealButton.Height = 30;
         revealButton.Padding = new Thickness(0);
-        revealButton.Bind(Button.CommandProperty, new Binding("RevealCommand"));
+        revealButton.Bind(Button.CommandProperty, new Binding("Reveal"));
         ToolTip.SetTip(revealButton, "Show in File Explorer");
         revealButton.HorizontalAlignment = HorizontalAlignment.Center;
         revealButton.Content = new SymbolIcon
