@@ -103,9 +103,9 @@ public partial class UninstallerPage : UserControl
             Margin = new Thickness(0, 3, 8, 3),
         };
         pill.Classes.Add("pill");
-        // The "on" class tracks IsOn, so styles can mark the active filter.
-        pill.BindClass("on", new Binding("IsOn"), null!);
-        pill.Bind(Button.CommandProperty, new Binding("Command"));
+        // The "on" class tracks On, so styles can mark the active filter.
+        pill.BindClass("on", new Binding("On"), null!);
+        pill.Bind(Button.CommandProperty, new Binding("Pick"));
 
         var content = new StackPanel
         {
@@ -118,7 +118,7 @@ public partial class UninstallerPage : UserControl
             FontSize = 13,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        name.Bind(TextBlock.TextProperty, new Binding("FilterLabel"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         content.Children.Add(name);
 
         var count = new TextBlock
@@ -127,7 +127,7 @@ public partial class UninstallerPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         count.Classes.Add("count");
-        count.Bind(TextBlock.TextProperty, new Binding("ItemCount"));
+        count.Bind(TextBlock.TextProperty, new Binding("Count"));
         content.Children.Add(count);
 
         pill.Content = content;

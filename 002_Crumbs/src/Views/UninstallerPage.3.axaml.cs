@@ -69,7 +69,7 @@ public partial class UninstallerPage : UserControl
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             };
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            status.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
             status.Classes.Add("secondary");
             titles.Children.Add(status);
 
@@ -84,7 +84,7 @@ public partial class UninstallerPage : UserControl
             stop.Bind(InputElement.IsEnabledProperty, new Binding("CanStop"));
             // The stop button is hidden once the run is finished, while the footer below is shown
             // only then, so the two never appear together.
-            stop.Bind(Visual.IsVisibleProperty, new Binding("!IsFinished"));
+            stop.Bind(Visual.IsVisibleProperty, new Binding("!Finished"));
             stop.VerticalAlignment = VerticalAlignment.Center;
             ToolTip.SetTip(stop, "Stops once the app being uninstalled now is done.");
             header.Children.Add(stop);
@@ -99,7 +99,7 @@ public partial class UninstallerPage : UserControl
             var footer = new StackPanel();
             // Visible only after the run finishes, so Done and Remove leftovers cannot be used
             // while steps are still running.
-            footer.Bind(Visual.IsVisibleProperty, new Binding("IsFinished"));
+            footer.Bind(Visual.IsVisibleProperty, new Binding("Finished"));
             body.Children.Add(footer);
 
             var hairline = new Border();
@@ -119,7 +119,7 @@ public partial class UninstallerPage : UserControl
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("Footer"));
             // The summary and Remove leftovers share HasLeftovers; with no leftovers only Done
             // remains in the finish row.
             summary.Bind(Visual.IsVisibleProperty, new Binding("HasLeftovers"));
@@ -130,7 +130,7 @@ public partial class UninstallerPage : UserControl
             done.Classes.Add("secondary");
             done.Classes.Add("small");
             done.Content = "Done";
-            done.Bind(Button.CommandProperty, new Binding("DismissCommand"));
+            done.Bind(Button.CommandProperty, new Binding("DoneCommand"));
             done.VerticalAlignment = VerticalAlignment.Center;
             finishRow.Children.Add(done);
 
@@ -139,8 +139,8 @@ public partial class UninstallerPage : UserControl
             removeLeftovers.Classes.Add("primary");
             removeLeftovers.Classes.Add("small");
             removeLeftovers.Content = "Remove leftovers";
-            removeLeftovers.Bind(Button.CommandProperty, new Binding("RemoveLeftoversCommand"));
-            removeLeftovers.Bind(InputElement.IsEnabledProperty, new Binding("CanRemoveLeftovers"));
+            removeLeftovers.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+            removeLeftovers.Bind(InputElement.IsEnabledProperty, new Binding("CanRemove"));
             removeLeftovers.Bind(Visual.IsVisibleProperty, new Binding("HasLeftovers"));
             // A left margin only, which puts an 8-unit gap after Done.
             removeLeftovers.Margin = new Thickness(8, 0, 0, 0);

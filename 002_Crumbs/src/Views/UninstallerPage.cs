@@ -193,12 +193,12 @@ public partial class UninstallerPage : UserControl
         }
         titleRow.Children.Add(title);
 
-        // Bound to the negation of IsPro, so the tag appears only for users who are not Pro.
+        // Bound to the negation of IsLicensed, so the tag appears only for users who are not Pro.
         var titleProTag = new Border
         {
             Margin = new Thickness(0, 6, 0, 0),
             Child = new TextBlock { Text = "Pro" },
-            [!Visual.IsVisibleProperty] = new Binding("!IsPro"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsLicensed"),
         };
         titleProTag.Classes.Add("ProTag");
         titleRow.Children.Add(titleProTag);
@@ -224,7 +224,7 @@ public partial class UninstallerPage : UserControl
             VerticalAlignment = VerticalAlignment.Stretch,
             Margin = new Thickness(16, 0, 0, 2),
             InnerLeftContent = searchIcon,
-            [!TextBox.TextProperty] = new Binding("Query"),
+            [!TextBox.TextProperty] = new Binding("UninstallerSearch"),
         };
         // The search box goes in the Auto column, keeping its width of 260 while the title column
         // absorbs the rest.
@@ -240,7 +240,7 @@ public partial class UninstallerPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             ItemsPanel = FilterPanelTemplate,
             ItemTemplate = new FuncDataTemplate<FilterPill>((_, _) => CreateFilterPill()),
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Pills"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("UninstallerFilters"),
         };
         filterRow.Children.Add(pills);
 
@@ -260,13 +260,13 @@ public partial class UninstallerPage : UserControl
         sortLabel.Classes.Add("secondary");
         sortPanel.Children.Add(sortLabel);
 
-        // SelectedIndex is bound straight to SortIndex, so the item order below defines its
-        // meaning: 0 Size, 1 Name, 2 Last used, 3 Installed. Reordering or inserting items changes
-        // which sort an index selects.
+        // SelectedIndex is bound straight to UninstallerSortIndex, so the item order below defines
+        // its meaning: 0 Size, 1 Name, 2 Last used, 3 Installed. Reordering or inserting items
+        // changes which sort an index selects.
         var sort = new ComboBox
         {
             MinWidth = 130,
-            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("SortIndex"),
+            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("UninstallerSortIndex"),
         };
         sort.Items.Add(new ComboBoxItem { Content = "Size" });
         sort.Items.Add(new ComboBoxItem { Content = "Name" });
@@ -278,8 +278,8 @@ public partial class UninstallerPage : UserControl
         var run = new ContentControl
         {
             ContentTemplate = new FuncDataTemplate<UninstallRun>((_, _) => (Control)RunTemplates.Build_5(null!)),
-            [!ContentControl.ContentProperty] = new Binding("Content"),
-            [!Visual.IsVisibleProperty] = new Binding("HasContent"),
+            [!ContentControl.ContentProperty] = new Binding("CurrentRun"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowUninstallRun"),
         };
         body.Children.Add(run);
 
@@ -287,7 +287,7 @@ public partial class UninstallerPage : UserControl
         {
             Text = "Reading the list of apps…",
             Margin = new Thickness(1, 0, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
+            [!Visual.IsVisibleProperty] = new Binding("UninstallerLoading"),
         };
         loading.Classes.Add("secondary");
         body.Children.Add(loading);
@@ -296,7 +296,7 @@ public partial class UninstallerPage : UserControl
         var statusText = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("Status"),
+            [!TextBlock.TextProperty] = new Binding("UninstallerEmpty"),
         };
         statusText.Classes.Add("secondary");
 
@@ -304,7 +304,7 @@ public partial class UninstallerPage : UserControl
         {
             Padding = new Thickness(22, 22, 22, 22),
             Child = statusText,
-            [!Visual.IsVisibleProperty] = new Binding("ShowStatus"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowUninstallerEmpty"),
         };
         statusCard.Classes.Add("card");
         body.Children.Add(statusCard);
@@ -313,7 +313,7 @@ public partial class UninstallerPage : UserControl
         var appList = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<InstalledAppRow>((_, _) => BuildAppRowItem()),
-            [!ItemsControl.ItemsSourceProperty] = new Binding("AppRows"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("InstalledRows"),
         };
 
         // Clipping keeps row hover backgrounds inside the card's bounds.
@@ -322,7 +322,7 @@ public partial class UninstallerPage : UserControl
             ClipToBounds = true,
             Padding = new Thickness(0, 4, 0, 4),
             Child = appList,
-            [!Visual.IsVisibleProperty] = new Binding("ShowListBody"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowAppList"),
         };
         appsCard.Classes.Add("card");
         body.Children.Add(appsCard);
@@ -331,7 +331,7 @@ public partial class UninstallerPage : UserControl
         var leftoversCard = new Border
         {
             ClipToBounds = true,
-            [!Visual.IsVisibleProperty] = new Binding("ShowLeftovers"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowLeftoverList"),
         };
         leftoversCard.Classes.Add("card");
         body.Children.Add(leftoversCard);
@@ -400,17 +400,17 @@ public partial class UninstallerPage : UserControl
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("LeftoverFooter"),
         });
 
         // Avalonia also disables a Button whose command cannot execute. The button is usable only
-        // when both CanClean and the command allow it.
+        // when both CanRemoveLeftovers and the command allow it.
         var clean = new Button
         {
             Content = "Remove leftovers",
             VerticalAlignment = VerticalAlignment.Center,
-            [!Button.CommandProperty] = new Binding("CleanCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanClean"),
+            [!Button.CommandProperty] = new Binding("RemoveLeftoversCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanRemoveLeftovers"),
         };
         clean.Classes.Add("primary");
         clean.Classes.Add("small");
@@ -423,7 +423,7 @@ public partial class UninstallerPage : UserControl
             Margin = new Thickness(30, 0, 30, 18),
             MaxWidth = 1320,
             Padding = new Thickness(18, 10, 18, 10),
-            [!Visual.IsVisibleProperty] = new Binding("ShowBulkBar"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowSelectionBar"),
         };
         bulkBar.Classes.Add("card");
         Grid.SetRow(bulkBar, 1);
@@ -439,14 +439,14 @@ public partial class UninstallerPage : UserControl
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("BulkBarTitle"),
+            [!TextBlock.TextProperty] = new Binding("SelectionText"),
         });
 
         var bulkProTag = new Border
         {
             Margin = new Thickness(0, 0, 12, 0),
             Child = new TextBlock { Text = "Pro" },
-            [!Visual.IsVisibleProperty] = new Binding("!IsPro"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsLicensed"),
         };
         bulkProTag.Classes.Add("ProTag");
         Grid.SetColumn(bulkProTag, 1);
@@ -457,7 +457,7 @@ public partial class UninstallerPage : UserControl
             Content = "Clear",
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            [!Button.CommandProperty] = new Binding("ClearSelectionCommand"),
+            [!Button.CommandProperty] = new Binding("ClearPickedCommand"),
         };
         clear.Classes.Add("secondary");
         Grid.SetColumn(clear, 2);
@@ -466,8 +466,8 @@ public partial class UninstallerPage : UserControl
         var removeSelected = new Button
         {
             VerticalAlignment = VerticalAlignment.Center,
-            [!ContentControl.ContentProperty] = new Binding("RemoveSelectedLabel"),
-            [!Button.CommandProperty] = new Binding("RemoveSelectedCommand"),
+            [!ContentControl.ContentProperty] = new Binding("UninstallPickedText"),
+            [!Button.CommandProperty] = new Binding("UninstallPickedCommand"),
         };
         removeSelected.Classes.Add("primary");
         Grid.SetColumn(removeSelected, 3);
