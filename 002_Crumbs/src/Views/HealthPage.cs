@@ -36,7 +36,7 @@ public partial class HealthPage : UserControl
         BatteryPercent = new CountingText
         {
             Name = "BatteryPercent",
-            [!CountingText.ValueProperty] = new Binding("BatteryHealthPercent"),
+            [!CountingText.ValueProperty] = new Binding("BatteryPercent"),
             FontSize = 17,
             FontWeight = FontWeight.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -69,7 +69,7 @@ public partial class HealthPage : UserControl
     }
 
     /// <summary>
-    /// The refresh button binds IsEnabled to the negation of IsRefreshing, so it cannot be pressed
+    /// The refresh button binds IsEnabled to the negation of HealthBusy, so it cannot be pressed
     /// again while a refresh is running.
     /// </summary>
     private static Control BuildHeader() => new Grid
@@ -93,8 +93,8 @@ public partial class HealthPage : UserControl
                 Classes = { "secondary", "small" },
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 0, 6),
-                [!Button.CommandProperty] = new Binding("RefreshCommand"),
-                [!Button.IsEnabledProperty] = new Binding("!IsRefreshing"),
+                [!Button.CommandProperty] = new Binding("LoadHealthCommand"),
+                [!Button.IsEnabledProperty] = new Binding("!HealthBusy"),
                 Content = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
@@ -141,7 +141,7 @@ public partial class HealthPage : UserControl
                             {
                                 WithDisplayFont(new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("WindowsName"),
+                                    [!TextBlock.TextProperty] = new Binding("WindowsTitle"),
                                     FontSize = 22,
                                     FontWeight = FontWeight.SemiBold,
                                 }),
@@ -150,20 +150,20 @@ public partial class HealthPage : UserControl
                                     Text = "Checking for updates",
                                     FontSize = 13,
                                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Text2Brush"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsCheckingUpdates"),
+                                    [!Visual.IsVisibleProperty] = new Binding("CheckingWindows"),
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("UpdateStatus"),
+                                    [!TextBlock.TextProperty] = new Binding("WindowsUpdateText"),
                                     FontSize = 13,
                                     Classes = { "secondary" },
-                                    [!Visual.IsVisibleProperty] = new Binding("HasUpdateStatus"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasWindowsUpdate"),
                                 },
                                 new StackPanel
                                 {
                                     Orientation = Orientation.Horizontal,
                                     Spacing = 5,
-                                    [!Visual.IsVisibleProperty] = new Binding("IsUpToDate"),
+                                    [!Visual.IsVisibleProperty] = new Binding("WindowsUpToDate"),
                                     Children =
                                     {
                                         new SymbolIcon
@@ -186,7 +186,7 @@ public partial class HealthPage : UserControl
                                     Text = "Crumbs couldn't check for updates. Windows Update can.",
                                     FontSize = 13,
                                     Classes = { "secondary" },
-                                    [!Visual.IsVisibleProperty] = new Binding("UpdateCheckFailed"),
+                                    [!Visual.IsVisibleProperty] = new Binding("WindowsCheckUnavailable"),
                                 },
                             },
                         },
@@ -195,7 +195,7 @@ public partial class HealthPage : UserControl
                             [Grid.ColumnProperty] = 2,
                             Classes = { "primary" },
                             [!Button.CommandProperty] = new Binding("OpenWindowsUpdateCommand"),
-                            [!Visual.IsVisibleProperty] = new Binding("ShowUpdateButton"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowWindowsButton"),
                             VerticalAlignment = VerticalAlignment.Center,
                             Content = new StackPanel
                             {
@@ -206,7 +206,7 @@ public partial class HealthPage : UserControl
                                     new SymbolIcon { Symbol = (Symbol)1295, IconVariant = IconVariant.Filled, FontSize = 16 },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("UpdateButtonText"),
+                                        [!TextBlock.TextProperty] = new Binding("WindowsButtonText"),
                                         FontWeight = FontWeight.SemiBold,
                                         FontSize = 13.5,
                                     },
@@ -245,14 +245,14 @@ public partial class HealthPage : UserControl
                         {
                             CornerRadius = new CornerRadius(20),
                             Padding = new Thickness(8, 3),
-                            [!Visual.IsVisibleProperty] = new Binding("HasReliability"),
+                            [!Visual.IsVisibleProperty] = new Binding("ReliabilityText") { Converter = StringConverters.IsNotNullOrEmpty },
                             [!Border.BackgroundProperty] = new Binding("ReliabilityBackground"),
                             Child = new TextBlock
                             {
                                 [!TextBlock.TextProperty] = new Binding("ReliabilityText"),
                                 FontSize = 11.5,
                                 FontWeight = FontWeight.Medium,
-                                [!TextBlock.ForegroundProperty] = new Binding("ReliabilityForeground"),
+                                [!TextBlock.ForegroundProperty] = new Binding("ReliabilityBrush"),
                                 [ToolTip.TipProperty] = "Windows' own reliability rating, from crashes and failed updates over recent weeks",
                             },
                         },
@@ -261,11 +261,11 @@ public partial class HealthPage : UserControl
                             [!Border.BackgroundProperty] = new DynamicResourceExtension("SubtleFillColorSecondaryBrush"),
                             CornerRadius = new CornerRadius(20),
                             Padding = new Thickness(8, 3),
-                            [!Visual.IsVisibleProperty] = new Binding("HasDeviceInfo"),
+                            [!Visual.IsVisibleProperty] = new Binding("Result.Snapshot.Model") { Converter = StringConverters.IsNotNullOrEmpty },
                             MaxWidth = 600,
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("DeviceInfo"),
+                                [!TextBlock.TextProperty] = new Binding("Result.Snapshot.Model"),
                                 FontSize = 11.5,
                                 FontWeight = FontWeight.Medium,
                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextFillColorSecondaryBrush"),
@@ -334,7 +334,7 @@ public partial class HealthPage : UserControl
 
     /// <summary>
     /// The columns are two equal cards with a 14 px gutter, matching the page's 14 px row spacing.
-    /// The drive card sits in column 0 and takes its span from DriveColumnSpan. A span of 3 covers
+    /// The drive card sits in column 0 and takes its span from DriveSpan. A span of 3 covers
     /// both cards and the gutter, which lets the drive card fill the row when the battery card is
     /// hidden by HasBattery.
     /// </summary>
@@ -350,7 +350,7 @@ public partial class HealthPage : UserControl
                 Classes = { "card", "hover" },
                 Padding = new Thickness(20),
                 VerticalAlignment = VerticalAlignment.Top,
-                [!Grid.ColumnSpanProperty] = new Binding("DriveColumnSpan"),
+                [!Grid.ColumnSpanProperty] = new Binding("DriveSpan"),
                 Child = new StackPanel
                 {
                     Spacing = 16,
@@ -373,7 +373,7 @@ public partial class HealthPage : UserControl
                                         new GlowRing
                                         {
                                             LineWidth = 9,
-                                            [!GlowRing.FractionProperty] = new Binding("DriveFraction"),
+                                            [!GlowRing.FractionProperty] = new Binding("DriveLife"),
                                             [!GlowRing.ColorAProperty] = new Binding("DriveColorA"),
                                             [!GlowRing.ColorBProperty] = new Binding("DriveColorB"),
                                         },
@@ -406,7 +406,7 @@ public partial class HealthPage : UserControl
                                         }),
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("DriveDetail"),
+                                            [!TextBlock.TextProperty] = new Binding("DriveName"),
                                             FontSize = 11,
                                             Classes = { "secondary" },
                                             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -417,8 +417,8 @@ public partial class HealthPage : UserControl
                         },
                         WithDetailRowTemplate(new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("DriveDetails"),
-                            [!Visual.IsVisibleProperty] = new Binding("HasDriveDetails"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("DriveRows"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasDrive"),
                         }),
                         new Button
                         {
@@ -426,7 +426,7 @@ public partial class HealthPage : UserControl
                             Content = "Open Disks & Volumes",
                             [!Button.CommandProperty] = new Binding("OpenDisksCommand"),
                             HorizontalAlignment = HorizontalAlignment.Left,
-                            [!Visual.IsVisibleProperty] = new Binding("HasDriveDetails"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasDrive"),
                             [ToolTip.TipProperty] = "Windows' own drive settings, with its health check",
                         },
                     },
@@ -479,7 +479,7 @@ public partial class HealthPage : UserControl
                                         new TextBlock { Text = "Battery", FontSize = 13.5, FontWeight = FontWeight.SemiBold },
                                         WithDisplayFont(new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("BatteryStatus"),
+                                            [!TextBlock.TextProperty] = new Binding("BatteryCondition"),
                                             FontSize = 22,
                                             FontWeight = FontWeight.SemiBold,
                                             [!TextBlock.ForegroundProperty] = new Binding("BatteryBrush"),
@@ -496,12 +496,12 @@ public partial class HealthPage : UserControl
                         },
                         WithDetailRowTemplate(new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("BatteryDetails"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("BatteryRows"),
                         }),
                         new StackPanel
                         {
                             Spacing = 6,
-                            [!Visual.IsVisibleProperty] = new Binding("HasBatteryHistory"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasBatteryReport"),
                             Children =
                             {
                                 new Border { Classes = { "hairline" } },
@@ -514,7 +514,7 @@ public partial class HealthPage : UserControl
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("BatteryHistoryCaption"),
+                                    [!TextBlock.TextProperty] = new Binding("BatteryReportText"),
                                     Classes = { "caption" },
                                     TextWrapping = TextWrapping.Wrap,
                                 },
@@ -524,16 +524,16 @@ public partial class HealthPage : UserControl
                         {
                             Orientation = Orientation.Horizontal,
                             Spacing = 8,
-                            [!Visual.IsVisibleProperty] = new Binding("CanShowBatteryReport"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowBatteryOffer"),
                             Children =
                             {
                                 new Button
                                 {
                                     // Within this panel the Pro tag shows whenever the panel does.
-                                    // In maintenance rows it instead depends on IsPro.
+                                    // In maintenance rows it instead depends on IsLicensed.
                                     Classes = { "secondary", "small" },
                                     Content = "Battery report",
-                                    [!Button.CommandProperty] = new Binding("BatteryReportCommand"),
+                                    [!Button.CommandProperty] = new Binding("SeeBatteryReportCommand"),
                                     [ToolTip.TipProperty] = "How the battery's capacity has changed since it was new",
                                 },
                                 new Border
@@ -551,8 +551,9 @@ public partial class HealthPage : UserControl
     };
 
     /// <summary>
-    /// Title, subtitle, button text, command and icon colour are all bound. This one row serves
-    /// every state the data context exposes, with no layout switch here.
+    /// The subtitle is bound and carries every state (checking, up to date, updates waiting), so
+    /// this one row serves them all with no layout switch here. Title, icon colour and button are
+    /// those of the Apps page's app updates card.
     /// </summary>
     private static Control BuildAppUpdateCard() => new Border
     {
@@ -568,7 +569,7 @@ public partial class HealthPage : UserControl
                     // IconTile takes its symbol as a name string, unlike the numeric casts used
                     // for SymbolIcon elsewhere on this page.
                     Symbol = "CloudArrowUp",
-                    [!IconTile.ColorProperty] = new Binding("AppUpdateColor"),
+                    Color = T.Info,
                     Size = 30,
                 },
                 new StackPanel
@@ -584,12 +585,12 @@ public partial class HealthPage : UserControl
                             // The subtitle wraps and the title does not, so long status text grows
                             // the row downward instead of pushing the button aside.
                             Classes = { "rowTitle" },
-                            [!TextBlock.TextProperty] = new Binding("AppUpdateTitle"),
+                            Text = "App updates",
                         },
                         new TextBlock
                         {
                             Classes = { "rowSub" },
-                            [!TextBlock.TextProperty] = new Binding("AppUpdateSubtitle"),
+                            [!TextBlock.TextProperty] = new Binding("AppUpdatesSubtitle"),
                             TextWrapping = TextWrapping.Wrap,
                         },
                     },
@@ -598,8 +599,8 @@ public partial class HealthPage : UserControl
                 {
                     [Grid.ColumnProperty] = 2,
                     Classes = { "secondary", "small" },
-                    [!ContentControl.ContentProperty] = new Binding("AppUpdateButtonText"),
-                    [!Button.CommandProperty] = new Binding("AppUpdateCommand"),
+                    Content = "Update all",
+                    [!Button.CommandProperty] = new Binding("UpgradeAllCommand"),
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             },
@@ -627,21 +628,21 @@ public partial class HealthPage : UserControl
                     "Image",
                     "Rebuild icon cache",
                     new TextBlock { Text = "Fixes blank or wrong icons on the desktop, taskbar and in folders." },
-                    new Button { Content = "Rebuild", [!Button.CommandProperty] = new Binding("RebuildIconCacheCommand") },
+                    new Button { Content = "Rebuild", [!Button.CommandProperty] = new Binding("RefreshIconsCommand") },
                     withHairline: true),
                 MaintenanceRow(
                     "ImageMultiple",
                     "Rebuild thumbnail cache",
-                    new TextBlock { [!TextBlock.TextProperty] = new Binding("ThumbnailCacheSubtitle") },
-                    new Button { Content = "Rebuild", [!Button.CommandProperty] = new Binding("RebuildThumbnailCacheCommand") },
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("ThumbnailText") },
+                    new Button { Content = "Rebuild", [!Button.CommandProperty] = new Binding("RebuildThumbnailsCommand") },
                     withHairline: true),
                 MaintenanceRow(
                     "Sleep",
                     "Hibernation file",
-                    new TextBlock { [!TextBlock.TextProperty] = new Binding("HibernationSubtitle") },
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("HibernationText") },
                     new Button
                     {
-                        [!ContentControl.ContentProperty] = new Binding("HibernationButtonText"),
+                        [!ContentControl.ContentProperty] = new Binding("HibernationButton"),
                         [!Button.CommandProperty] = new Binding("ToggleHibernationCommand"),
                     },
                     withHairline: true),
@@ -693,7 +694,7 @@ public partial class HealthPage : UserControl
                     {
                         new StackPanel
                         {
-                            // The Pro tag binding to the negation of IsPro resolves against the
+                            // The Pro tag binding to the negation of IsLicensed resolves against the
                             // inherited data context, the same one the action button's command
                             // uses.
                             Orientation = Orientation.Horizontal,
@@ -704,7 +705,7 @@ public partial class HealthPage : UserControl
                                 new Border
                                 {
                                     Classes = { "ProTag" },
-                                    [!Visual.IsVisibleProperty] = new Binding("!IsPro"),
+                                    [!Visual.IsVisibleProperty] = new Binding("!IsLicensed"),
                                     Child = new TextBlock { Text = "Pro" },
                                 },
                             },
