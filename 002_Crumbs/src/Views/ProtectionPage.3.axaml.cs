@@ -40,7 +40,7 @@ public partial class ProtectionPage : UserControl
             Margin = new Thickness(62, 0, 0, 0)
         };
         divider.Classes.Add("hairline");
-        divider.Bind(Visual.IsVisibleProperty, new Binding("ShowDivider"));
+        divider.Bind(Visual.IsVisibleProperty, new Binding("Divider"));
         root.Children.Add(divider);
 
         var row = new Grid
@@ -51,7 +51,7 @@ public partial class ProtectionPage : UserControl
         root.Children.Add(row);
 
         var tile = new IconTile();
-        tile.Bind(IconTile.SymbolProperty, new Binding("Symbol"));
+        tile.Bind(IconTile.SymbolProperty, new Binding("Icon"));
         tile.Bind(IconTile.ColorProperty, new Binding("Color"));
         tile.Size = 32;
         row.Children.Add(tile);
@@ -72,7 +72,7 @@ public partial class ProtectionPage : UserControl
 
         var subtitle = new TextBlock();
         subtitle.Classes.Add("rowSub");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Description"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Explanation"));
         subtitle.TextWrapping = TextWrapping.Wrap;
         texts.Children.Add(subtitle);
 
@@ -84,7 +84,7 @@ public partial class ProtectionPage : UserControl
         Grid.SetColumn(settingsButton, 2);
         settingsButton.Classes.Add("secondary");
         settingsButton.Classes.Add("small");
-        settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettingsCommand"));
+        settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettings"));
         // When this is hidden, the Auto column collapses to zero and the text gets the freed
         // width.
         settingsButton.Bind(Visual.IsVisibleProperty, new Binding("HasSettings"));

@@ -26,8 +26,8 @@ public partial class ProtectionPage : UserControl
         };
 
         var tile = new IconTile { Color = Crumbs.Theme.T.Info, Size = 32 };
-        // Card bindings resolve against the card's DataContext, which must expose Icon, Title,
-        // Subtitle, OpenSettingsCommand, Apps and HasApps.
+        // Card bindings resolve against the card's DataContext, a CapabilityRow: Icon, Name,
+        // Status, OpenSettings, Apps and HasApps.
         tile.Bind(IconTile.SymbolProperty, new Binding("Icon"));
         header.Children.Add(tile);
 
@@ -41,12 +41,12 @@ public partial class ProtectionPage : UserControl
 
         var titleText = new TextBlock();
         titleText.Classes.Add("rowTitle");
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("Name"));
         texts.Children.Add(titleText);
 
         var subtitleText = new TextBlock();
         subtitleText.Classes.Add("rowSub");
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("Status"));
         subtitleText.TextTrimming = TextTrimming.CharacterEllipsis;
         texts.Children.Add(subtitleText);
 
@@ -57,7 +57,7 @@ public partial class ProtectionPage : UserControl
         settingsButton.Classes.Add("secondary");
         settingsButton.Classes.Add("small");
         settingsButton.Content = "Settings";
-        settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettingsCommand"));
+        settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettings"));
         settingsButton.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(settingsButton);
 
@@ -102,7 +102,7 @@ public partial class ProtectionPage : UserControl
         };
 
         var icon = new AppIcon();
-        icon.Bind(AppIcon.PathProperty, new Binding("Path"));
+        icon.Bind(AppIcon.PathProperty, new Binding("ExePath"));
         icon.Fallback = "Apps";
         icon.Size = 20;
         line.Children.Add(icon);
@@ -119,7 +119,7 @@ public partial class ProtectionPage : UserControl
         // The detail sits in an Auto column and is not trimmed, so the name is trimmed first.
         var detailText = new TextBlock();
         Grid.SetColumn(detailText, 2);
-        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("When"));
         detailText.Classes.Add("caption");
         detailText.VerticalAlignment = VerticalAlignment.Center;
         line.Children.Add(detailText);

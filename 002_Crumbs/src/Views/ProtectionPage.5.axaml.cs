@@ -29,15 +29,15 @@ public partial class ProtectionPage : UserControl
 
         header.Children.Add(new AppIcon
         {
-            [!AppIcon.PathProperty] = new Binding("Icon"),
+            [!AppIcon.PathProperty] = new Binding("ExePath"),
             Fallback = "Globe",
             Size = 32,
         });
 
-        var title = new TextBlock { [!TextBlock.TextProperty] = new Binding("Title") };
+        var title = new TextBlock { [!TextBlock.TextProperty] = new Binding("Browser") };
         title.Classes.Add("rowTitle");
 
-        var subtitle = new TextBlock { [!TextBlock.TextProperty] = new Binding("Subtitle") };
+        var subtitle = new TextBlock { [!TextBlock.TextProperty] = new Binding("Status") };
         subtitle.Classes.Add("rowSub");
 
         var text = new StackPanel
@@ -53,9 +53,9 @@ public partial class ProtectionPage : UserControl
 
         var action = new Button
         {
-            [!ContentControl.ContentProperty] = new Binding("ActionText"),
-            [!Button.CommandProperty] = new Binding("OpenCommand"),
-            [!Button.IsEnabledProperty] = new Binding("CanOpen"),
+            [!ContentControl.ContentProperty] = new Binding("ClearText"),
+            [!Button.CommandProperty] = new Binding("Clear"),
+            [!Button.IsEnabledProperty] = new Binding("CanClear"),
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(action, 2);

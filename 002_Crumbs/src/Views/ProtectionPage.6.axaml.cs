@@ -54,8 +54,8 @@ public partial class ProtectionPage : UserControl
             Padding = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        // IsChecked binds two-way by default, so toggling writes IsSelected back to the item.
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        // IsChecked binds two-way by default, so toggling writes IsChecked back to the item.
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
         grid.Children.Add(checkBox);
 
         var textPanel = new StackPanel
@@ -71,11 +71,11 @@ public partial class ProtectionPage : UserControl
         {
             FontSize = 13
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         textPanel.Children.Add(title);
 
         var description = new TextBlock();
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Hint"));
         description.Classes.Add("caption");
         textPanel.Children.Add(description);
 
@@ -84,7 +84,7 @@ public partial class ProtectionPage : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(status, 2);
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.Bind(TextBlock.TextProperty, new Binding("Size"));
         status.Classes.Add("secondary");
         grid.Children.Add(status);
 

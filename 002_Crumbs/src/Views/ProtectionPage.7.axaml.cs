@@ -19,7 +19,7 @@ public partial class ProtectionPage : UserControl
     private partial class ExtensionTemplates
     {
         /// <summary>
-        /// Expects a data context with IconPath, Name, Sub, OpenCommand, IsOpenable and Extensions.
+        /// Expects a data context with ExePath, Name, Count, OpenPage, CanOpen and Items (an ExtensionBrowserRow).
         /// </summary>
         public static object Build_9(IServiceProvider serviceProvider)
         {
@@ -35,12 +35,12 @@ public partial class ProtectionPage : UserControl
                         new Grid
                         {
                             // Icon, text, button: the star column takes the leftover width, so
-                            // when IsOpenable hides the button the text widens into its space.
+                            // when CanOpen hides the button the text widens into its space.
                             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
                             Margin = new Thickness(16, 14, 16, 14),
                             Children =
                             {
-                                new AppIcon { [!AppIcon.PathProperty] = new Binding("IconPath"), Fallback = "Globe", Size = 32 },
+                                new AppIcon { [!AppIcon.PathProperty] = new Binding("ExePath"), Fallback = "Globe", Size = 32 },
                                 new StackPanel
                                 {
                                     [Grid.ColumnProperty] = 1,
@@ -50,7 +50,7 @@ public partial class ProtectionPage : UserControl
                                     Children =
                                     {
                                         new TextBlock { Classes = { "rowTitle" }, [!TextBlock.TextProperty] = new Binding("Name") },
-                                        new TextBlock { Classes = { "rowSub" }, [!TextBlock.TextProperty] = new Binding("Sub") }
+                                        new TextBlock { Classes = { "rowSub" }, [!TextBlock.TextProperty] = new Binding("Count") }
                                     }
                                 },
                                 new Button
@@ -58,15 +58,15 @@ public partial class ProtectionPage : UserControl
                                     [Grid.ColumnProperty] = 2,
                                     Classes = { "secondary", "small" },
                                     Content = "Open extensions",
-                                    [!Button.CommandProperty] = new Binding("OpenCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsOpenable"),
+                                    [!Button.CommandProperty] = new Binding("OpenPage"),
+                                    [!Visual.IsVisibleProperty] = new Binding("CanOpen"),
                                     VerticalAlignment = VerticalAlignment.Center
                                 }
                             }
                         },
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("Extensions"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("Items"),
                             ItemTemplate = new FuncDataTemplate<ExtensionRow>((_, _) => (Control)Build_10(serviceProvider))
                         }
                     }
@@ -94,7 +94,7 @@ public partial class ProtectionPage : UserControl
 
             // The 62 left margin equals the header's 16 margin, 32 icon and 14 text gap (16 + 32 +
             // 14 = 62), so the hairline and each file row line up under the title text. The star
-            // column lets a long path shrink to an ellipsis while the note keeps its full width.
+            // column lets a long name shrink to an ellipsis while the detail keeps its full width.
             return new StackPanel
             {
                 Children =
@@ -110,7 +110,7 @@ public partial class ProtectionPage : UserControl
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBlock.TextProperty] = new Binding("Path"),
+                                [!TextBlock.TextProperty] = new Binding("Name"),
                                 FontSize = 13,
                                 Margin = new Thickness(10, 0, 8, 0),
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -119,7 +119,7 @@ public partial class ProtectionPage : UserControl
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 2,
-                                [!TextBlock.TextProperty] = new Binding("Note"),
+                                [!TextBlock.TextProperty] = new Binding("Detail"),
                                 Classes = { "caption" },
                                 VerticalAlignment = VerticalAlignment.Center
                             }

@@ -21,8 +21,8 @@ namespace Crumbs.Views
         }
 
         /// <summary>
-        /// All bindings resolve by name against the row's DataContext: ShowDivider, Title,
-        /// Subtitle, RecycleCommand, CanRecycle and IsRecent.
+        /// All bindings resolve by name against the row's DataContext, a DeviceBackupRow: Divider,
+        /// Name, Detail, Remove, IsOld and IsRecent.
         /// </summary>
         private static Control BuildBackupRow()
         {
@@ -32,7 +32,7 @@ namespace Crumbs.Views
             // starts under the text column rather than under the icon.
             var divider = new Border { Margin = new Thickness(62, 0, 0, 0) };
             divider.Classes.Add("hairline");
-            divider.Bind(Visual.IsVisibleProperty, new Binding("ShowDivider"));
+            divider.Bind(Visual.IsVisibleProperty, new Binding("Divider"));
             row.Children.Add(divider);
 
             var grid = new Grid
@@ -61,12 +61,12 @@ namespace Crumbs.Views
 
             var title = new TextBlock();
             title.Classes.Add("rowTitle");
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             texts.Children.Add(title);
 
             var subtitle = new TextBlock();
             subtitle.Classes.Add("rowSub");
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Detail"));
             texts.Children.Add(subtitle);
 
             var recycle = new Button
@@ -77,8 +77,8 @@ namespace Crumbs.Views
             Grid.SetColumn(recycle, 2);
             recycle.Classes.Add("secondary");
             recycle.Classes.Add("small");
-            recycle.Bind(Button.CommandProperty, new Binding("RecycleCommand"));
-            recycle.Bind(Visual.IsVisibleProperty, new Binding("CanRecycle"));
+            recycle.Bind(Button.CommandProperty, new Binding("Remove"));
+            recycle.Bind(Visual.IsVisibleProperty, new Binding("IsOld"));
             grid.Children.Add(recycle);
 
             var recent = new TextBlock
@@ -87,7 +87,7 @@ namespace Crumbs.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0)
             };
-            // Shares column 2 with the recycle button, so CanRecycle and IsRecent decide which one
+            // Shares column 2 with the recycle button, so IsOld and IsRecent decide which one
             // is seen.
             Grid.SetColumn(recent, 2);
             recent.Classes.Add("caption");

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Crumbs.ViewModels;
@@ -18,6 +19,12 @@ public partial class ProtectionPage : UserControl
         // Close any open page-menu when a click happens anywhere else in the app,
         // so it behaves like a dropdown that retracts.
         AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
+        // The lists take their rows and cards from the builders in ProtectionPage.3 to .8.
+        SecurityList.ItemTemplate = CreateProtectionRowTemplate();
+        AccessList.ItemTemplate = new FuncDataTemplate<CapabilityRow>((_, _) => BuildAccessCard());
+        PrivacyList.ItemTemplate = new FuncDataTemplate<PrivacyRow>((_, _) => BuildGroupCard());
+        ExtensionList.ItemTemplate = new FuncDataTemplate<ExtensionBrowserRow>((_, _) => (Control)ExtensionTemplates.Build_9(null!));
+        DeviceBackupList.ItemTemplate = new FuncDataTemplate<DeviceBackupRow>((_, _) => BuildBackupRow());
     }
 
 }
