@@ -45,7 +45,7 @@ public static partial class Toasts
         {
             SetCurrentProcessExplicitAppUserModelID(AppId);
         }
-        catch (Exception e) when (e is COMException or EntryPointNotFoundException)
+        catch (Exception e) when (e is COMException or EntryPointNotFoundException or DllNotFoundException)
         {
             // Not on Windows, or a shell too old to have known.
         }
@@ -62,9 +62,10 @@ public static partial class Toasts
         try
         {
             string? exe = Environment.ProcessPath;
-            if (exe is null)
+            if (exe is null || Registry.CurrentUser is null)
             {
-                // Without a path there is nothing for the link to point at.
+                // Without a path there is nothing for the link to point at, and without a registry
+                // (not on Windows) nowhere to write it.
                 return;
             }
             using RegistryKey? current = Registry.CurrentUser.OpenSubKey(
@@ -153,6 +154,91 @@ public static partial class Toasts
         if (hr < 0)
         {
             Marshal.ThrowExceptionForHR(hr);
+        }
+    }
+
+    /// <summary>
+    /// Loads the toast XML into a WinRT XmlDocument, makes a ToastNotification of it and hands it to
+    /// this app's notifier. Throws when any step fails.
+    /// </summary>
+    private static unsafe void Send(string xml)
+    {
+        nint doc = 0, io = 0, content = 0, factory = 0, toast = 0, notifier = 0;
+        try
+        {
+            using (var name = new HString("Windows.Data.Xml.Dom.XmlDocument"))
+                Check(RoActivateInstance(name.Handle, out doc));
+            Check(QueryInterface(doc, IXmlDocumentIO, out io));
+            // IXmlDocumentIO.LoadXml is the first method after IInspectable's six.
+            using (var text = new HString(xml))
+                Check(((delegate* unmanaged[Stdcall]<nint, nint, int>)Slot(io, 6))(io, text.Handle));
+            Check(QueryInterface(doc, IXmlDocument, out content));
+            using (var name = new HString("Windows.UI.Notifications.ToastNotification"))
+                Check(RoGetActivationFactory(name.Handle, in IToastNotificationFactory, out factory));
+            // IToastNotificationFactory.CreateToastNotification(IXmlDocument).
+            Check(((delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)Slot(factory, 6))(factory, content, &toast));
+            notifier = Notifier();
+            // IToastNotifier.Show.
+            Check(((delegate* unmanaged[Stdcall]<nint, nint, int>)Slot(notifier, 6))(notifier, toast));
+        }
+        finally
+        {
+            foreach (var p in new[] { notifier, toast, factory, content, io, doc })
+                if (p != 0) Marshal.Release(p);
+        }
+    }
+
+    /// <summary>
+    /// "Enabled", or why Windows won't show Crumbs' toasts, read from the notifier's Setting. The
+    /// other texts are the ones the settings page explains.
+    /// </summary>
+    public static unsafe string Setting()
+    {
+        nint notifier = 0;
+        try
+        {
+            notifier = Notifier();
+            int setting;
+            // IToastNotifier.get_Setting comes after Show and Hide.
+            Check(((delegate* unmanaged[Stdcall]<nint, int*, int>)Slot(notifier, 8))(notifier, &setting));
+            // NotificationSetting: Enabled, DisabledForApplication, DisabledForUser,
+            // DisabledByGroupPolicy, DisabledByManifest.
+            return setting switch
+            {
+                0 => "Enabled",
+                1 => "Turned off for Crumbs",
+                2 => "Turned off for this user",
+                3 => "Turned off by group policy",
+                _ => "Turned off by the app's manifest",
+            };
+        }
+        catch (Exception e) when (e is COMException or EntryPointNotFoundException or DllNotFoundException)
+        {
+            // Not on Windows, or one without toasts.
+            return "Not available on this PC";
+        }
+        finally
+        {
+            if (notifier != 0) Marshal.Release(notifier);
+        }
+    }
+
+    /// <summary>The toast notifier for AppId, which the caller releases.</summary>
+    private static unsafe nint Notifier()
+    {
+        nint statics = 0, notifier = 0;
+        try
+        {
+            using (var name = new HString("Windows.UI.Notifications.ToastNotificationManager"))
+                Check(RoGetActivationFactory(name.Handle, in IToastNotificationManagerStatics, out statics));
+            // IToastNotificationManagerStatics.CreateToastNotifierWithId comes after CreateToastNotifier.
+            using (var id = new HString(AppId))
+                Check(((delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)Slot(statics, 7))(statics, id.Handle, &notifier));
+            return notifier;
+        }
+        finally
+        {
+            if (statics != 0) Marshal.Release(statics);
         }
     }
 
