@@ -1,0 +1,50 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Crumbs.ViewModels;
+
+namespace Crumbs;
+
+/// <summary>
+/// The small window the tray icon opens, on the same model as the main window: the score, what is
+/// worth a look, Fix All and the way into the app. A second tap on the icon closes it (App.TogglePanel).
+/// </summary>
+public partial class TrayPanel : Window
+{
+    public TrayPanel()
+    {
+        InitializeComponent();
+        // Placed once its height is known, in the corner the notification area is in.
+        Opened += (_, _) => Place();
+    }
+
+    private void Place()
+    {
+        if (Screens.Primary is not { } screen) return;
+        var area = screen.WorkingArea;
+        var edge = (int)Math.Round(12 * screen.Scaling);
+        Position = new PixelPoint(area.Right - (int)Math.Ceiling(Bounds.Width * screen.Scaling) - edge,
+            area.Bottom - (int)Math.Ceiling(Bounds.Height * screen.Scaling) - edge);
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Key == Key.Escape) Close();
+    }
+
+    private void OpenWindow(object? sender, RoutedEventArgs e)
+    {
+        ((App)Application.Current!).ShowWindow();
+        Close();
+    }
+
+    // As the tray menu's Fix All: the window comes up first, so the clean's progress shows there.
+    private void FixAll(object? sender, RoutedEventArgs e)
+    {
+        ((App)Application.Current!).ShowWindow();
+        ((AppModel)DataContext!).FixAll();
+        Close();
+    }
+}
