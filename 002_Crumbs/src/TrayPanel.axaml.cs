@@ -15,13 +15,14 @@ public partial class TrayPanel : Window
     public TrayPanel()
     {
         InitializeComponent();
-        // Placed once its height is known, in the corner the notification area is in.
+        // Placed in the corner the notification area is in, and again as its height settles.
         Opened += (_, _) => Place();
+        SizeChanged += (_, _) => Place();
     }
 
     private void Place()
     {
-        if (Screens.Primary is not { } screen) return;
+        if ((Screens.Primary ?? Screens.ScreenFromWindow(this)) is not { } screen) return;
         var area = screen.WorkingArea;
         var edge = (int)Math.Round(12 * screen.Scaling);
         Position = new PixelPoint(area.Right - (int)Math.Ceiling(Bounds.Width * screen.Scaling) - edge,
