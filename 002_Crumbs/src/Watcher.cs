@@ -103,12 +103,13 @@ public sealed class Watcher(AppModel model)
     private async Task EveryTenMinutes()
     {
         var now = DateTime.Now;
-        // Health and backups are read again on their own terms; HealthChecked and the next round
-        // look at what they find.
+        // Health and backups are read again on their own terms: HealthChecked looks at the one, and
+        // the backups are looked at as the previous round read them.
         model.LoadHealth(false);
+        if (Rounds > 0)
+            Standing(NoticeKind.BackupOld, model.BackupIsOld, "Your backup is old",
+                "There's been no backup for 14 days. Protection shows what's set up.");
         model.LoadBackup();
-        Standing(NoticeKind.BackupOld, model.BackupIsOld, "Your backup is old",
-            "There's been no backup for 14 days. Protection shows what's set up.");
         if (model.LastScan is not null) Look();
 
         // The weekly scan. A scan from the last few minutes serves as this week's; otherwise one
