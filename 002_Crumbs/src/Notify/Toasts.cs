@@ -73,7 +73,7 @@ public static partial class Toasts
             // The value is `"<exe>" "%1"`, so the executable is what has to still be there. Anything
             // missing means the protocol is dead and has to be written again.
             if (current?.GetValue(null) is string old
-                && File.Exists(Crumbs.Platform.CommandLine.Split(old).Exe))
+                && File.Exists(Crumbs.Platform.CommandLine.Split(old).file))
             {
                 // An existing executable is kept even when it is not this one, so the key is not
                 // rewritten on every start.
