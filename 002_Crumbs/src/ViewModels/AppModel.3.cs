@@ -421,7 +421,7 @@ public sealed partial class AppModel : ObservableObject
     }
 
     /// <summary>Asks the server whether this licence still exists and drops it locally if not.</summary>
-    async Task CheckLicense()
+    internal async Task CheckLicense()
     {
         var token = License;
         if (token is null) return;
