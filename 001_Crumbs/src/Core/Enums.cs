@@ -31,7 +31,8 @@ public enum StartupSource { RunKey, StartupFolder, ScheduledTask, StoreApp }
 
 public enum TidyKind { Installer, Duplicate, OldDownload, OldScreenshot }
 
-public enum TidyMoveOutcome { Moved, Failed }
+/// <summary>Missing: gone before the move. Changed: written to since the plan. Failed: not allowed there, or the move failed.</summary>
+public enum TidyMoveOutcome { Moved, Missing, Changed, Failed }
 
 public enum LeftoverKind { Folder, InstallFolder, Shortcut, DesktopShortcut, BrokenShortcut, Junction, Tooling, RegistryKey }
 
