@@ -25,7 +25,8 @@ public class FirefoxHistoryTests : IDisposable
     /// <summary>Places 1 and 2 are bookmarked; visit 5 is a download.</summary>
     string Places(bool withForeignCount = true)
     {
-        var path = Path.Combine(root, "places.sqlite");
+        var path = Path.Combine(root, "Profiles", "x.default", "places.sqlite");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, []);   // an empty file is an empty database
         var places = withForeignCount ? "foreign_count INTEGER DEFAULT 0 NOT NULL, origin_id INTEGER" : "origin_id INTEGER";
         var values = withForeignCount ? "(1,'https://a.test/',2,1,1,1),(2,'https://a.test/x',1,2,1,1),(3,'https://b.test/',1,3,0,2),(4,'https://b.test/y',1,4,0,2),(5,'https://b.test/z',1,5,0,2)"
@@ -51,7 +52,8 @@ public class FirefoxHistoryTests : IDisposable
         Assert.True(FirefoxHistory.Supported(path, live: false));
         Assert.Equal(5, FirefoxHistory.Pages(path, live: false));
 
-        Assert.True(FirefoxHistory.Clear(path));
+        Assert.False(FirefoxHistory.Clear(path, root));   // not a profile of that folder
+        Assert.True(FirefoxHistory.Clear(path, Path.Combine(root, "Profiles")));
 
         Assert.Equal(0, FirefoxHistory.Pages(path, live: false));
         Assert.Equal(2, SqliteFile.Count(path, "SELECT COUNT(*) FROM moz_places WHERE visit_count = 0"));
@@ -65,7 +67,7 @@ public class FirefoxHistoryTests : IDisposable
         if (!HaveSqlite) return;
         var path = Places(withForeignCount: false);
         Assert.False(FirefoxHistory.Supported(path, live: false));
-        Assert.False(FirefoxHistory.Clear(path));
+        Assert.False(FirefoxHistory.Clear(path, Path.Combine(root, "Profiles")));
         Assert.Equal(5, SqliteFile.Count(path, "SELECT COUNT(*) FROM moz_historyvisits"));
     }
 }

@@ -35,6 +35,16 @@ internal static class FirefoxHistory
     public static int? Pages(string path, bool live) =>
         (int?)SqliteFile.Count(path, "SELECT COUNT(DISTINCT place_id) FROM moz_historyvisits", live);
 
-    /// <summary>Clears the history in one transaction. A profile that is not supported is left alone.</summary>
-    public static bool Clear(string path) => Supported(path, live: false) && SqliteFile.Run(path, Clearing);
+    /// <summary>Clears the history in one transaction. Only a profile's places.sqlite is touched, and a
+    /// profile that is not supported is left alone.</summary>
+    public static bool Clear(string path) => Clear(path, Path.Combine(Folders.RoamingAppData, "Mozilla", "Firefox", "Profiles"));
+
+    /// <summary>The same, for a places.sqlite in a profile folder directly under <paramref name="profiles"/>.</summary>
+    internal static bool Clear(string path, string profiles)
+    {
+        var parent = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(path)));
+        if (!Path.GetFileName(path).Equals("places.sqlite", StringComparison.OrdinalIgnoreCase) || parent is null
+            || !Path.TrimEndingDirectorySeparator(Path.GetFullPath(profiles)).Equals(parent, StringComparison.OrdinalIgnoreCase)) return false;
+        return Supported(path, live: false) && SqliteFile.Run(path, Clearing);
+    }
 }
