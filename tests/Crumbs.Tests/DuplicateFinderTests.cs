@@ -54,13 +54,12 @@ public class DuplicateFinderTests : IDisposable
     }
 
     [Fact]
-    public void SpaceMovesOnlyWholeOwnPathsToTheRecycleBin()
+    public void SpaceRefusesRelativeClimbingAndDrivePaths()
     {
-        Assert.True(SpaceRules.CanMoveToRecycleBin(Path.Combine(root, "photo.jpg")));
+        // What comes after these needs the Windows shell (the Downloads folder).
         Assert.False(SpaceRules.CanMoveToRecycleBin("photo.jpg"));
         Assert.False(SpaceRules.CanMoveToRecycleBin(Path.Combine(root, "..", "photo.jpg")));
         Assert.False(SpaceRules.CanMoveToRecycleBin(Path.GetPathRoot(root)!));
-        Assert.False(SpaceRules.CanMoveToRecycleBin(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
     }
 
     sealed class SyncProgress(Action<DuplicateProgress> report) : IProgress<DuplicateProgress>
