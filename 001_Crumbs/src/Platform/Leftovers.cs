@@ -32,8 +32,10 @@ internal static class Leftovers
         var vendors = AppMatch.PublisherKeys(app.Publisher);
         // What other apps are known by, and the folders they live in.
         var taken = others.SelectMany(AppMatch.NameKeys).ToHashSet(StringComparer.Ordinal);
+        // An app still installed under its name (reinstalled, or listed twice) keeps everything.
+        if (names.Overlaps(taken)) return [];
         var used = others.SelectMany(o => FoldersOf(o, places)).ToList();
-        bool Mine(string name) => AppMatch.Key(name) is var key && names.Contains(key) && !taken.Contains(key);
+        bool Mine(string name) => names.Contains(AppMatch.Key(name));
         bool Free(string dir) => !IsBroad(dir, places, true) && !Under(dir, places.Windows)
             && !used.Any(u => Under(u, dir) || Under(dir, u));
 
