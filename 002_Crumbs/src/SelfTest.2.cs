@@ -35,7 +35,7 @@ internal static partial class SelfTest
                 "the copied profile wasn't read as Chrome with three kinds");
             var windows = new WindowsActions();
             foreach (var item in found!.Items.Values)
-                Ensure(windows.Remove(item, recycle: false).Ok, $"clearing {item.Name} reported a problem");
+                Ensure(windows.Remove(item, toRecycleBin: false).Ok, $"clearing {item.Name} reported a problem");
             Ensure(!File.Exists(Path.Combine(profile, "History"))
                    && !File.Exists(Path.Combine(profile, "Network", "Cookies")),
                 "history or cookies are still there");
@@ -68,13 +68,13 @@ internal static partial class SelfTest
                 MakeDatabase(lab);
                 source = "a test database (Firefox isn't on this PC)";
             }
-            Ensure(FirefoxHistory.Supported(lab, recycle: false), "the profile can't tell bookmarked pages apart");
+            Ensure(FirefoxHistory.Supported(lab, live: false), "the profile can't tell bookmarked pages apart");
             // A count that can't be read shows as -1 in the summary.
             var bookmarks = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_bookmarks", live: false) ?? -1;
-            var pages = FirefoxHistory.Pages(lab, recycle: false) ?? -1;
+            var pages = FirefoxHistory.Pages(lab, live: false) ?? -1;
             var made = SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) ?? -1;
             Ensure(FirefoxHistory.Clear(lab, localRoot), "clearing reported a problem");
-            Ensure(FirefoxHistory.Pages(lab, recycle: false) == 0
+            Ensure(FirefoxHistory.Pages(lab, live: false) == 0
                    && SqliteFile.Count(lab, "SELECT COUNT(*) FROM moz_historyvisits", live: false) == 0,
                 "visits are still there");
             // Clearing must leave the number of bookmarks exactly as it was before.
@@ -176,41 +176,8 @@ internal static partial class SelfTest
         var testKey = @"Software\CrumbsSelfTest-" + Id;
         // Registered before the check runs, so the whole test key goes even if the check throws.
         made.Add(("test registry key", () => Registry.CurrentUser.DeleteSubKeyTree(testKey, throwOnMissingSubKey: false)));
-        await Check("Uninstaller: last opened, read from a test copy of UserAssist", () =>
-        {
-            // A 72-byte value that is all zero except for the int 6 at byte 4 and the time, as a
-            // FILETIME, at byte 60.
-            var counts = new byte[72];
-            var when = DateTime.UtcNow.AddHours(-3);
-            BitConverter.GetBytes(6).CopyTo(counts, 4);
-            BitConverter.GetBytes(when.ToFileTimeUtc()).CopyTo(counts, 60);
-            int read;
-            using (var key = Registry.CurrentUser.CreateSubKey(testKey + @"\UserAssist\{X}\Count"))
-            {
-                // One value under every class folder, plus a second one under the first, so at
-                // least two entries should be read.
-                foreach (var clsid in UserAssist.ClassFolders)
-                    key!.SetValue(clsid + @"\AAAA", counts, RegistryValueKind.Binary);
-                key!.SetValue(UserAssist.ClassFolders[0] + @"\BBBB", counts, RegistryValueKind.Binary);
-                (_, read) = UserAssist.Scan(key.Name);
-                Ensure(read >= 2, $"only {read} entries were read from the test UserAssist key");
-                // An exe under the ModernApps folder must be found, Explorer.exe under the Windows
-                // folder must not be, and the entry under the first class folder must be found
-                // with the time written above.
-                var seenApp = UserAssist.Last(key.Name, Path.Combine(ModernApps.Folder, "AA.exe"));
-                var skippedClass = UserAssist.Last(key.Name, Path.Combine(Windows.Folder, "Explorer.exe"));
-                var seenClass = UserAssist.Last(key.Name, Path.Combine(Assemblies.Folder, UserAssist.ClassFolders[0]));
-                Ensure(seenApp is not null && skippedClass is null,
-                    "an app wasn't read, or a folder per file type Windows uses wasn't skipped");
-                // Within one second, since the time is read back from a FILETIME.
-                Ensure(seenClass is not null && Math.Abs((seenClass.Value - when).TotalSeconds) < 1,
-                    $"a folder per file type wasn't kept (got {seenClass:o}, expected {when:o})");
-            }
-            // Only the UserAssist copy is removed here; the rest of the test key goes in the
-            // clean-up.
-            Registry.CurrentUser.DeleteSubKeyTree(testKey + @"\UserAssist\{X}", false);
-            return $"{read} program entries read and a folder per file type skipped, from a test copy of the key";
-        });
+        // The same check as SelfTest.7's Usage, which reads the test copy through AppUsage.
+        await Check("Uninstaller: last opened, read from a test copy of UserAssist", () => Usage(testKey));
         await Check("Uninstaller: size of an install folder, remembered", MeasuresAppSizes);
         await Check("Uninstaller: leftovers of a made-up app, in a test folder", () => Leftovers(testKey));
         await Check("Uninstaller: quiet uninstall commands", QuietUninstallCommands);
@@ -284,8 +251,8 @@ internal static partial class SelfTest
             // The second look is compared with the first one, and the stuck process has to show up
             // by name, ignoring case.
             Ensure(heavy.Update(HeavyApps.Look(), 1.0 / 60).Any(f =>
-                       f.Finding == HeavyApps.Finding.Stuck
-                       && f.Name.Equals(stuck.ProcessName, StringComparison.OrdinalIgnoreCase)),
+                       f.what == HeavyApps.Finding.Hung
+                       && f.app.Equals(stuck.ProcessName, StringComparison.OrdinalIgnoreCase)),
                 "the notification's check didn't see it stuck");
             // ForceQuit has to report exactly one process ended, and the process must then exit
             // within 5 seconds.

@@ -194,7 +194,7 @@ static partial class SelfTest
         var app = InstalledApps.List().SingleOrDefault(a => a.Key.EndsWith(name, StringComparison.OrdinalIgnoreCase));
         Ensure(app != null && app.UninstallerMissing, app == null ? "the broken entry isn't in the list" : "it wasn't seen as broken");
         // A real uninstaller must still count as present when arguments follow its quoted path.
-        Ensure(!InstalledApps.UninstallerGone("\"" + Path.Combine(Environment.SystemDirectory, "reg.exe") + "\" /?"),
+        Ensure(!InstalledApps.UninstallerGone("\"" + Path.Combine(Environment.SystemDirectory, "reg.exe") + "\" /?", null),
             "a working uninstaller was seen as missing");
 
         var backups = Path.Combine(Root, "entry-backups");
@@ -250,7 +250,7 @@ static partial class SelfTest
         // cleanup covers earlier failures.
         busy.Kill();
 
-        Ensure(found.Any(f => f.Item2 == HeavyApps.Finding.HighCpu), $"not flagged after {looks} busy looks");
+        Ensure(found.Any(f => f.Item2 == HeavyApps.Finding.Busy), $"not flagged after {looks} busy looks");
         return $"Apps showed it at {group!.Cpu:0.0}% of the processor ({Environment.ProcessorCount} logical cores); the notification check flagged it after {looks} busy looks";
     }
 

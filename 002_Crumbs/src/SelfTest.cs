@@ -253,7 +253,7 @@ internal static partial class SelfTest
                 Name = "test cache",
                 Paths = [cache],
                 EmptyInPlace = true,
-            });
+            }, false);
             // Emptying in place must keep the Cache folder itself but leave no entries in it,
             // including the "sub" folder.
             Ensure(emptied.Ok && Directory.Exists(cache) && !Directory.EnumerateFileSystemEntries(cache).Any(),
@@ -263,7 +263,7 @@ internal static partial class SelfTest
                 Name = "test log",
                 Paths = [log],
                 EmptyInPlace = false,
-            });
+            }, false);
             Ensure(deleted.Ok && !File.Exists(log), "the log file wasn't deleted");
             var recycled = actions.Remove(new CleanItem
             {
