@@ -8,9 +8,12 @@ public class StartupTests
     [Fact]
     public void ApprovedValueIsOffWhenItsFirstByteIsOdd()
     {
+        var when = new DateTime(2025, 1, 1);
+        byte[] off = StartupChanges.Approved(false, when);
         Assert.True(Startup.IsApproved(null));
-        Assert.True(Startup.IsApproved([2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0]));
-        Assert.False(Startup.IsApproved([3, 0, 0, 0, 1, 2, 3, 4, 5, 6, 7, 8]));
+        Assert.True(Startup.IsApproved(StartupChanges.Approved(true, when)));
+        Assert.False(Startup.IsApproved(off));
+        Assert.Equal(when.ToFileTimeUtc(), BitConverter.ToInt64(off, 4));
     }
 
     [Fact]
