@@ -48,6 +48,9 @@ public partial class SpacePage : UserControl
         Grid.SetColumnSpan(openButton, 9);
         openButton.Classes.Add("plain");
         openButton.Classes.Add("openRow");
+        openButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+        openButton.VerticalAlignment = VerticalAlignment.Stretch;
+        openButton.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         openButton.Bind(Button.CommandProperty, new Binding("Open"));
         openButton.Bind(InputElement.IsEnabledProperty, new Binding("CanOpen"));
         grid.Children.Add(openButton);
