@@ -222,6 +222,7 @@ public partial class UninstallerPage : UserControl
             Watermark = "Search apps",
             Width = 260,
             VerticalAlignment = VerticalAlignment.Stretch,
+            VerticalContentAlignment = VerticalAlignment.Center,
             Margin = new Thickness(16, 0, 0, 2),
             InnerLeftContent = searchIcon,
             [!TextBox.TextProperty] = new Binding("UninstallerSearch"),
