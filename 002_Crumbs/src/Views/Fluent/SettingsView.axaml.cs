@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Crumbs.ViewModels;
 using System;
 using System.ComponentModel;
@@ -62,6 +64,24 @@ public partial class SettingsView : UserControl
         if (e.PropertyName is "SettingsSection" or "ShowSettings")
         {
             GoToSection();
+        }
+        // A switch or choice the licence refused keeps what was clicked, as the binding only
+        // passes on a value that differs from the last one it read; once the click is done, each
+        // is read back from the model.
+        if (e.PropertyName == "ShowUnlock" && listening?.ShowUnlock == true)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                foreach (var c in this.GetVisualDescendants())
+                {
+                    (c switch
+                    {
+                        ToggleSwitch t => BindingOperations.GetBindingExpressionBase(t, ToggleSwitch.IsCheckedProperty),
+                        ComboBox b => BindingOperations.GetBindingExpressionBase(b, ComboBox.SelectedIndexProperty),
+                        _ => null,
+                    })?.UpdateTarget();
+                }
+            });
         }
     }
 
