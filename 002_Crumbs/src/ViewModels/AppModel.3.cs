@@ -137,6 +137,8 @@ public sealed partial class AppModel : ObservableObject
             ScanStage = "";
             replayingScore = false;
             Refresh();
+            // The Health page opened before the first scan had no battery to read a report for.
+            if (Page == Page.Health) LoadBatteryReport();
             if (withinBudget) History.RecordScan(Score, Result.DefaultCleanBytes, Result.Snapshot.DiskFree);
             ScanCompleted?.Invoke();
             if (afterScan is { } next) { afterScan = null; next(); }
