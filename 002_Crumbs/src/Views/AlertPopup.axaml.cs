@@ -301,7 +301,7 @@ public partial class AlertPopup : Window
 
     private void Place()
     {
-        if (closed || Screens.Primary is not { } screen) return;
+        if (closed || (Screens.Primary ?? Screens.ScreenFromWindow(this)) is not { } screen) return;
         var area = screen.WorkingArea;
         var scale = screen.Scaling;
 
