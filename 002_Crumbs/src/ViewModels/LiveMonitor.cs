@@ -24,7 +24,7 @@ public sealed class LiveMonitor : ObservableObject
         timer.Tick += (_, _) => Sample();
     }
 
-    public LiveStats Stats { get; private set; }
+    public LiveStats Stats { get; private set; } = new();
     public List<double> CpuHistory { get; private set; } = new();
     public List<double> MemoryHistory { get; private set; } = new();
     public List<int> PressureHistory { get; private set; } = new();

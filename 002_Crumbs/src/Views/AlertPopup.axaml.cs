@@ -354,8 +354,9 @@ public partial class AlertPopup : Window
         if (area.Bottom < bounds.Bottom) return Side.Bottom;
 
         var data = new APPBARDATA { cbSize = Marshal.SizeOf<APPBARDATA>() };
-        // When the call fails, the bottom edge is assumed.
-        if (SHAppBarMessage(5, ref data) == 0) return Side.Bottom;
+        // When the call fails, or there is no shell to ask, the bottom edge is assumed.
+        try { if (SHAppBarMessage(5, ref data) == 0) return Side.Bottom; }
+        catch (DllNotFoundException) { return Side.Bottom; }
         return data.uEdge switch
         {
             0 => Side.Left,

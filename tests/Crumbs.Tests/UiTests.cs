@@ -1,0 +1,118 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Crumbs.Core;
+using Crumbs.Notify;
+using Crumbs.Theme;
+using Crumbs.ViewModels;
+
+namespace Crumbs.Tests;
+
+/// <summary>The real App on the headless platform, in the demo with Pro: started once, on a UI thread of its own,
+/// with its data in a temp folder and Avalonia's binding errors caught.</summary>
+public sealed class UiSession : IDisposable, ILogSink
+{
+    public readonly string Data = Directory.CreateTempSubdirectory("crumbs-ui").FullName;
+    public readonly List<string> BindingErrors = [];
+    readonly string oldData = AppPaths.Data;
+    readonly CancellationTokenSource stop = new();
+    public ClassicDesktopStyleApplicationLifetime Lifetime { get; } = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+
+    public UiSession()
+    {
+        AppPaths.Data = Data;
+        Options.Parse(["--demo", "--pro"]);
+        var up = new TaskCompletionSource();
+        new Thread(() =>
+        {
+            try
+            {
+                var builder = Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+                Logger.Sink = this;
+                builder.SetupWithLifetime(Lifetime);
+                up.SetResult();
+            }
+            catch (Exception e) { up.SetException(e); return; }
+            Dispatcher.UIThread.MainLoop(stop.Token);
+        }) { IsBackground = true, Name = "UI" }.Start();
+        up.Task.GetAwaiter().GetResult();
+    }
+
+    public T Ui<T>(Func<T> f) => Dispatcher.UIThread.InvokeAsync(f).GetAwaiter().GetResult();
+    public void Ui(Action a) => Dispatcher.UIThread.InvokeAsync(a).GetAwaiter().GetResult();
+
+    /// <summary>Runs a step on the UI thread, then lets timers and demo tasks run and lays out every open window.</summary>
+    public void Step(Action a)
+    {
+        Ui(a);
+        Thread.Sleep(300);
+        Ui(() => { foreach (var w in Lifetime.Windows) w.UpdateLayout(); });
+    }
+
+    public string Errors => File.Exists(Path.Combine(Data, "errors.log")) ? File.ReadAllText(Path.Combine(Data, "errors.log")) : "";
+
+    bool ILogSink.IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+    void ILogSink.Log(LogEventLevel level, string area, object? source, string template) => Log(source, template, []);
+    void ILogSink.Log(LogEventLevel level, string area, object? source, string template, params object?[] values) => Log(source, template, values);
+    void Log(object? source, string template, object?[] values)
+    {
+        lock (BindingErrors) BindingErrors.Add($"{source}: {template} [{string.Join(", ", values)}]");
+    }
+
+    public void Dispose()
+    {
+        stop.Cancel();
+        Options.Parse([]);
+        AppPaths.Data = oldData;
+        Directory.Delete(Data, true);
+    }
+}
+
+/// <summary>Alone, after the rest: Avalonia is set up once per process, and the demo switches are global.</summary>
+[CollectionDefinition("UI", DisableParallelization = true)]
+public class UiCollection : ICollectionFixture<UiSession>;
+
+[Collection("UI")]
+public class UiTests(UiSession s)
+{
+    AppModel M => App.Model;
+
+    [Fact]
+    public void EveryPageAndDialogOpensWithoutErrors()
+    {
+        // The demo scan comes first, so the pages show its results.
+        for (var i = 0; i < 100 && !s.Ui(() => M.HasScanned && !M.Scanning); i++) Thread.Sleep(100);
+
+        foreach (var density in new[] { Density.Simple, Density.Detailed })
+            foreach (var page in Pages.All)
+                s.Step(() => { M.Density = density; M.GoCommand.Execute(page); });
+        s.Step(() => M.ShowSettings = true);
+        s.Step(() => M.ShowSettings = false);
+        s.Step(() => M.ShowSetup = true);
+        s.Step(() =>
+        {
+            var setup = s.Lifetime.Windows[0].GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single();
+            while (!setup.IsLast) setup.Show(setup.Step + 1);
+        });
+        s.Step(() => M.ShowSetup = false);
+        s.Step(() => M.ShowUnlock = true);
+        s.Step(() => M.ShowUnlock = false);
+        foreach (var kind in Enum.GetValues<InspectorKind>().Skip(1)) s.Step(() => M.Inspector = kind);
+        s.Step(() => M.Inspector = InspectorKind.None);
+        s.Step(M.FixAll);
+        s.Step(() => M.PreviewResult(new CleanReport { Freed = 5_609_881_600, ItemCount = 12, ClosedApps = ["Google Chrome"] }));
+        s.Step(M.DismissCleanResult);
+        s.Step(() => Popups.Show(new Alert(NoticeKind.RecycleBinBig, "The Recycle Bin holds 6.4 GB", "Empty it from Cleanup.", DateTime.Now)));
+        Assert.True(s.Ui(() => Popups.Showing), s.Errors + string.Join("\n", s.BindingErrors));
+        s.Step(() => Popups.Current!.Close());
+        var panel = s.Ui(() => new TrayPanel { DataContext = M });
+        s.Step(panel.Show);
+        s.Step(panel.Close);
+
+        Assert.Equal("", s.Errors);
+        Assert.Empty(s.BindingErrors);
+    }
+}
