@@ -100,13 +100,20 @@ public class UiTests(UiSession s)
         s.Step(() => M.ShowSetup = false);
         s.Step(() => M.ShowUnlock = true);
         s.Step(() => M.ShowUnlock = false);
+        // Without Pro, the sheet offers the key: a licensed action opens it in that model's own window.
+        var free = s.Ui(() => Model(pro: false));
+        var shell = s.Ui(() => new Views.Shell { DataContext = free });
+        s.Step(shell.Show);
+        s.Step(() => free.UpgradeAllCommand.Execute(null));
+        Assert.True(s.Ui(() => shell.GetVisualDescendants().OfType<Views.UnlockPanel>().Any(u => u.IsEffectivelyVisible)));
+        s.Step(shell.Close);
         foreach (var kind in Enum.GetValues<InspectorKind>().Skip(1)) s.Step(() => M.Inspector = kind);
         s.Step(() => M.Inspector = InspectorKind.None);
         s.Step(M.FixAll);
         s.Step(() => M.PreviewResult(new CleanReport { Freed = 5_609_881_600, ItemCount = 12, ClosedApps = ["Google Chrome"] }));
         s.Step(M.DismissCleanResult);
         s.Step(() => Popups.Show(new Alert(NoticeKind.RecycleBinBig, "The Recycle Bin holds 6.4 GB", "Empty it from Cleanup.", DateTime.Now)));
-        Assert.True(s.Ui(() => Popups.Showing), s.Errors + string.Join("\n", s.BindingErrors));
+        Assert.True(s.Ui(() => Popups.Showing));
         s.Step(() => Popups.Current!.Close());
         var panel = s.Ui(() => new TrayPanel { DataContext = M });
         s.Step(panel.Show);
@@ -114,5 +121,48 @@ public class UiTests(UiSession s)
 
         Assert.Equal("", s.Errors);
         Assert.Empty(s.BindingErrors);
+    }
+
+    /// <summary>The demo changes nothing and says so, each kind of action in its own words. An action that needs
+    /// the licence asks for it first, so only Pro hears the answer; the rest answer either way.</summary>
+    [Fact]
+    public void DemoActionsAnswerWithoutDoingAnything()
+    {
+        var zoom = new ProcessGroup { Name = "Zoom" };
+        (string Answer, bool Licensed, Action<AppModel> Act)[] actions =
+        [
+            ("cleaned", false, m => m.FixAll()),
+            ("changed", false, m => m.RemoveStartup([])),
+            ("closed", false, m => m.Quit(zoom)),
+            ("moved", false, m => m.RecycleTidy(Demo.Tidy()[0])),
+            ("cleared", false, m => m.ClearPrivacy(Demo.Privacy()[0], [PrivacyKind.Cache])),
+            ("changed", true, m => m.FlushDnsCommand.Execute(null)),
+            ("closed", true, m => m.ForceQuit(zoom)),
+            ("moved", true, m => m.RemoveLeftoversCommand.Execute(null)),
+            ("uninstalled", true, m => m.UninstallOne(Demo.InstalledApps()[0])),
+            ("installed", true, m => m.UpgradeAllCommand.Execute(null)),
+        ];
+        foreach (var pro in new[] { true, false })
+            s.Ui(() =>
+            {
+                var m = Model(pro);
+                foreach (var (answer, licensed, act) in actions)
+                {
+                    m.Toast = null;
+                    m.ShowUnlock = false;
+                    act(m);
+                    var asked = licensed && !pro;
+                    Assert.Equal(asked ? null : $"Demo mode: nothing is {answer}.", m.Toast);
+                    Assert.Equal(asked, m.ShowUnlock);
+                }
+            });
+    }
+
+    /// <summary>A model of its own on the demo, with or without Pro (which the session has on).</summary>
+    static AppModel Model(bool pro)
+    {
+        Demo.Pro = pro;
+        try { return new AppModel(new DemoBackend(), new DemoActions()); }
+        finally { Demo.Pro = true; }
     }
 }
