@@ -59,7 +59,9 @@ public sealed class UiSession : IDisposable, ILogSink
     void ILogSink.Log(LogEventLevel level, string area, object? source, string template, params object?[] values) => Log(source, template, values);
     void Log(object? source, string template, object?[] values)
     {
-        lock (BindingErrors) BindingErrors.Add($"{source}: {template} [{string.Join(", ", values)}]");
+        var i = 0;
+        var text = System.Text.RegularExpressions.Regex.Replace(template, @"\{\w+\}", _ => $"{(i < values.Length ? values[i++] : "")}");
+        lock (BindingErrors) BindingErrors.Add($"{source?.GetType().Name}: {text}");
     }
 
     public void Dispose()
@@ -79,6 +81,7 @@ public class UiCollection : ICollectionFixture<UiSession>;
 public class UiTests(UiSession s)
 {
     AppModel M => App.Model;
+    Window Shell => s.Lifetime.Windows.OfType<Views.Shell>().First();
 
     [Fact]
     public void EveryPageAndDialogOpensWithoutErrors()
@@ -90,11 +93,12 @@ public class UiTests(UiSession s)
             foreach (var page in Pages.All)
                 s.Step(() => { M.Density = density; M.GoCommand.Execute(page); });
         s.Step(() => M.ShowSettings = true);
+        s.Step(() => { foreach (var e in Shell.GetVisualDescendants().OfType<FluentAvalonia.UI.Controls.FASettingsExpander>()) e.IsExpanded = true; });
         s.Step(() => M.ShowSettings = false);
         s.Step(() => M.ShowSetup = true);
         s.Step(() =>
         {
-            var setup = s.Lifetime.Windows[0].GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single();
+            var setup = Shell.GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single();
             while (!setup.IsLast) setup.Show(setup.Step + 1);
         });
         s.Step(() => M.ShowSetup = false);
@@ -119,8 +123,8 @@ public class UiTests(UiSession s)
         s.Step(panel.Show);
         s.Step(panel.Close);
 
-        Assert.Equal("", s.Errors);
-        Assert.Empty(s.BindingErrors);
+        Assert.True(s.Errors == "", s.Errors);
+        Assert.True(s.BindingErrors.Count == 0, string.Join("\n", s.BindingErrors));
     }
 
     /// <summary>The demo changes nothing and says so, each kind of action in its own words. An action that needs
