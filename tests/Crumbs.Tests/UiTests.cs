@@ -96,11 +96,8 @@ public class UiTests(UiSession s)
         s.Step(() => { foreach (var e in Shell.GetVisualDescendants().OfType<FluentAvalonia.UI.Controls.FASettingsExpander>()) e.IsExpanded = true; });
         s.Step(() => M.ShowSettings = false);
         s.Step(() => M.ShowSetup = true);
-        s.Step(() =>
-        {
-            var setup = Shell.GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single();
-            while (!setup.IsLast) setup.Show(setup.Step + 1);
-        });
+        var setup = s.Ui(() => Shell.GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single());
+        while (!s.Ui(() => setup.IsLast)) s.Step(() => setup.Show(setup.Step + 1));
         s.Step(() => M.ShowSetup = false);
         s.Step(() => M.ShowUnlock = true);
         s.Step(() => M.ShowUnlock = false);
