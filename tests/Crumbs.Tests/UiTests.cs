@@ -101,6 +101,13 @@ public class UiTests(UiSession s)
         s.Step(() => M.ShowSetup = false);
         s.Step(() => M.ShowUnlock = true);
         s.Step(() => M.ShowUnlock = false);
+        // The two questions a real clean or uninstall asks (the demo skips them), each answered by closing it.
+        foreach (var ask in new Action[] { () => M.ConfirmEmptyBin = true, () => M.CloseAppsQuestion = "Close Zoom?" })
+        {
+            s.Step(ask);
+            s.Step(() => Shell.GetVisualDescendants().OfType<FluentAvalonia.UI.Controls.FAContentDialog>().Last().Hide());
+        }
+        Assert.True(s.Ui(() => !M.ConfirmEmptyBin && M.CloseAppsQuestion == null));
         // Without Pro, the sheet offers the key: a licensed action opens it in that model's own window.
         var free = s.Ui(() => Model(pro: false));
         var shell = s.Ui(() => new Views.Shell { DataContext = free });
