@@ -120,9 +120,11 @@ public class UiTests(UiSession s)
         s.Step(M.FixAll);
         s.Step(() => M.PreviewResult(new CleanReport { Freed = 5_609_881_600, ItemCount = 12, ClosedApps = ["Google Chrome"] }));
         s.Step(M.DismissCleanResult);
-        s.Step(() => Popups.Show(new Alert(NoticeKind.RecycleBinBig, "The Recycle Bin holds 6.4 GB", "Empty it from Cleanup.", DateTime.Now)));
-        Assert.True(s.Ui(() => Popups.Showing));
-        s.Step(() => Popups.Current!.Close());
+        // An alert comes up on its own, and its Open button brings its page forward.
+        var alert = new Alert(NoticeKind.RecycleBinBig, "The Recycle Bin holds 6.4 GB", "Empty it from Cleanup.", DateTime.Now);
+        s.Step(() => Popups.Show(alert));
+        s.Step(() => Popups.Current!.GetVisualDescendants().OfType<Button>().First(b => b.Content is "Open").RaiseEvent(new(Button.ClickEvent)));
+        Assert.Equal(alert.Opens, s.Ui(() => M.Page));
         var panel = s.Ui(() => new TrayPanel { DataContext = M });
         s.Step(panel.Show);
         s.Step(panel.Close);
