@@ -93,9 +93,9 @@ public partial class AlertPopup : Window
 
     public void Present()
     {
-        // Zero when there is no platform handle; every Win32 path then falls back to Avalonia
-        // properties or skips.
-        hwnd = TryGetPlatformHandle()?.Handle ?? 0;
+        // Zero when there is no Win32 window handle (an X11 window's is no HWND); every Win32 path
+        // then falls back to Avalonia properties or skips.
+        hwnd = TryGetPlatformHandle() is { HandleDescriptor: "HWND" } h ? h.Handle : 0;
         KeepFromActivating();
         // Alpha goes to zero before Show so the first frame is never drawn opaque. It is false
         // under reduced motion or when alpha is refused, and the card then appears at once without
