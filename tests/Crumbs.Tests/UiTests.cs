@@ -117,6 +117,7 @@ public class UiTests(UiSession s)
         s.Step(shell.Close);
         foreach (var kind in Enum.GetValues<InspectorKind>().Skip(1)) s.Step(() => M.Inspector = kind);
         s.Step(() => M.Inspector = InspectorKind.None);
+        // Fix All in the demo only answers (a toast); the clean's result card is shown as the snapshot tool shows it.
         s.Step(M.FixAll);
         s.Step(() => M.PreviewResult(new CleanReport { Freed = 5_609_881_600, ItemCount = 12, ClosedApps = ["Google Chrome"] }));
         s.Step(M.DismissCleanResult);
