@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Threading;
 using Crumbs.Core;
 using Crumbs.ViewModels;
@@ -16,6 +17,9 @@ public sealed class WatcherTests : IDisposable
     {
         Directory.Delete(AppPaths.Data, true);
         AppPaths.Data = old;
+        // Avalonia keeps the UI dispatcher of the first thread that asks for one; this one lets it go, so
+        // the headless UI session can take its own.
+        typeof(Dispatcher).GetMethod("ResetForUnitTests", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null);
     }
 
     /// <summary>Scans and runs the UI thread's work until the watcher has looked at the result.</summary>
@@ -42,6 +46,8 @@ public sealed class WatcherTests : IDisposable
         ScanAndWatch(model, () => log.KnownStartup.Count > 0);
         Assert.Contains("RecycleBinBig", log.Standing);
         Assert.DoesNotContain("DiskAlmostFull", log.Standing);
+        // The demo's health has app updates, and the first look counts them all as news.
+        Assert.True(log.LastShown.ContainsKey(NoticeKind.UpdatesAvailable));
         // The first startup items seen are only remembered.
         Assert.Equal(model.Result.Startup.Count, log.KnownStartup.Count);
         Assert.False(log.LastShown.ContainsKey(NoticeKind.NewStartupItem));
