@@ -12,8 +12,8 @@ internal static class Cli
     public static void Attach()
     {
         // AttachConsole(-1) attaches to the parent process's console. It is skipped when output is
-        // redirected, so pipes and files keep the original handle.
-        if (!Console.IsOutputRedirected && AttachConsole(-1))
+        // redirected, so pipes and files keep the original handle, and off Windows, where the console is already there.
+        if (OperatingSystem.IsWindows() && !Console.IsOutputRedirected && AttachConsole(-1))
         {
             // Rebinds Console.Out to the newly attached console. AutoFlush makes each line appear
             // at once.

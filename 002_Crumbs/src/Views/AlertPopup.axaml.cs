@@ -93,9 +93,9 @@ public partial class AlertPopup : Window
 
     public void Present()
     {
-        // Zero when there is no platform handle; every Win32 path then falls back to Avalonia
-        // properties or skips.
-        hwnd = TryGetPlatformHandle()?.Handle ?? 0;
+        // Zero when there is no Win32 handle (none off Windows); every Win32 path then falls back to
+        // Avalonia properties or skips.
+        hwnd = OperatingSystem.IsWindows() ? TryGetPlatformHandle()?.Handle ?? 0 : 0;
         KeepFromActivating();
         // Alpha goes to zero before Show so the first frame is never drawn opaque. It is false
         // under reduced motion or when alpha is refused, and the card then appears at once without
@@ -354,8 +354,8 @@ public partial class AlertPopup : Window
         if (area.Bottom < bounds.Bottom) return Side.Bottom;
 
         var data = new APPBARDATA { cbSize = Marshal.SizeOf<APPBARDATA>() };
-        // When the call fails, the bottom edge is assumed.
-        if (SHAppBarMessage(5, ref data) == 0) return Side.Bottom;
+        // When the call fails, or there is no shell to ask (off Windows), the bottom edge is assumed.
+        if (!OperatingSystem.IsWindows() || SHAppBarMessage(5, ref data) == 0) return Side.Bottom;
         return data.uEdge switch
         {
             0 => Side.Left,

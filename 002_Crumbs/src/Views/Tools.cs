@@ -309,6 +309,8 @@ public static class Tools
     /// </summary>
     private static void ScreenCapture(Window w, string path, bool layered = false)
     {
+        // Off Windows there is no GDI screen to copy from: the window draws itself instead.
+        if (!OperatingSystem.IsWindows()) { Save(w, path); return; }
         // A window without a platform handle yet gets no picture; the early returns come before
         // any handle is taken.
         if (w.TryGetPlatformHandle()?.Handle is not { } hwnd) return;
