@@ -359,7 +359,7 @@ public static class Tools
         using var bitmap = new RenderTargetBitmap(
             new PixelSize((int)(content.Bounds.Width * 2), (int)(content.Bounds.Height * 2)),
             new Vector(192, 192));
-        bitmap.Render(content);
+        bitmap.Render(w);
         bitmap.Save(path);
     }
 
