@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Styling;
 using Crumbs.Core;
 using Crumbs.Platform;
+using Crumbs.Views;
 
 namespace Crumbs.Tests;
 
@@ -87,6 +88,16 @@ public class CliTests
         Assert.Null(Options.Theme);
         Assert.False(Options.Background);
         Assert.Equal("--bench", Options.Page);
+        Options.Parse([]);
+    }
+
+    [Fact]
+    public void SnapshotTakesOnlyWhatIsListedAndBenchReportsTheUpperMedian()
+    {
+        Options.Parse(["--only", "tray,overview-gauge"]);
+        Assert.True(Tools.Wanted("overview-gauge", extra: true)); // an extra, when asked for by name
+        Assert.False(Tools.Wanted("overview"));
+        Assert.Equal(3, Tools.Median([4, 1, 3, 2]));
         Options.Parse([]);
     }
 }
