@@ -309,6 +309,8 @@ public static class Tools
     /// </summary>
     private static void ScreenCapture(Window w, string path, bool layered = false)
     {
+        // Off Windows there is no GDI screen to copy from: the window draws itself instead.
+        if (!OperatingSystem.IsWindows()) { Save(w, path); return; }
         // A window without a platform handle yet gets no picture; the early returns come before
         // any handle is taken.
         if (w.TryGetPlatformHandle()?.Handle is not { } hwnd) return;
@@ -357,7 +359,7 @@ public static class Tools
         using var bitmap = new RenderTargetBitmap(
             new PixelSize((int)(content.Bounds.Width * 2), (int)(content.Bounds.Height * 2)),
             new Vector(192, 192));
-        bitmap.Render(content);
+        bitmap.Render(w);
         bitmap.Save(path);
     }
 
