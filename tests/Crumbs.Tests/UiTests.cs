@@ -89,9 +89,14 @@ public class UiTests(UiSession s)
         // The demo scan comes first, so the pages show its results.
         for (var i = 0; i < 100 && !s.Ui(() => M.HasScanned && !M.Scanning); i++) Thread.Sleep(100);
 
-        foreach (var density in new[] { Density.Simple, Density.Detailed })
-            foreach (var page in Pages.All)
-                s.Step(() => { M.Density = density; M.GoCommand.Execute(page); });
+        // Both themes, each under another look, as Settings switches them: the window is rebuilt each time.
+        foreach (var (theme, look) in new[] { (2, Style.Fluent), (1, Style.Warm) })
+        {
+            s.Step(() => { M.ThemeIndex = theme; M.SetStyleCommand.Execute(look); });
+            foreach (var density in new[] { Density.Simple, Density.Detailed })
+                foreach (var page in Pages.All)
+                    s.Step(() => { M.Density = density; M.GoCommand.Execute(page); });
+        }
         s.Step(() => M.ShowSettings = true);
         s.Step(() => { foreach (var e in Shell.GetVisualDescendants().OfType<FluentAvalonia.UI.Controls.FASettingsExpander>()) e.IsExpanded = true; });
         s.Step(() => M.ShowSettings = false);
