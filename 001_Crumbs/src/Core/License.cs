@@ -194,10 +194,11 @@ public static class License
     }
 
     /// <summary>
-    /// Asks the server about the licence at most once a week (the time of the last answer is kept in
-    /// license-checked). False only when the server answers that it no longer stands: it refused, or
-    /// the key is unknown or refunded. An unreachable server keeps the licence, since everything works
-    /// offline once a token exists.
+    /// Asks the server about the licence at most once a week (the time of the last answer that kept
+    /// it is kept in license-checked, so a dropped licence is asked about again on the next start).
+    /// False only when the server answers that it no longer stands: it refused, or the key is unknown
+    /// or refunded. An unreachable server keeps the licence, since everything works offline once a
+    /// token exists.
     /// </summary>
     public static async Task<bool> StillValid(Token token, string version)
     {
@@ -209,13 +210,15 @@ public static class License
         {
             return true;
         }
+        if (status is null or "unknown_key" or "refunded")
+            return false;
         try
         {
             Directory.CreateDirectory(AppPaths.Data);
             File.WriteAllText(CheckedPath, DateTime.Now.ToString("O"));
         }
         catch (IOException) { }
-        return status is not (null or "unknown_key" or "refunded");
+        return true;
     }
 
     public static async Task<bool> Remove(Token token)
