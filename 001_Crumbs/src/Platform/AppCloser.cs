@@ -9,16 +9,16 @@ namespace Crumbs.Platform;
 // top-level windows, the message the X button posts, which gives the app its own save path.
 // Then remember which apps were open and which of them were browsers, so they can be brought back.
 static class AppCloser {
-  private delegate bool EnumProc(IntPtr hwnd, IntPtr lParam);
+  internal delegate bool EnumProc(IntPtr hwnd, IntPtr lParam);
 
   [DllImport("user32.dll", EntryPoint = "EnumWindows")]
-  private static extern bool EnumWindows(EnumProc callback, IntPtr lParam);
+  internal static extern bool EnumWindows(EnumProc callback, IntPtr lParam);
 
   [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-  private static extern bool IsWindowVisible(IntPtr hwnd);
+  internal static extern bool IsWindowVisible(IntPtr hwnd);
 
   [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-  private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
+  internal static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
 
   [DllImport("user32.dll", EntryPoint = "PostMessage")]
   private static extern bool PostMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);

@@ -124,10 +124,11 @@ internal static unsafe class Native
     public static HashSet<int> ProcessesWithWindows()
     {
         var pids = new HashSet<int>();
-        EnumWindows((window, _) =>
+        // The window calls AppCloser declares for closing apps; only the title length is asked here.
+        AppCloser.EnumWindows((window, _) =>
         {
-            if (IsWindowVisible(window) && GetWindowTextLength(window) > 0
-                && GetWindowThreadProcessId(window, out uint pid) != 0)
+            if (AppCloser.IsWindowVisible(window) && GetWindowTextLength(window) > 0
+                && AppCloser.GetWindowThreadProcessId(window, out uint pid) != 0)
             {
                 pids.Add((int)pid);
             }
@@ -245,19 +246,8 @@ internal static unsafe class Native
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX status);
 
-    private delegate bool EnumWindowsProc(nint window, nint param);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumWindows(EnumWindowsProc callback, nint param);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(nint window);
-
     [DllImport("user32.dll", EntryPoint = "GetWindowTextLengthW")]
     private static extern int GetWindowTextLength(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint window, out uint pid);
 
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern SafeFileHandle CreateFile(string path, uint access, uint share, nint security, uint disposition, uint flags, nint template);
