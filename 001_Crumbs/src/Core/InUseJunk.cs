@@ -1,7 +1,7 @@
 namespace Crumbs.Core;
 
 /// <summary>A running app and the junk it's accumulating.</summary>
-public sealed record OwnerApp(string Name, string ProcessName, string ExePath = "");
+public sealed record OwnerApp(string Name, string ProcessName, string? ExePath = null);
 
 /// <summary>
 /// In-use junk tied to a specific running app — emptied once that app is quit.
