@@ -3,7 +3,7 @@ namespace Crumbs.Core;
 /// <summary>What closing apps did: who closed, who refused, and what to reopen after.</summary>
 public sealed record CloseOutcome(List<string> Closed, List<OwnerApp> Refused, List<ReopenTarget> Reopen);
 
-/// <summary>An app to start again after cleaning; Shortcut when it is started through its shortcut.</summary>
+/// <summary>An app to start again after cleaning; AppCloser sets Shortcut for a browser.</summary>
 public sealed record ReopenTarget(string ExePath, bool Shortcut);
 
 /// <summary>What a removal freed and recycled, and whether it all went.</summary>
