@@ -178,7 +178,7 @@ public sealed class Watcher(AppModel model)
 
         await Removed();
 
-        // The licence is asked after once a day.
+        // The licence is looked at once a day; StillValid asks the server at most once a week.
         if (now - licenseChecked > TimeSpan.FromDays(1))
         {
             licenseChecked = now;
