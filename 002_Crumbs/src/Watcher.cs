@@ -35,8 +35,8 @@ public sealed class Watcher(AppModel model)
 
     public void Start()
     {
-        // A scan may land off the UI thread, so what it found is looked at there.
-        model.ScanCompleted += () => Dispatcher.UIThread.Post(Scanned);
+        // Both land on the UI thread (Apply and LoadHealth post them there).
+        model.ScanCompleted += Scanned;
         model.HealthChecked += Health;
         timer.Tick += async (_, _) => await Tick();
         timer.Start();
