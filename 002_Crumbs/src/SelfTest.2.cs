@@ -141,19 +141,13 @@ internal static partial class SelfTest
         internal static List<StartupEntry> Entries() => Platform.Startup.Scan().Select(i => new StartupEntry(i)).ToList();
     }
 
-    /// <summary>
-    /// Writes the StartupApproved value Task Manager keeps for a Run entry: 2 for on, 3 for off,
-    /// then the time it was turned off as a FILETIME.
-    /// </summary>
+    /// <summary>Writes the StartupApproved value Task Manager keeps for a Run entry, as StartupChanges does.</summary>
     private static bool SetRunApproved(string runKey, string name, bool on)
     {
         var hive = runKey.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
         using var approved = hive.CreateSubKey(ApprovedRunKey);
         if (approved is null) return false;
-        var value = new byte[12];
-        value[0] = on ? (byte)2 : (byte)3;
-        if (!on) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(value, 4);
-        approved.SetValue(name, value, RegistryValueKind.Binary);
+        approved.SetValue(name, StartupChanges.Approved(on, DateTime.Now), RegistryValueKind.Binary);
         return true;
     }
 
