@@ -130,7 +130,7 @@ internal static partial class SelfTest
     private sealed class StartupEntry(StartupItem item)
     {
         public StartupItem Item { get; } = item;
-        public string? Id => Item.RegistryKey;
+        public string Id => Item.Label;
         public StartupState State => Item.TargetMissing ? StartupState.Missing : Item.Enabled ? StartupState.On : StartupState.Off;
         /// <summary>Set once Remove took the entry out, so it can be put back.</summary>
         public List<StartupBackup>? Backups { get; set; }
