@@ -29,7 +29,6 @@ public sealed class Watcher(AppModel model)
     private DateTime? cleanStarted;
     private List<InstalledApp>? apps;
     private HashSet<string>? updates;
-    private HashSet<string> trashDrives = new(StringComparer.OrdinalIgnoreCase);
 
     private Settings Settings => model.Settings;
 
@@ -157,7 +156,8 @@ public sealed class Watcher(AppModel model)
             }
         }
 
-        // Trash on an external drive: each drive stands on its own until it is emptied or gone.
+        // Trash on an external drive: each drive stands on its own until it is emptied or gone. The
+        // drives standing are the log's, so one shown before a restart is cleared too.
         if (Wanted(NoticeKind.DriveHasTrash))
         {
             var limit = Settings.Notices.Threshold(NoticeKind.DriveHasTrash);
@@ -171,9 +171,10 @@ public sealed class Watcher(AppModel model)
             foreach (var (drive, bytes) in full)
                 model.Notify(NoticeKind.DriveHasTrash, $"Drive {drive} has {Fmt.Bytes(bytes)} in its Recycle Bin",
                     "Files deleted from it wait there until the Recycle Bin is emptied.", drive);
-            var over = full.Select(f => f.Drive).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var gone in trashDrives.Except(over)) model.NoticeCleared(NoticeKind.DriveHasTrash, gone);
-            trashDrives = over;
+            var prefix = $"{NoticeKind.DriveHasTrash}:";
+            foreach (var gone in model.NoticeLog.Standing.Where(k => k.StartsWith(prefix)).Select(k => k[prefix.Length..])
+                         .Except(full.Select(f => f.Drive), StringComparer.OrdinalIgnoreCase).ToList())
+                model.NoticeCleared(NoticeKind.DriveHasTrash, gone);
         }
 
         await Removed();
