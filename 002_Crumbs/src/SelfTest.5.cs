@@ -272,7 +272,7 @@ internal static partial class SelfTest
         // Each call rescans, so every check reads the state after the last change rather than a
         // stale item. If the entry isn't found, the null-forgiving result fails on its first
         // property access.
-        StartupItem Entry() => Crumbs.Platform.Startup.Scan().Find(i => i.RegistryKey == name)!;
+        StartupItem Entry() => Crumbs.Platform.Startup.Scan().Find(i => i.Label == name)!;
 
         StartupItem item = Entry();
         Ensure(item.TargetMissing && item.Enabled && item.IsUserScope,
@@ -280,7 +280,7 @@ internal static partial class SelfTest
         Ensure(StartupChanges.SetEnabled(item, false) && !Entry().Enabled, "turning it off didn't stick");
         Ensure(StartupChanges.SetEnabled(Entry(), true) && Entry().Enabled, "turning it back on didn't stick");
         StartupOutcome removed = StartupChanges.Remove([Entry()], false);
-        Ensure(removed.Removed == 1 && Crumbs.Platform.Startup.Scan().All(i => i.RegistryKey != name),
+        Ensure(removed.Removed == 1 && Crumbs.Platform.Startup.Scan().All(i => i.Label != name),
             "removing the broken entry didn't work");
         // The command text is checked too, so a restored value with a different command fails.
         Ensure(StartupChanges.Restore(removed.Backups) == 1 && Entry().Command?.Contains("SelfTestHelper.exe") == true,
