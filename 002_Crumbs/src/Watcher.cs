@@ -143,9 +143,10 @@ public sealed class Watcher(AppModel model)
         }
 
         // The weekly summary, on Monday from the morning on. It is stamped only once shown, so a
-        // day already at its limit tries again at the next round.
+        // day already at its limit tries again at the next round; the boot log is read only for a
+        // round the log would let it show in.
         if (now.DayOfWeek == DayOfWeek.Monday && now.Hour >= 8 && Due(Settings.LastWeeklySummary, 6)
-            && Wanted(NoticeKind.WeeklySummary))
+            && model.NoticeLog.MayShow(NoticeKind.WeeklySummary, Settings.Notices, now, null, model.IsLicensed))
         {
             var startup = await Task.Run(() => StartupSpeed.Read(90));
             var (title, message) = model.WeeklySummaryText(startup);
