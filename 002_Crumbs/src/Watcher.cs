@@ -29,14 +29,13 @@ public sealed class Watcher(AppModel model)
     private DateTime? cleanStarted;
     private List<InstalledApp>? apps;
     private HashSet<string>? updates;
-    private HashSet<string> trashDrives = new(StringComparer.OrdinalIgnoreCase);
 
     private Settings Settings => model.Settings;
 
     public void Start()
     {
-        // A scan may land off the UI thread, so what it found is looked at there.
-        model.ScanCompleted += () => Dispatcher.UIThread.Post(Scanned);
+        // Both land on the UI thread (Apply and LoadHealth post them there).
+        model.ScanCompleted += Scanned;
         model.HealthChecked += Health;
         timer.Tick += async (_, _) => await Tick();
         timer.Start();
@@ -144,9 +143,10 @@ public sealed class Watcher(AppModel model)
         }
 
         // The weekly summary, on Monday from the morning on. It is stamped only once shown, so a
-        // day already at its limit tries again at the next round.
+        // day already at its limit tries again at the next round; the boot log is read only for a
+        // round the log would let it show in.
         if (now.DayOfWeek == DayOfWeek.Monday && now.Hour >= 8 && Due(Settings.LastWeeklySummary, 6)
-            && Wanted(NoticeKind.WeeklySummary))
+            && model.NoticeLog.MayShow(NoticeKind.WeeklySummary, Settings.Notices, now, null, model.IsLicensed))
         {
             var startup = await Task.Run(() => StartupSpeed.Read(90));
             var (title, message) = model.WeeklySummaryText(startup);
@@ -157,7 +157,8 @@ public sealed class Watcher(AppModel model)
             }
         }
 
-        // Trash on an external drive: each drive stands on its own until it is emptied or gone.
+        // Trash on an external drive: each drive stands on its own until it is emptied or gone. The
+        // drives standing are the log's, so one shown before a restart is cleared too.
         if (Wanted(NoticeKind.DriveHasTrash))
         {
             var limit = Settings.Notices.Threshold(NoticeKind.DriveHasTrash);
@@ -171,9 +172,10 @@ public sealed class Watcher(AppModel model)
             foreach (var (drive, bytes) in full)
                 model.Notify(NoticeKind.DriveHasTrash, $"Drive {drive} has {Fmt.Bytes(bytes)} in its Recycle Bin",
                     "Files deleted from it wait there until the Recycle Bin is emptied.", drive);
-            var over = full.Select(f => f.Drive).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var gone in trashDrives.Except(over)) model.NoticeCleared(NoticeKind.DriveHasTrash, gone);
-            trashDrives = over;
+            var prefix = $"{NoticeKind.DriveHasTrash}:";
+            foreach (var gone in model.NoticeLog.Standing.Where(k => k.StartsWith(prefix)).Select(k => k[prefix.Length..])
+                         .Except(full.Select(f => f.Drive), StringComparer.OrdinalIgnoreCase).ToList())
+                model.NoticeCleared(NoticeKind.DriveHasTrash, gone);
         }
 
         await Removed();
