@@ -71,14 +71,16 @@ static class Folders {
 	public static IReadOnlyList<string> Forbidden => forbidden.Value;
 
 	/// <summary>
-	/// This is a purely textual, case-insensitive test, so paths must already be full and use
-	/// backslashes. The separator check keeps C:\Program Files (x86) from counting as under
-	/// C:\Program Files.
+	/// This is a purely textual, case-insensitive test, so paths must already be full. They divide
+	/// at backslashes and, off Windows, at this system's own separator too, where an empty root (a
+	/// folder this system lacks) holds nothing. The separator check keeps C:\Program Files (x86)
+	/// from counting as under C:\Program Files.
 	/// </summary>
 	public static bool IsUnder (string path, string root) {
-		var p = path.TrimEnd ('\\');
-		var r = root.TrimEnd ('\\');
-		return p.Equals (r, StringComparison.OrdinalIgnoreCase) || p.StartsWith (r + "\\", StringComparison.OrdinalIgnoreCase);
+		var p = path.TrimEnd ('\\', Path.DirectorySeparatorChar);
+		var r = root.TrimEnd ('\\', Path.DirectorySeparatorChar);
+		return p.Equals (r, StringComparison.OrdinalIgnoreCase) || p.StartsWith (r + "\\", StringComparison.OrdinalIgnoreCase)
+			|| r.Length > 0 && p.StartsWith (r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 	}
 
 	/// <summary>

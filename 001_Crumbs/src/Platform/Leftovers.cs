@@ -36,19 +36,19 @@ internal static class Leftovers
         if (names.Overlaps(taken)) return [];
         var used = others.SelectMany(o => FoldersOf(o, places)).ToList();
         bool Mine(string name) => names.Contains(AppMatch.Key(name));
-        bool Free(string dir) => !IsBroad(dir, places, true) && !Under(dir, places.Windows)
-            && !used.Any(u => Under(u, dir) || Under(dir, u));
+        bool Free(string dir) => !IsBroad(dir, places, true) && !Folders.IsUnder(dir, places.Windows)
+            && !used.Any(u => Folders.IsUnder(u, dir) || Folders.IsUnder(dir, u));
 
         var found = new List<Leftover>();
         void Add(string path, LeftoverKind kind, string reason)
         {
-            if (found.Any(f => !f.IsRegistry && Under(path, f.Path))) return;
+            if (found.Any(f => !f.IsRegistry && Folders.IsUnder(path, f.Path))) return;
             found.Add(new Leftover
             {
                 Path = path, Kind = kind, Reason = reason,
                 Bytes = kind == LeftoverKind.RegistryKey ? RegistryBytes(path) : Size(path),
                 // Outside the profile, Windows asks for an administrator.
-                NeedsAdmin = kind != LeftoverKind.RegistryKey && !Under(path, places.Profile),
+                NeedsAdmin = kind != LeftoverKind.RegistryKey && !Folders.IsUnder(path, places.Profile),
             });
         }
         void AddFolder(string dir, string reason)
@@ -91,7 +91,7 @@ internal static class Leftovers
             bool broken = CommandLine.IsMissing(target, CommandLine.Exists);
             // Into its install folder, or named after it and pointing nowhere; a working shortcut
             // to anything else is someone else's.
-            if (!(install is not null && Under(target, install) || broken && Mine(Path.GetFileNameWithoutExtension(lnk)))) return;
+            if (!(install is not null && Folders.IsUnder(target, install) || broken && Mine(Path.GetFileNameWithoutExtension(lnk)))) return;
             string where = desktop ? "Desktop" : "Start menu";
             Add(lnk, broken ? LeftoverKind.BrokenShortcut : desktop ? LeftoverKind.DesktopShortcut : LeftoverKind.Shortcut,
                 broken ? where + " shortcut to a program that's gone" : where + " shortcut to it");
@@ -132,12 +132,12 @@ internal static class Leftovers
     public static bool IsBroad(string dir, LeftoverPlaces places, bool personal)
     {
         var roots = Roots(places).ToList();
-        if (roots.Any(r => Under(r, dir))) return true;
+        if (roots.Any(r => Folders.IsUnder(r, dir))) return true;
         string trimmed = Path.TrimEndingDirectorySeparator(dir);
         if (Path.GetDirectoryName(trimmed) is { } parent && roots.Any(r => Same(r, parent))
             && AppMatch.IsGeneric(AppMatch.Key(Path.GetFileName(trimmed))))
             return true;
-        return personal && places.UserFolders.Concat(places.Desktops ?? []).Any(u => Under(dir, u));
+        return personal && places.UserFolders.Concat(places.Desktops ?? []).Any(u => Folders.IsUnder(dir, u));
     }
 
     /// <summary>Already gone from disk or from the registry.</summary>
@@ -163,15 +163,15 @@ internal static class Leftovers
             return path.StartsWith(@"HKCU\" + places.RegistrySoftware + @"\", StringComparison.OrdinalIgnoreCase)
                 && names.Contains(AppMatch.Key(path[(path.LastIndexOf('\\') + 1)..]));
 
-        if (!Path.IsPathFullyQualified(path) || Under(path, places.Windows)) return false;
+        if (!Path.IsPathFullyQualified(path) || Folders.IsUnder(path, places.Windows)) return false;
         switch (item.Kind)
         {
             case LeftoverKind.Shortcut or LeftoverKind.DesktopShortcut or LeftoverKind.BrokenShortcut:
                 string? install = InstalledApps.CleanPath(app.InstallLocation);
                 return path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)
-                    && places.StartMenus.Concat(places.Desktops ?? []).Any(r => Under(path, r))
+                    && places.StartMenus.Concat(places.Desktops ?? []).Any(r => Folders.IsUnder(path, r))
                     && ShellLink.Target(path) is { } target
-                    && (CommandLine.IsMissing(target, CommandLine.Exists) || install is not null && Under(target, install));
+                    && (CommandLine.IsMissing(target, CommandLine.Exists) || install is not null && Folders.IsUnder(target, install));
             case LeftoverKind.InstallFolder:
                 return !IsBroad(path, places, true)
                     && (Same(path, InstalledApps.CleanPath(app.InstallLocation))
@@ -190,13 +190,13 @@ internal static class Leftovers
     /// </summary>
     public static bool MayRemoveAsAdmin(string path, LeftoverPlaces places, IReadOnlyList<InstalledApp> installed)
     {
-        if (!Path.IsPathFullyQualified(path) || Under(path, places.Windows)) return false;
+        if (!Path.IsPathFullyQualified(path) || Folders.IsUnder(path, places.Windows)) return false;
         if (path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
-            return places.StartMenus.Concat(places.Desktops ?? []).Any(r => Under(path, r))
+            return places.StartMenus.Concat(places.Desktops ?? []).Any(r => Folders.IsUnder(path, r))
                 && ShellLink.Target(path) is { } target && CommandLine.IsMissing(target, CommandLine.Exists);
-        return places.ProgramFiles.Append(places.ProgramData).Any(r => r is not null && Under(path, r))
+        return places.ProgramFiles.Append(places.ProgramData).Any(r => r is not null && Folders.IsUnder(path, r))
             && !IsBroad(path, places, true)
-            && !installed.SelectMany(o => FoldersOf(o, places)).Any(f => Under(f, path) || Under(path, f));
+            && !installed.SelectMany(o => FoldersOf(o, places)).Any(f => Folders.IsUnder(f, path) || Folders.IsUnder(path, f));
     }
 
     // ---- Helpers ---------------------------------------------------------
@@ -210,15 +210,6 @@ internal static class Leftovers
     static IEnumerable<string> FoldersOf(InstalledApp app, LeftoverPlaces places) =>
         new[] { InstalledApps.CleanPath(app.InstallLocation), Path.GetDirectoryName(InstalledApps.IconProgram(app) ?? "") }
             .Where(f => !string.IsNullOrEmpty(f) && !IsBroad(f, places, true))!;
-
-    /// <summary>Under or equal, by whole path segments, with this system's separator.</summary>
-    static bool Under(string path, string root)
-    {
-        string p = Path.TrimEndingDirectorySeparator(path), r = Path.TrimEndingDirectorySeparator(root);
-        if (r.Length == 0) return false;
-        return p.Equals(r, StringComparison.OrdinalIgnoreCase)
-            || p.StartsWith(Path.EndsInDirectorySeparator(r) ? r : r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    }
 
     static bool Same(string a, string? b) => b is not null
         && Path.TrimEndingDirectorySeparator(a).Equals(Path.TrimEndingDirectorySeparator(b), StringComparison.OrdinalIgnoreCase);
