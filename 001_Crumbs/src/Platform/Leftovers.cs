@@ -46,7 +46,7 @@ internal static class Leftovers
             found.Add(new Leftover
             {
                 Path = path, Kind = kind, Reason = reason,
-                Bytes = kind == LeftoverKind.RegistryKey ? RegistryBytes(path) : Size(path),
+                Bytes = kind == LeftoverKind.RegistryKey ? RegistryBytes(path) : Disk.Size(path),
                 // Outside the profile, Windows asks for an administrator.
                 NeedsAdmin = kind != LeftoverKind.RegistryKey && !Folders.IsUnder(path, places.Profile),
             });
@@ -229,19 +229,6 @@ internal static class Leftovers
                 : [];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return []; }
-    }
-
-    static long Size(string path)
-    {
-        try
-        {
-            if (File.Exists(path)) return new FileInfo(path).Length;
-            if (Folders.IsReparsePoint(path)) return 0;
-            return new DirectoryInfo(path).EnumerateFiles("*", new EnumerationOptions
-                { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
-                .Sum(f => f.Length);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return 0; }
     }
 
     /// <summary>"HKCU\Software\X" as the subkey to open under HKEY_CURRENT_USER.</summary>

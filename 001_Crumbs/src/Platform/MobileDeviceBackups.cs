@@ -57,7 +57,7 @@ internal static class MobileDeviceBackups
             Text(info, "Product Name") ?? Family(type),
             Text(info, "Product Version") ?? Text(lockdown, "ProductVersion") ?? "",
             date?.ToLocalTime(),
-            Size(dir),
+            Disk.Size(dir),
             manifest?.GetValueOrDefault("IsEncrypted") as bool?,
             status is null ? null : Text(status, "SnapshotState") == "finished");
     }
@@ -66,14 +66,4 @@ internal static class MobileDeviceBackups
     static string Family(string type) =>
         type.StartsWith("iPod", StringComparison.OrdinalIgnoreCase) ? "iPod touch"
         : new string(type.TakeWhile(char.IsLetter).ToArray()) is { Length: > 0 } family ? family : type;
-
-    static long Size(string dir)
-    {
-        try
-        {
-            return new DirectoryInfo(dir).EnumerateFiles("*", new EnumerationOptions
-                { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).Sum(f => f.Length);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return 0; }
-    }
 }
