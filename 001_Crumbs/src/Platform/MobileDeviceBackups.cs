@@ -9,9 +9,6 @@ namespace Crumbs.Platform;
 /// </summary>
 internal static class MobileDeviceBackups
 {
-    /// <summary>The files a backup writes; a folder with none of them is no backup.</summary>
-    static readonly string[] BackupFiles = ["Info.plist", "Manifest.plist", "Manifest.db", "Status.plist"];
-
     /// <summary>The backup folders that exist here: iTunes's in AppData, and the Store app's and Apple Devices' in the profile.</summary>
     public static List<string> Locations() =>
         new[]
@@ -25,17 +22,9 @@ internal static class MobileDeviceBackups
     {
         var found = new List<MobileBackup>();
         foreach (var location in locations ?? Locations())
-        {
-            string[] folders;
-            try { folders = Directory.GetDirectories(location); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
-            foreach (var dir in folders)
-            {
-                if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0
-                    || !BackupFiles.Any(f => File.Exists(Path.Combine(dir, f)))) continue;
+            // A folder with none of the files a backup writes is no backup.
+            foreach (var dir in Folders.RealSubdirectories(location).Where(d => Remover.BackupFiles.Any(f => File.Exists(Path.Combine(d, f)))))
                 found.Add(Read(dir));
-            }
-        }
         return [.. found.OrderByDescending(b => b.LastBackup ?? DateTime.MinValue)];
     }
 

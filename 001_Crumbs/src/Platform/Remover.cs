@@ -16,7 +16,7 @@ internal static class Remover
     private const uint SHERB_NOPROGRESSUI = 0x0002;
     private const uint SHERB_NOSOUND = 0x0004;
 
-    private static readonly string[] BackupFiles = ["Info.plist", "Manifest.plist", "Manifest.db", "Status.plist"];
+    internal static readonly string[] BackupFiles = ["Info.plist", "Manifest.plist", "Manifest.db", "Status.plist"];
 
     /// <summary>Removes an item's paths.</summary>
     public static RemoveOutcome Remove(CleanItem item, bool toRecycleBin)
