@@ -144,7 +144,7 @@ internal static class Leftovers
     public static bool IsGone(Leftover item)
     {
         if (!item.IsRegistry) return !File.Exists(item.Path) && !Directory.Exists(item.Path);
-        using var key = UserKey(item.Path) is { } sub ? Registry.CurrentUser.OpenSubKey(sub) : null;
+        using var key = RegExport.UserPath(item.Path) is { } sub ? Registry.CurrentUser.OpenSubKey(sub) : null;
         return key is null;
     }
 
@@ -231,10 +231,6 @@ internal static class Leftovers
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return []; }
     }
 
-    /// <summary>"HKCU\Software\X" as the subkey to open under HKEY_CURRENT_USER.</summary>
-    static string? UserKey(string path) =>
-        path.StartsWith(@"HKCU\", StringComparison.OrdinalIgnoreCase) ? path[5..] : null;
-
     /// <summary>Roughly what a key holds: its names and data, with its subkeys'.</summary>
     static long RegistryBytes(string path)
     {
@@ -255,7 +251,7 @@ internal static class Leftovers
         }
         try
         {
-            using var key = UserKey(path) is { } sub ? Registry.CurrentUser.OpenSubKey(sub) : null;
+            using var key = RegExport.UserPath(path) is { } sub ? Registry.CurrentUser.OpenSubKey(sub) : null;
             return key is null ? 0 : Of(key);
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException) { return 0; }

@@ -37,7 +37,7 @@ internal static class StartupChanges
 
                 case StartupSource.StoreApp:
                     // 2 is on, 1 is off by the user; Settings reads the same value.
-                    if (item.RegistryKey is not { } storeKey || UserPath(storeKey) is not { } storePath) return false;
+                    if (item.RegistryKey is not { } storeKey || RegExport.UserPath(storeKey) is not { } storePath) return false;
                     using (var key = Registry.CurrentUser.OpenSubKey(storePath, writable: true))
                     {
                         if (key is null) return false;
@@ -50,7 +50,7 @@ internal static class StartupChanges
                     string? name = item.Source == StartupSource.StartupFolder ? Path.GetFileName(item.FilePath) : item.Label;
                     if (item.ApprovedKey is not { } approved || string.IsNullOrEmpty(name)) return false;
                     byte[] value = Approved(enabled, DateTime.Now);
-                    if (UserPath(approved) is { } path)
+                    if (RegExport.UserPath(approved) is { } path)
                     {
                         using var key = Registry.CurrentUser.CreateSubKey(path, writable: true);
                         key.SetValue(name, value, RegistryValueKind.Binary);
@@ -89,10 +89,10 @@ internal static class StartupChanges
                         // No value is deleted without its backup.
                         if (item.RegistryKey is not { } runKey || Backup(runKey, item.Label, item.ApprovedKey ?? "") is not { } backup) continue;
                         bool ok;
-                        if (UserPath(runKey) is { } runPath)
+                        if (RegExport.UserPath(runKey) is { } runPath)
                         {
                             using (var run = Registry.CurrentUser.OpenSubKey(runPath, writable: true)) run?.DeleteValue(item.Label, false);
-                            if (UserPath(backup.ApprovedKey) is { } approvedPath)
+                            if (RegExport.UserPath(backup.ApprovedKey) is { } approvedPath)
                                 using (var approved = Registry.CurrentUser.OpenSubKey(approvedPath, writable: true)) approved?.DeleteValue(item.Label, false);
                             ok = true;
                         }
@@ -157,11 +157,11 @@ internal static class StartupChanges
                     }
                     finally { File.Delete(file); }
                 }
-                else if (UserPath(b.RegistryKey) is { } path)
+                else if (RegExport.UserPath(b.RegistryKey) is { } path)
                 {
                     using (var run = Registry.CurrentUser.CreateSubKey(path, writable: true))
                         run.SetValue(b.ValueName, b.Value, b.Value.Contains('%') ? RegistryValueKind.ExpandString : RegistryValueKind.String);
-                    if (b.Approved.Length > 0 && UserPath(b.ApprovedKey) is { } approvedPath)
+                    if (b.Approved.Length > 0 && RegExport.UserPath(b.ApprovedKey) is { } approvedPath)
                         using (var approved = Registry.CurrentUser.CreateSubKey(approvedPath, writable: true))
                             approved.SetValue(b.ValueName, b.Approved, RegistryValueKind.Binary);
                     restored++;
@@ -184,7 +184,7 @@ internal static class StartupChanges
     /// <summary>The Run value as it is stored (variables unexpanded) and its StartupApproved value, if any.</summary>
     static StartupBackup? Backup(string runKey, string name, string approvedKey)
     {
-        var hive = UserPath(runKey) is not null ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
+        var hive = RegExport.UserPath(runKey) is not null ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
         using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
         using var run = root.OpenSubKey(runKey[5..]);
         if (run?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is not string value) return null;
@@ -210,8 +210,4 @@ internal static class StartupChanges
         }
         finally { if (service is not null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(service); }
     }
-
-    /// <summary>The subkey under HKEY_CURRENT_USER for an "HKCU\..." name; null for any other hive.</summary>
-    static string? UserPath(string key) =>
-        key.StartsWith(@"HKCU\", StringComparison.OrdinalIgnoreCase) ? key[5..] : null;
 }
