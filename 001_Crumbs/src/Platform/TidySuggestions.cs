@@ -25,7 +25,7 @@ public static class TidySuggestions
 
         // Screenshots on the Desktop, and in the Screenshots folder when it lies on the Desktop.
         foreach (var folder in new[] { places.Desktop, places.ScreenshotsOnDesktop }.OfType<string>())
-            foreach (var e in Entries(folder).Where(e => !e.IsFolder && ScreenshotName.IsMatch(Path.GetFileName(e.Path)) && e.Date < cutoff))
+            foreach (var e in Entries(folder, filesOnly: true).Where(e => ScreenshotName.IsMatch(Path.GetFileName(e.Path)) && e.Date < cutoff))
                 found.Add(new TidySuggestion { Kind = TidyKind.OldScreenshot, Path = e.Path, Bytes = e.Bytes, Date = e.Date, Reason = "Taken " + Ago(e.Date, nowUtc) });
 
         if (places.Downloads is not { } downloads) return found;
@@ -97,13 +97,15 @@ public static class TidySuggestions
     /// from the newest thing inside it. Links, hidden and system entries are left out.</summary>
     readonly record struct Entry(string Path, bool IsFolder, long Bytes, DateTime Date);
 
-    static List<Entry> Entries(string folder)
+    /// <param name="filesOnly">Folders are left out before they are walked.</param>
+    static List<Entry> Entries(string folder, bool filesOnly = false)
     {
         try
         {
             if (!Directory.Exists(folder)) return [];
             return new DirectoryInfo(folder).EnumerateFileSystemInfos("*", new EnumerationOptions
                     { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint | FileAttributes.System | FileAttributes.Hidden })
+                .Where(i => !filesOnly || i is FileInfo)
                 .Select(i => (Info: i, Walk: Disk.Inspect(i.FullName)))
                 .Where(i => i.Walk.Complete)
                 .Select(i => new Entry(i.Info.FullName, i.Info is DirectoryInfo, i.Walk.Bytes, i.Walk.NewestUtc))
