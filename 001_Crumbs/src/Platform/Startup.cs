@@ -200,7 +200,7 @@ internal static class Startup
             Command = command,
             Target = target,
             AppPath = exists ? target : null,
-            TargetMissing = CommandLine.IsMissing(target, CommandLine.Exists),
+            TargetMissing = CommandLine.IsMissing(target, _ => exists),
         };
     }
 }
