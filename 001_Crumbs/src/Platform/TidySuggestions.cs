@@ -25,12 +25,12 @@ public static class TidySuggestions
 
         // Screenshots on the Desktop, and in the Screenshots folder when it lies on the Desktop.
         foreach (var folder in new[] { places.Desktop, places.ScreenshotsOnDesktop }.OfType<string>())
-            foreach (var e in Entries(folder, filesOnly: true).Where(e => ScreenshotName.IsMatch(Path.GetFileName(e.Path)) && e.Date < cutoff))
+            foreach (var e in Entries(folder, i => i is FileInfo && ScreenshotName.IsMatch(i.Name)).Where(e => e.Date < cutoff))
                 found.Add(new TidySuggestion { Kind = TidyKind.OldScreenshot, Path = e.Path, Bytes = e.Bytes, Date = e.Date, Reason = "Taken " + Ago(e.Date, nowUtc) });
 
         if (places.Downloads is not { } downloads) return found;
         // The folder auto-tidy files old downloads into is not itself an old download.
-        var entries = Entries(downloads).Where(e => !Same(e.Path, Path.Combine(downloads, AutoTidy.OlderName))).ToList();
+        var entries = Entries(downloads, i => !Same(i.FullName, Path.Combine(downloads, AutoTidy.OlderName)));
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var e in entries.Where(e => !e.IsFolder && Cleanup.IsInstaller(Path.GetFileName(e.Path))))
@@ -97,15 +97,15 @@ public static class TidySuggestions
     /// from the newest thing inside it. Links, hidden and system entries are left out.</summary>
     readonly record struct Entry(string Path, bool IsFolder, long Bytes, DateTime Date);
 
-    /// <param name="filesOnly">Folders are left out before they are walked.</param>
-    static List<Entry> Entries(string folder, bool filesOnly = false)
+    /// <param name="keep">Which entries are wanted, asked before any is walked.</param>
+    static List<Entry> Entries(string folder, Func<FileSystemInfo, bool> keep)
     {
         try
         {
             if (!Directory.Exists(folder)) return [];
             return new DirectoryInfo(folder).EnumerateFileSystemInfos("*", new EnumerationOptions
                     { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint | FileAttributes.System | FileAttributes.Hidden })
-                .Where(i => !filesOnly || i is FileInfo)
+                .Where(keep)
                 .Select(i => (Info: i, Walk: Disk.Inspect(i.FullName)))
                 .Where(i => i.Walk.Complete)
                 .Select(i => new Entry(i.Info.FullName, i.Info is DirectoryInfo, i.Walk.Bytes, i.Walk.NewestUtc))
