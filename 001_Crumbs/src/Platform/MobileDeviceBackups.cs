@@ -9,9 +9,6 @@ namespace Crumbs.Platform;
 /// </summary>
 internal static class MobileDeviceBackups
 {
-    /// <summary>The files a backup writes; a folder with none of them is no backup.</summary>
-    static readonly string[] BackupFiles = ["Info.plist", "Manifest.plist", "Manifest.db", "Status.plist"];
-
     /// <summary>The backup folders that exist here: iTunes's in AppData, and the Store app's and Apple Devices' in the profile.</summary>
     public static List<string> Locations() =>
         new[]
@@ -25,17 +22,9 @@ internal static class MobileDeviceBackups
     {
         var found = new List<MobileBackup>();
         foreach (var location in locations ?? Locations())
-        {
-            string[] folders;
-            try { folders = Directory.GetDirectories(location); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
-            foreach (var dir in folders)
-            {
-                if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0
-                    || !BackupFiles.Any(f => File.Exists(Path.Combine(dir, f)))) continue;
+            // A folder with none of the files a backup writes is no backup.
+            foreach (var dir in Folders.RealSubdirectories(location).Where(d => Remover.BackupFiles.Any(f => File.Exists(Path.Combine(d, f)))))
                 found.Add(Read(dir));
-            }
-        }
         return [.. found.OrderByDescending(b => b.LastBackup ?? DateTime.MinValue)];
     }
 
@@ -57,7 +46,7 @@ internal static class MobileDeviceBackups
             Text(info, "Product Name") ?? Family(type),
             Text(info, "Product Version") ?? Text(lockdown, "ProductVersion") ?? "",
             date?.ToLocalTime(),
-            Size(dir),
+            Disk.Size(dir),
             manifest?.GetValueOrDefault("IsEncrypted") as bool?,
             status is null ? null : Text(status, "SnapshotState") == "finished");
     }
@@ -66,14 +55,4 @@ internal static class MobileDeviceBackups
     static string Family(string type) =>
         type.StartsWith("iPod", StringComparison.OrdinalIgnoreCase) ? "iPod touch"
         : new string(type.TakeWhile(char.IsLetter).ToArray()) is { Length: > 0 } family ? family : type;
-
-    static long Size(string dir)
-    {
-        try
-        {
-            return new DirectoryInfo(dir).EnumerateFiles("*", new EnumerationOptions
-                { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).Sum(f => f.Length);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return 0; }
-    }
 }
