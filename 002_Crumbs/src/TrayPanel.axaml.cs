@@ -41,6 +41,14 @@ public partial class TrayPanel : Window
         Close();
     }
 
+    // An issue's button as Fix All: the window comes up first, so the page or message it leads to shows there.
+    private void Perform(object? sender, RoutedEventArgs e)
+    {
+        ((App)Application.Current!).ShowWindow();
+        ((ActionRow)((Control)sender!).DataContext!).Perform.Execute(null);
+        Close();
+    }
+
     // As the tray menu's Fix All: the window comes up first, so the clean's progress shows there.
     private void FixAll(object? sender, RoutedEventArgs e)
     {

@@ -24,9 +24,8 @@ public sealed class Watcher(AppModel model)
     private readonly DispatcherTimer timer = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMinutes(1) };
     private readonly HeavyApps heavy = new();
     private int minutes, shortMinutes;
-    private bool busy, weekly, healthBad;
+    private bool busy, weekly, healthBad, cleanScheduled;
     private DateTime lastLook = DateTime.Now, licenseChecked;
-    private DateTime? cleanStarted;
     private List<InstalledApp>? apps;
     private HashSet<string>? updates;
 
@@ -34,9 +33,10 @@ public sealed class Watcher(AppModel model)
 
     public void Start()
     {
-        // Both land on the UI thread (Apply and LoadHealth post them there).
+        // These land on the UI thread (Apply and LoadHealth post them there; a clean runs on it).
         model.ScanCompleted += Scanned;
         model.HealthChecked += Health;
+        model.CleaningFinished += Cleaned;
         timer.Tick += async (_, _) => await Tick();
         timer.Start();
     }
@@ -87,16 +87,16 @@ public sealed class Watcher(AppModel model)
                     what == HeavyApps.Finding.Hung ? "It has stopped responding. You can close it from Apps."
                         : "It has used most of the processor for ten minutes.", app);
         }
+    }
 
-        // A scheduled clean has finished once nothing is scanning or cleaning; History has what it freed.
-        if (cleanStarted is { } started && !model.Scanning && !model.IsCleaning)
-        {
-            cleanStarted = null;
-            var freed = model.History.FreedSince(started);
-            if (freed > 0)
-                model.Notify(NoticeKind.ScheduledCleaningFinished, $"Scheduled cleaning freed {Fmt.Bytes(freed)}",
-                    "Caches and temporary files. Your documents and photos stayed put.");
-        }
+    /// <summary>A scheduled clean's report says what it freed.</summary>
+    private void Cleaned(CleanReport report)
+    {
+        if (!cleanScheduled) return;
+        cleanScheduled = false;
+        if (report.Freed > 0)
+            model.Notify(NoticeKind.ScheduledCleaningFinished, $"Scheduled cleaning freed {Fmt.Bytes(report.Freed)}",
+                "Caches and temporary files. Your documents and photos stayed put.");
     }
 
     private async Task EveryTenMinutes()
@@ -127,8 +127,9 @@ public sealed class Watcher(AppModel model)
         {
             Settings.LastScheduledClean = now;
             Settings.Save();
-            cleanStarted = now;
             model.FixAll();
+            // Only a clean that started, or the scan it waits for, ends in a report.
+            cleanScheduled = !model.CanAct;
         }
 
         // Auto-tidy runs weekly; RunAutoTidy itself checks the licence again.

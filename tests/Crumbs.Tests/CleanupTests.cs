@@ -40,6 +40,8 @@ public class CleanupTests : IDisposable
         Write("downloads/report.pdf", 5000, daysOld: 30);
         Write("downloads/tools/OldSetup.exe", 5000, daysOld: 30);
         Write("local/npm-cache/_cacache/index", 2 * MB);
+        Write("local/pip/cache/http/x", 2 * MB);
+        Write("local/Yarn/Cache/v6/x", 2 * MB);
 
         var running = new RunningApps([new RunningApps.App("Code", "/apps/Code/Code.exe", "Visual Studio Code", true)]);
         var found = Cleanup.Scan(running, Path.Combine(root, "local"), Path.Combine(root, "roaming"), Path.Combine(root, "temp"),
@@ -58,7 +60,8 @@ public class CleanupTests : IDisposable
         var old = Assert.Single(found[3].Items);
         Assert.Equal([installer], old.Paths);
         Assert.Equal(Removal.Recycle, old.Removal);
-        Assert.Equal("npm cache", Assert.Single(found[4].Items).Name);
+        // A developer cache is listed once, under Developer files, which Fix All leaves alone.
+        Assert.Equal(["npm cache", "pip cache", "Yarn cache"], found[4].Items.Select(i => i.Name));
         Assert.DoesNotContain(found.SelectMany(c => c.Items).SelectMany(i => i.Paths), p => p == login || p == stillUsed);
     }
 

@@ -6,8 +6,6 @@ namespace Crumbs.Tests;
 /// <summary>SqliteFile binds to Windows' winsqlite3; here the same API comes from the system's libsqlite3.</summary>
 public class FirefoxHistoryTests : IDisposable
 {
-    static readonly bool HaveSqlite = NativeLibrary.TryLoad(OperatingSystem.IsWindows() ? "winsqlite3.dll" : "libsqlite3.so.0", out _);
-
     static FirefoxHistoryTests()
     {
         try
@@ -47,7 +45,6 @@ public class FirefoxHistoryTests : IDisposable
     [Fact]
     public void ClearRemovesVisitsAndUnbookmarkedPagesOnly()
     {
-        if (!HaveSqlite) return;
         var path = Places();
         Assert.True(FirefoxHistory.Supported(path, live: false));
         Assert.Equal(5, FirefoxHistory.Pages(path, live: false));
@@ -64,7 +61,6 @@ public class FirefoxHistoryTests : IDisposable
     [Fact]
     public void AProfileThatCannotTellBookmarksApartIsLeftAlone()
     {
-        if (!HaveSqlite) return;
         var path = Places(withForeignCount: false);
         Assert.False(FirefoxHistory.Supported(path, live: false));
         Assert.False(FirefoxHistory.Clear(path, Path.Combine(root, "Profiles")));

@@ -97,9 +97,19 @@ public class UiTests(UiSession s)
                 foreach (var page in Pages.All)
                     s.Step(() => { M.Density = density; M.GoCommand.Execute(page); });
         }
+        // Firefox's history is edited inside its database, so its row says that bookmarked pages stay.
+        Assert.Contains(s.Ui(() => M.PrivacyRows.SelectMany(r => r.Kinds).Select(k => k.Hint).ToList()),
+            h => h.EndsWith("Bookmarked pages stay; this can't be undone"));
         s.Step(() => M.ShowSettings = true);
         s.Step(() => { foreach (var e in Shell.GetVisualDescendants().OfType<FluentAvalonia.UI.Controls.FASettingsExpander>()) e.IsExpanded = true; });
-        s.Step(() => M.ShowSettings = false);
+        // The look is picked in Settings and stays through a page switch.
+        s.Step(() =>
+        {
+            var glass = Shell.GetVisualDescendants().OfType<Button>().First(b => b.Content is "Glass");
+            glass.Command!.Execute(glass.CommandParameter);
+        });
+        s.Step(() => { M.ShowSettings = false; M.GoCommand.Execute(Core.Page.Space); });
+        Assert.Equal((Style.Glass, T.Hex(0x8E7CF0)), s.Ui(() => (M.Style, T.Accent)));
         s.Step(() => M.ShowSetup = true);
         var setup = s.Ui(() => Shell.GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single());
         while (!s.Ui(() => setup.IsLast)) s.Step(() => setup.Show(setup.Step + 1));
@@ -131,9 +141,11 @@ public class UiTests(UiSession s)
         s.Step(() => Popups.Show(alert));
         s.Step(() => Popups.Current!.GetVisualDescendants().OfType<Button>().First(b => b.Content is "Open").RaiseEvent(new(Button.ClickEvent)));
         Assert.Equal(alert.Opens, s.Ui(() => M.Page));
+        // An issue's button in the tray panel acts in the window, which comes up, and the panel closes.
         var panel = s.Ui(() => new TrayPanel { DataContext = M });
-        s.Step(panel.Show);
-        s.Step(panel.Close);
+        s.Step(() => { M.GoCommand.Execute(Core.Page.Overview); Shell.Hide(); panel.Show(); });
+        s.Step(() => panel.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is ActionRow && b.IsVisible).RaiseEvent(new(Button.ClickEvent)));
+        Assert.True(s.Ui(() => !panel.IsVisible && Shell.IsVisible && (M.Page != Core.Page.Overview || M.Toast != null)));
 
         Assert.True(s.Errors == "", s.Errors);
         Assert.True(s.BindingErrors.Count == 0, string.Join("\n", s.BindingErrors));

@@ -91,7 +91,10 @@ internal static class Cleanup
             {
                 var folderName = Path.GetFileName(folder);
                 if (NotAnApp.Contains(folderName) || temp is not null && TidySuggestions.Same(folder, temp)) continue;
-                var caches = CacheNames.Select(n => Folders.RealDirectory(folder, n)).OfType<string>().ToList();
+                // A developer cache (pip\cache, Yarn\Cache) is listed under Developer files only.
+                var caches = CacheNames.Select(n => Folders.RealDirectory(folder, n)).OfType<string>()
+                    .Where(c => !DeveloperCaches.Any(d => roots[0] is { } local && TidySuggestions.Same(c, Path.Combine([local, .. d.Parts]))))
+                    .ToList();
                 var bytes = caches.Sum(Disk.Size);
                 if (bytes == 0) continue;
 

@@ -182,7 +182,7 @@ public sealed class PrivacyKindRow : CommunityToolkit.Mvvm.ComponentModel.Observ
     public string Size => Item.Entries is int n ? (n == 1 ? "1 page" : n.ToString("N0") + " pages") : Crumbs.Core.Fmt.Bytes(Item.Bytes);
 
     public string Hint => Kind_ switch {
-        Crumbs.Core.PrivacyKind.History => Item.Removal == Crumbs.Core.Removal.Delete
+        Crumbs.Core.PrivacyKind.History => Item.Removal == Crumbs.Core.Removal.EditDatabase
             ? "Pages you visited and the downloads list. Bookmarked pages stay; this can't be undone"
             : "Pages you visited and the downloads list",
         Crumbs.Core.PrivacyKind.SiteData => "Signs you out of websites",
