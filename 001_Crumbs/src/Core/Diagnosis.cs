@@ -30,7 +30,7 @@ public static class Diagnosis
                 FixLabel = "See Apps",
                 Fix = new FixAction.Open(Page.Apps),
             });
-        else if (live.PressureLevel == 2)
+        else if (live.PressureLevel >= 2)
             findings.Add(new Finding
             {
                 Severity = Severity.Warning,
