@@ -58,7 +58,7 @@ public sealed class Settings
             // A file holding just "null" deserializes to null, so defaults are used.
             return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings();
         }
-        catch (Exception ex) when (ex is IOException or JsonException)
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             return new Settings(); // settings must never stop a clean
         }
@@ -74,6 +74,6 @@ public sealed class Settings
             Directory.CreateDirectory(AppPaths.Data);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch (IOException) { /* settings are a convenience, not essential */ }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* settings are a convenience, not essential */ }
     }
 }
