@@ -114,6 +114,12 @@ public class UiTests(UiSession s)
         var setup = s.Ui(() => Shell.GetVisualDescendants().OfType<Views.Fluent.SetupView>().Single());
         while (!s.Ui(() => setup.IsLast)) s.Step(() => setup.Show(setup.Step + 1));
         s.Step(() => M.ShowSetup = false);
+        // A first launch suggests start at login; run again, setup shows the stored answer and passing it keeps it.
+        Assert.True(s.Ui(() => M.StartAtLogin));
+        File.WriteAllText(Path.Combine(s.Data, "settings.json"), "{}");
+        var again = s.Ui(() => Model(pro: true));
+        s.Ui(() => { var view = new Views.Fluent.SetupView { DataContext = again }; view.Show(4); view.Apply(); });
+        Assert.False(s.Ui(() => again.StartAtLogin));
         s.Step(() => M.ShowUnlock = true);
         s.Step(() => M.ShowUnlock = false);
         // The two questions a real clean or uninstall asks (the demo skips them), each answered by closing it.

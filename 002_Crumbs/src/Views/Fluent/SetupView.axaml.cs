@@ -39,6 +39,8 @@ public partial class SetupView : UserControl
 		if (Model is not { } m) return;
 
 		(m.ThemeIndex == 1 ? ThemeLight : m.ThemeIndex == 2 ? ThemeDark : ThemeSystem).IsChecked = true;
+		// A first launch keeps the layout's suggestion; run again, the step shows the stored answer.
+		if (!m.Settings.FirstLaunch) StartAtLogin.IsChecked = m.StartAtLogin;
 		Notifications.IsChecked = m.NotificationsOn;
 	}
 
