@@ -96,7 +96,7 @@ namespace Crumbs.ViewModels
 
         public string PressureText => Monitor.Stats.PressureLevel switch
         {
-            2 => "Elevated: Windows is juggling memory",
+            2 or 3 => "Elevated: Windows is juggling memory",
             >= 4 => "High: your PC is short on memory",
             _ => "Normal: plenty of memory available",
         };
