@@ -170,7 +170,8 @@ internal static partial class SelfTest
         var testKey = @"Software\CrumbsSelfTest-" + Id;
         // Registered before the check runs, so the whole test key goes even if the check throws.
         made.Add(("test registry key", () => Registry.CurrentUser.DeleteSubKeyTree(testKey, throwOnMissingSubKey: false)));
-        // The same check as SelfTest.7's Usage, which reads the test copy through AppUsage.
+        // The same check as SelfTest.UsageLeftoversAlerts's Usage, which reads the test copy
+        // through AppUsage.
         await Check("Uninstaller: last opened, read from a test copy of UserAssist", () => Usage(testKey));
         await Check("Uninstaller: size of an install folder, remembered", MeasuresAppSizes);
         await Check("Uninstaller: leftovers of a made-up app, in a test folder", () => Leftovers(testKey));
