@@ -19,7 +19,8 @@ public partial class ProtectionPage : UserControl
         // Close any open page-menu when a click happens anywhere else in the app,
         // so it behaves like a dropdown that retracts.
         AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
-        // The lists take their rows and cards from the builders in ProtectionPage.3 to .8.
+        // The lists take their rows and cards from the builders in ProtectionPage.SecurityRows,
+        // .AccessCards, .PrivacyCards, .PrivacyKindRows, .ExtensionCards and .DeviceBackupRows.
         SecurityList.ItemTemplate = CreateProtectionRowTemplate();
         AccessList.ItemTemplate = new FuncDataTemplate<CapabilityRow>((_, _) => BuildAccessCard());
         PrivacyList.ItemTemplate = new FuncDataTemplate<PrivacyRow>((_, _) => BuildGroupCard());
