@@ -87,7 +87,7 @@ public sealed partial class AppModel : ObservableObject
 	private bool sizesSettling;
 
 
-	// Run-leftover scan (§4)
+	// Run-leftover scan
 	private UninstallRun uninstallRun;
 	private bool startingUninstall;
 	private TaskCompletionSource<bool> closeAnswer;
