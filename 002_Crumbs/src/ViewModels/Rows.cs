@@ -89,7 +89,7 @@ public sealed class AppRow
 			// Cpu is a percentage of the whole machine, so multiplying by the core count gives the
 			// cores in use. 25% on 8 cores is 2 cores and shows in the accent color; one core or
 			// less stays muted.
-			double cores = group.Cpu / 100.0 * (double)model.Result.Snapshot.Cores;
+			double cores = group.Cpu / 100.0 * model.Result.Snapshot.Cores;
 			Avalonia.Media.Color color;
 			if (!(cores > 1.0))
 			{
@@ -115,7 +115,7 @@ public sealed class AppRow
 		{
 			// This is the group's share of the given RAM. A RAM of 0 is treated as 1 to avoid
 			// dividing by zero.
-			return (double)group.MemoryBytes / (double)Math.Max(ram, (ulong)1L);
+			return (double)group.MemoryBytes / Math.Max(ram, 1UL);
 		}
 	}
 	public double MeterFraction
