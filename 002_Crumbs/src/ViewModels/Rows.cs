@@ -444,14 +444,11 @@ public sealed class OffenderRow
 	{
 		get
 		{
-			IReadOnlyList<Avalonia.Media.Color> colors;
 			if (!isSystem)
 			{
-				colors = [Crumbs.Theme.T.AccentLight, Crumbs.Theme.T.Accent];
-				return colors;
+				return [Crumbs.Theme.T.AccentLight, Crumbs.Theme.T.Accent];
 			}
-			colors = [Crumbs.Theme.T.WithOpacity(Crumbs.Theme.T.Neutral, 0.5), Crumbs.Theme.T.Neutral];
-			return colors;
+			return [Crumbs.Theme.T.WithOpacity(Crumbs.Theme.T.Neutral, 0.5), Crumbs.Theme.T.Neutral];
 		}
 	}
 	public string Count
