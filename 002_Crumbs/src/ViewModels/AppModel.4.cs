@@ -228,7 +228,7 @@ public sealed partial class AppModel : ObservableObject
             long change = Result.DefaultCleanBytes - old.Junk;
             // Changes under 50 × 2^20 = 52,428,800 bytes yield no delta, so small drift between
             // checks shows nothing.
-            return Math.Abs(change) < (long)50 * (1 << 20) ? null
+            return Math.Abs(change) < 50 * (1 << 20) ? null
                 : new Delta(Fmt.Bytes(Math.Abs(change)), change < 0, change > 0);
         }
     }
@@ -288,7 +288,7 @@ public sealed partial class AppModel : ObservableObject
             if (week == null) return null;
             long freed = Result.Snapshot.DiskFree - week.DiskFree;
             // The 500 MiB threshold hides a week's ordinary churn in free space.
-            return Math.Abs(freed) < (long)500 * (1 << 20) ? null : new Delta(Fmt.Bytes(Math.Abs(freed)), freed > 0, freed > 0);
+            return Math.Abs(freed) < 500 * (1 << 20) ? null : new Delta(Fmt.Bytes(Math.Abs(freed)), freed > 0, freed > 0);
         }
     }
 
