@@ -246,7 +246,7 @@ public sealed partial class AppModel : ObservableObject
     public List<double> MemorySpark => Monitor.MemoryHistory.Count >= 10
         ? Monitor.MemoryHistory
         : History.Minutes.TakeLast(30).Select(p => p.Mem).ToList();
-    public int MemorySparkCapacity => Monitor.MemoryHistory.Count >= 10 ? 60 : 30;
+    public int MemorySparkCapacity => Monitor.MemoryHistory.Count >= 10 ? LiveMonitor.HistoryLength : 30;
 
     public string ProcessorKpiCaption =>
         History.TodayAverage is { } t ? $"avg {(int)Math.Round(t.Cpu * 100)}% today" : $"{Environment.ProcessorCount} cores";
