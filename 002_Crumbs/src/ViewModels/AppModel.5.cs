@@ -112,7 +112,7 @@ namespace Crumbs.ViewModels
 
         private List<ProcessRow> TopProcesses(bool byCpu) =>
              Result.Processes.Where(g => !g.IsSystem && !Diagnosis.IsCrumbs(g))
-                .OrderByDescending(g => byCpu ? g.Cpu : (double)g.MemoryBytes).Take(8)
+                .OrderByDescending(g => byCpu ? g.Cpu : g.MemoryBytes).Take(8)
                 .Select(g => new ProcessRow(g.Name, g.ExePath,
                     byCpu ? $"{(int)Math.Round(g.Cpu)}%" : Fmt.Bytes(g.MemoryBytes), g.HasWindow,
                     new RelayCommand(() => Quit(g))))
