@@ -88,7 +88,7 @@ public sealed class NoticeRow : CommunityToolkit.Mvvm.ComponentModel.ObservableO
     /// A "GB" unit is 1024³ bytes and any other unit 1024² bytes, so 1.5 GB is stored as
     /// 1,610,612,736 bytes.
     /// </summary>
-    private long Unit => I.ThresholdUnit == "GB" ? 1024L * 1024 * 1024 : 1024L * 1024;
+    private long Unit => I.ThresholdUnit == "GB" ? Crumbs.Core.Notices.GB : Crumbs.Core.Notices.MB;
     /// <summary>
     /// "0.#" keeps at most one decimal place, so 2 shows as "2" and 2.5 as "2.5".
     /// </summary>
