@@ -50,11 +50,10 @@ public partial class Shell : FAAppWindow
     {
         // Looks the brush up for the current theme variant and falls back to fixed colours when
         // the resource is missing.
-        var fill = this.TryFindResource("SolidBackgroundFillColorBaseBrush", ActualThemeVariant, out var v) && v is Avalonia.Media.IBrush b
+        Background = this.TryFindResource("SolidBackgroundFillColorBaseBrush", ActualThemeVariant, out var v) && v is Avalonia.Media.IBrush b
             ? b
             : new Avalonia.Media.SolidColorBrush(ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark
                 ? Avalonia.Media.Color.Parse("#202020") : Avalonia.Media.Color.Parse("#F3F3F3"));
-        Background = fill;
     }
 
     protected override void OnDataContextChanged(EventArgs e)
