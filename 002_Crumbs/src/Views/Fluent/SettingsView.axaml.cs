@@ -98,8 +98,7 @@ public partial class SettingsView : UserControl
         Dispatcher.UIThread.Post(() =>
         {
             // Moment after the page lays out, so the target is really there.
-            var pos = NotificationsSection.TranslatePoint(default, Scroller);
-            if (pos is { } loc)
+            if (NotificationsSection.TranslatePoint(default, Scroller) is { } loc)
             {
                 // Position is relative to the viewport, so adding the current offset gives content
                 // coordinates, leaving 12 px above and clamped at 0. Example: offset 300, loc.Y
