@@ -465,10 +465,9 @@ public static class Tools
         while (Popups.Showing && popupClock.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(250);
         // Showing is read once, after the 5 s wait; false means the pop-up never came up, and
         // QuietTimes.Reason() may say why.
-        var id = popped
+        Console.WriteLine(popped
             ? $"Pop-up: shown and gone by itself after {popupClock.Elapsed.TotalSeconds:0.0} s"
-            : "Pop-up: held back (" + (QuietTimes.Reason() ?? "not shown") + ")";
-        Console.WriteLine(id);
+            : "Pop-up: held back (" + (QuietTimes.Reason() ?? "not shown") + ")");
 
         await Task.Delay(5_000);
         // Only the render counters are re-based here, so the line after this minute reports ticks
