@@ -101,7 +101,7 @@ public partial class HealthPage : UserControl
                     Spacing = 6,
                     Children =
                     {
-                        new SymbolIcon { Symbol = (Symbol)429, FontSize = 13 },
+                        new SymbolIcon { Symbol = Symbol.ArrowClockwise, FontSize = 13 },
                         new TextBlock { Text = "Check Again", FontSize = 12, FontWeight = FontWeight.Medium },
                     },
                 },
@@ -168,7 +168,7 @@ public partial class HealthPage : UserControl
                                     {
                                         new SymbolIcon
                                         {
-                                            Symbol = (Symbol)82,
+                                            Symbol = Symbol.CheckmarkCircle,
                                             IconVariant = IconVariant.Filled,
                                             FontSize = 14,
                                             [!TemplatedControl.ForegroundProperty] = new DynamicResourceExtension("GoodBrush"),
@@ -203,7 +203,7 @@ public partial class HealthPage : UserControl
                                 Spacing = 7,
                                 Children =
                                 {
-                                    new SymbolIcon { Symbol = (Symbol)1295, IconVariant = IconVariant.Filled, FontSize = 16 },
+                                    new SymbolIcon { Symbol = Symbol.ArrowCircleDown, IconVariant = IconVariant.Filled, FontSize = 16 },
                                     new TextBlock
                                     {
                                         [!TextBlock.TextProperty] = new Binding("WindowsButtonText"),
@@ -379,7 +379,7 @@ public partial class HealthPage : UserControl
                                         },
                                         new SymbolIcon
                                         {
-                                            Symbol = (Symbol)1871,
+                                            Symbol = Symbol.HardDrive,
                                             IconVariant = IconVariant.Filled,
                                             FontSize = 24,
                                             [!TemplatedControl.ForegroundProperty] = new Binding("DriveBrush"),
