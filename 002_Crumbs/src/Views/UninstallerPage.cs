@@ -209,7 +209,7 @@ public partial class UninstallerPage : UserControl
 
         var searchIcon = new SymbolIcon
         {
-            Symbol = (FluentIcons.Common.Symbol)253,
+            Symbol = FluentIcons.Common.Symbol.Search,
             FontSize = 14,
             Margin = new Thickness(10, 0, 0, 0),
         };
