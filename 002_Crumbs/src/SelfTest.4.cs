@@ -85,7 +85,7 @@ internal static partial class SelfTest
     {
         // Scans the home folder when no Downloads folder is known.
         string folder = Platform.Folders.Downloads ?? Home;
-        SpaceNode node = await Platform.SpaceScanner.ScanAsync(folder, (IProgress<SpaceProgress>?)null, default(CancellationToken), true);
+        SpaceNode node = await Platform.SpaceScanner.ScanAsync(folder, null, default(CancellationToken), true);
         var (files, folders, contentBytes) = Count(folder);
         long cluster = Platform.FileWalk.ClusterSize(folder);
         // Items may count folders as well as files, so it can exceed the file count but should
