@@ -167,7 +167,7 @@ static partial class Plist
                     var width = 1 << info;
                     var bytes = Bytes(at, width);
                     // Eight-byte integers are signed in the format; of a sixteen-byte one the low eight bytes are kept.
-                    return width switch { 8 => BinaryPrimitives.ReadInt64BigEndian(bytes), 16 => BinaryPrimitives.ReadInt64BigEndian(bytes[8..]), _ => (long)Unsigned(bytes) };
+                    return width switch { 8 => BinaryPrimitives.ReadInt64BigEndian(bytes), 16 => BinaryPrimitives.ReadInt64BigEndian(bytes[8..]), _ => Unsigned(bytes) };
                 }
                 case 0x2: return info switch { 0x2 => BinaryPrimitives.ReadSingleBigEndian(Bytes(at, 4)), 0x3 => BinaryPrimitives.ReadDoubleBigEndian(Bytes(at, 8)), _ => throw new FormatException() };
                 case 0x3:
@@ -201,7 +201,7 @@ static partial class Plist
                     var (count, start) = Length(info, at);
                     var table = Bytes(start, checked(count * refSize));
                     var list = new List<object?>(count);
-                    for (int i = 0; i < count; i++) list.Add(Object((long)Unsigned(table.Slice(i * refSize, refSize)), depth + 1));
+                    for (int i = 0; i < count; i++) list.Add(Object(Unsigned(table.Slice(i * refSize, refSize)), depth + 1));
                     return list;
                 }
                 case 0xD:
@@ -211,7 +211,7 @@ static partial class Plist
                     // refSize 1 the table is k0 k1 v0 v1.
                     var table = Bytes(start, checked(count * 2 * refSize));
 
-                    static long Ref(ReadOnlySpan<byte> t, int n, int size) => (long)Unsigned(t.Slice(n * size, size));
+                    static long Ref(ReadOnlySpan<byte> t, int n, int size) => Unsigned(t.Slice(n * size, size));
                     var dict = new Dictionary<string, object?>(count);
                     for (int i = 0; i < count; i++)
                     {
@@ -233,7 +233,7 @@ static partial class Plist
             var marker = Bytes(at, 1)[0];
             if (marker >> 4 != 0x1) throw new FormatException();
             var width = 1 << (marker & 0xF);
-            var length = (long)Unsigned(Bytes(at + 1, width));
+            var length = Unsigned(Bytes(at + 1, width));
             // Capping at data.Length keeps the int cast exact, and no real length can be longer
             // than the file.
             if (length < 0 || length > data.Length) throw new FormatException();
