@@ -136,7 +136,7 @@ public static class Demo
                 DateTime.UtcNow.AddDays(-510), true, true),
             new(Path.Combine(home, "Videos", "Screen recording 2025-03-02.mp4"), 3 * GB,
                 DateTime.UtcNow.AddDays(-40), true, false),
-            new(Path.Combine(home, "Documents", "Old taxes 2019.zip"), (long)(240 * MB),
+            new(Path.Combine(home, "Documents", "Old taxes 2019.zip"), 240 * MB,
                 DateTime.UtcNow.AddDays(-900), true, true),
             new(Path.Combine(home, "Pictures", "Wedding RAW backup.7z"), 2 * GB,
                 DateTime.UtcNow.AddDays(-700), true, true),
@@ -269,9 +269,9 @@ public static class Demo
         return new()
         {
             new(Path.Combine(dir, "00008030-001A2D3C"), "Sam's iPhone", "iPhone12,1", "iPhone 11",
-                "17.4", Ago(410), (long)(38 * GB), false, true),
+                "17.4", Ago(410), 38 * GB, false, true),
             new(Path.Combine(dir, "00008110-000E5B21"), "Sam's iPhone", "iPhone15,2", "iPhone 14 Pro",
-                "18.3", Ago(6), (long)(61 * GB), true, true),
+                "18.3", Ago(6), 61 * GB, true, true),
         };
     }
 
@@ -516,7 +516,7 @@ public static class Demo
             {
                 Model = "Surface Laptop (7th Edition)", CpuName = "Intel Core Ultra 7 268V", Cores = 8,
                 RamBytes = (ulong)(16 * GB), BootTime = Ago(3, 5), PagefileUsed = 0,
-                DiskFree = (long)(211 * GB), DiskTotal = (long)(476 * GB), AppsBytes = 41 * GB
+                DiskFree = 211 * GB, DiskTotal = 476 * GB, AppsBytes = 41 * GB
             },
             Processes = new()
             {
