@@ -152,10 +152,9 @@ public static class Demo
         // 2,147,483,648 + 54,525,952 = 2,202,009,600 bytes.
         DuplicateGroup G(string name, long bytes, params string[] folders)
         {
-            var size = bytes;
             var files = folders.Select((f, i) => new DuplicateFile(Path.Combine(home, f, name), bytes,
                 DateTime.UtcNow.AddDays(-i * 30))).ToList();
-            return new DuplicateGroup(size, files);
+            return new DuplicateGroup(bytes, files);
         }
 
         return new()
