@@ -149,7 +149,7 @@ internal static partial class Battery
 
                 // Battery temperature in tenths of a Kelvin, worked out in one
                 // double so no intermediate can overflow.
-                request[1] = (uint)BatteryTemperature;
+                request[1] = BatteryTemperature;
                 uint temperature = 0;
                 // Only the first battery that reports a temperature is used. Readings of 200.0 K
                 // or below, including 0, are ignored. For example, 3000 is 300.0 K, about 26.85 °C
