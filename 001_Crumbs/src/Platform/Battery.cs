@@ -97,7 +97,7 @@ internal static partial class Battery
                 // Request layout: tag, information level (0 here), at-rate. Slot 1 is reset each
                 // pass because the temperature query below sets it to 2.
                 request[0] = bound;
-                request[1] = 0;
+                request[1] = BatteryInformation;
                 request[2] = 0;
 
                 if (!Native.DeviceIoControl(device, IOCTL_BATTERY_QUERY_INFORMATION, request, 12, information, 36, out _, 0))
