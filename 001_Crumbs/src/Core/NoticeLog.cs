@@ -65,7 +65,7 @@ public sealed class NoticeLog
 
         // At most three notices a day across all kinds, and only today's entries count. For
         // example, two shown earlier today allow one more, then refuse.
-        return ShownTimes.Count(t => t.Date == now.Date) < 3;
+        return ShownTimes.Count(t => t.Date == now.Date) < Notices.DailyLimit;
     }
 
     /// <summary>Records that a notice was shown.</summary>
