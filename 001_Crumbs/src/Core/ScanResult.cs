@@ -35,7 +35,7 @@ public sealed class ScanResult
             .Where(i => i.Owner != null)
             .GroupBy(i => i.Owner!.ProcessName, StringComparer.OrdinalIgnoreCase)
             .Select(g => new InUseJunk(g.First().Owner!, g.ToList()))
-            .Where(j => j.Bytes >= 100L * 1024 * 1024)
+            .Where(j => j.Bytes >= CleanItem.CloseAppMinimum)
             .OrderByDescending(j => j.Bytes);
 
     /// <summary>
