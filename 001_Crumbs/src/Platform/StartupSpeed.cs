@@ -318,8 +318,8 @@ public static class StartupSpeed
                 Boots = newest,
                 Source = source,
                 SlowItems = slow,
-                AverageSeconds = Avg(recent.Take(5)),
-                PreviousAverageSeconds = Avg(recent.Skip(5).Take(5)),
+                AverageSeconds = Avg(recent.Take(StartupSpeedInfo.Recent)),
+                PreviousAverageSeconds = Avg(recent.Skip(StartupSpeedInfo.Recent).Take(StartupSpeedInfo.Recent)),
             };
         }
 
