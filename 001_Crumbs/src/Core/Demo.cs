@@ -297,8 +297,8 @@ public static class Demo
         // Boot 0 is the most recent. The newest five average (31.4 + 29.8 + 33.1 + 30.2 + 32.6) /
         // 5 = 31.42 s, and the five before them average 134.2 / 5 = 26.84 s. So recent boots read
         // as slower. The last five values only appear in Boots.
-        r.AverageSeconds = windows.Take(5).Average();
-        r.PreviousAverageSeconds = windows.Skip(5).Take(5).Average();
+        r.AverageSeconds = windows.Take(StartupSpeedInfo.Recent).Average();
+        r.PreviousAverageSeconds = windows.Skip(StartupSpeedInfo.Recent).Take(StartupSpeedInfo.Recent).Average();
         return r;
     }
 
