@@ -64,10 +64,9 @@ internal static class Processes
             foreach (var pr in probes.Where(p => p.Handle != 0))
             {
                 pr.Cpu1 = CpuTime(pr.Handle);
-                var m = PrivateWorkingSet(pr.Handle);
                 // This overwrites only on a successful query; otherwise the earlier WorkingSet64
                 // value stands.
-                if (m is { } ws) pr.Memory = ws;
+                if (PrivateWorkingSet(pr.Handle) is { } ws) pr.Memory = ws;
             }
         }
         finally
