@@ -73,8 +73,7 @@ internal static class RecycleBin
                     // foreign (another tool's files) and is skipped without being read.
                     var raw = ReadSmall(idxPath);
                     if (raw == null) continue;
-                    var info = Parse(raw);
-                    if (info is not { } rec) continue;
+                    if (Parse(raw) is not { } rec) continue;
 
                     // The content name is "$R" plus the index name minus its first two chars:
                     // $IAB12.txt becomes $RAB12.txt.
@@ -106,8 +105,7 @@ internal static class RecycleBin
     {
         try
         {
-            var fi = new FileInfo(path);
-            var len = fi.Length;
+            var len = new FileInfo(path).Length;
             // 70000 bytes covers the largest version 2 record, 28 + 32768 * 2 = 65564. An empty
             // file is also rejected.
             return len > 0 && len <= 70000 ? File.ReadAllBytes(path) : null;
