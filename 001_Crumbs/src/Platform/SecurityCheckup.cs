@@ -139,7 +139,7 @@ internal static class SecurityCheckup
     static List<(string? Name, bool On, bool UpToDate)> Products(string kind) =>
         Wmi.All(@"root\SecurityCenter2", $"SELECT displayName, productState FROM {kind}")
             .Select(r => (Wmi.Text(r, "displayName"), Convert.ToInt64(r["productState"] ?? 0L)))
-            .Select(p => ((string?)p.Item1, ((p.Item2 >> 12) & 0xF) == 1, ((p.Item2 >> 4) & 0xF) == 0)).ToList();
+            .Select(p => (p.Item1, ((p.Item2 >> 12) & 0xF) == 1, ((p.Item2 >> 4) & 0xF) == 0)).ToList();
 
     /// <summary>The current plan's plugged-in value of one power setting, read through powercfg; null when unknown.</summary>
     static int? PowerSetting(string group, string setting)
