@@ -136,7 +136,7 @@ public static class Demo
                 DateTime.UtcNow.AddDays(-510), true, true),
             new(Path.Combine(home, "Videos", "Screen recording 2025-03-02.mp4"), 3 * GB,
                 DateTime.UtcNow.AddDays(-40), true, false),
-            new(Path.Combine(home, "Documents", "Old taxes 2019.zip"), (long)(240 * MB),
+            new(Path.Combine(home, "Documents", "Old taxes 2019.zip"), 240 * MB,
                 DateTime.UtcNow.AddDays(-900), true, true),
             new(Path.Combine(home, "Pictures", "Wedding RAW backup.7z"), 2 * GB,
                 DateTime.UtcNow.AddDays(-700), true, true),
@@ -152,10 +152,9 @@ public static class Demo
         // 2,147,483,648 + 54,525,952 = 2,202,009,600 bytes.
         DuplicateGroup G(string name, long bytes, params string[] folders)
         {
-            var size = bytes;
             var files = folders.Select((f, i) => new DuplicateFile(Path.Combine(home, f, name), bytes,
                 DateTime.UtcNow.AddDays(-i * 30))).ToList();
-            return new DuplicateGroup(size, files);
+            return new DuplicateGroup(bytes, files);
         }
 
         return new()
@@ -269,9 +268,9 @@ public static class Demo
         return new()
         {
             new(Path.Combine(dir, "00008030-001A2D3C"), "Sam's iPhone", "iPhone12,1", "iPhone 11",
-                "17.4", Ago(410), (long)(38 * GB), false, true),
+                "17.4", Ago(410), 38 * GB, false, true),
             new(Path.Combine(dir, "00008110-000E5B21"), "Sam's iPhone", "iPhone15,2", "iPhone 14 Pro",
-                "18.3", Ago(6), (long)(61 * GB), true, true),
+                "18.3", Ago(6), 61 * GB, true, true),
         };
     }
 
@@ -298,8 +297,8 @@ public static class Demo
         // Boot 0 is the most recent. The newest five average (31.4 + 29.8 + 33.1 + 30.2 + 32.6) /
         // 5 = 31.42 s, and the five before them average 134.2 / 5 = 26.84 s. So recent boots read
         // as slower. The last five values only appear in Boots.
-        r.AverageSeconds = windows.Take(5).Average();
-        r.PreviousAverageSeconds = windows.Skip(5).Take(5).Average();
+        r.AverageSeconds = windows.Take(StartupSpeedInfo.Recent).Average();
+        r.PreviousAverageSeconds = windows.Skip(StartupSpeedInfo.Recent).Take(StartupSpeedInfo.Recent).Average();
         return r;
     }
 
@@ -516,7 +515,7 @@ public static class Demo
             {
                 Model = "Surface Laptop (7th Edition)", CpuName = "Intel Core Ultra 7 268V", Cores = 8,
                 RamBytes = (ulong)(16 * GB), BootTime = Ago(3, 5), PagefileUsed = 0,
-                DiskFree = (long)(211 * GB), DiskTotal = (long)(476 * GB), AppsBytes = 41 * GB
+                DiskFree = 211 * GB, DiskTotal = 476 * GB, AppsBytes = 41 * GB
             },
             Processes = new()
             {
