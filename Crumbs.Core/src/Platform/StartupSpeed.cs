@@ -134,7 +134,7 @@ public static class StartupSpeed
                     break;
             }
         }
-        return events.Count >= 0 ? (events, launched) : (events, launched);
+        return (events, launched);
     }
 
     /// The records a log holds for a query, at most max of them, or none if the
@@ -310,7 +310,7 @@ public static class StartupSpeed
                 // A median of zero marks nothing.
                 foreach (var b in newest) b.Unusual = typical > 0 && b.TotalSeconds > 3 * typical;
             }
-            // Still newest first, so Take(5) is the latest five usual boots.
+            // Still newest first, so Take(StartupSpeedInfo.Recent) is the latest five usual boots.
             var recent = newest.Where(b => !b.Unusual).ToList();
 
             return new StartupSpeedInfo
