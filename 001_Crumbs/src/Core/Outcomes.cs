@@ -29,6 +29,3 @@ public sealed class ReclaimTarget
     public string Description { get; init; } = "";
     public string Path { get; init; } = "";
 }
-
-/// <summary>A set built from a list.</summary>
-public sealed class Set<T>(IEnumerable<T> items) : HashSet<T>(items);

@@ -124,7 +124,7 @@ public sealed class PrivacyRow : CommunityToolkit.Mvvm.ComponentModel.Observable
             k => new PrivacyKindRow(k, b.Items[k], k == Crumbs.Core.PrivacyKind.Cache, this)));
         // Only the kinds checked at the moment of the click are passed on.
         Clear = new CommunityToolkit.Mvvm.Input.RelayCommand(() =>
-            m.ClearPrivacy(b, new Crumbs.Core.Set<Crumbs.Core.PrivacyKind>(System.Linq.Enumerable.ToList(
+            m.ClearPrivacy(b, new System.Collections.Generic.HashSet<Crumbs.Core.PrivacyKind>(System.Linq.Enumerable.ToList(
                 System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Kinds, k => k.IsChecked), k => k.Kind)))));
     }
 
