@@ -21,7 +21,7 @@ public partial class UninstallerPage : UserControl
         /// <summary>
         /// Card for the running uninstall: header with a stop button, the step list, and the finish row.
         /// </summary>
-        public static object Build_5(IServiceProvider services)
+        public static object BuildRunCard(IServiceProvider services)
         {
             // Keeps children from drawing past the card's bounds.
             var card = new Border { ClipToBounds = true };
@@ -91,9 +91,9 @@ public partial class UninstallerPage : UserControl
 
             var steps = new ItemsControl();
             steps.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
-            // The template ignores the step and its namespace scope; every row comes from Build_6,
+            // The template ignores the step and its namespace scope; every row comes from BuildStepRow,
             // and each row takes its step as DataContext.
-            steps.ItemTemplate = new FuncDataTemplate<UninstallStep>((_, _) => (Control)Build_6(services));
+            steps.ItemTemplate = new FuncDataTemplate<UninstallStep>((_, _) => (Control)BuildStepRow(services));
             body.Children.Add(steps);
 
             var footer = new StackPanel();
@@ -154,7 +154,7 @@ public partial class UninstallerPage : UserControl
         /// Row for one app in the run: its icon, name and state, a bar while it works, and the
         /// leftovers found for it, each with its tick.
         /// </summary>
-        public static object Build_6(IServiceProvider services)
+        public static object BuildStepRow(IServiceProvider services)
         {
             var row = new StackPanel();
 

@@ -278,7 +278,7 @@ public partial class UninstallerPage : UserControl
         // Running uninstall
         var run = new ContentControl
         {
-            ContentTemplate = new FuncDataTemplate<UninstallRun>((_, _) => (Control)RunTemplates.Build_5(null!)),
+            ContentTemplate = new FuncDataTemplate<UninstallRun>((_, _) => (Control)RunTemplates.BuildRunCard(null!)),
             [!ContentControl.ContentProperty] = new Binding("CurrentRun"),
             [!Visual.IsVisibleProperty] = new Binding("ShowUninstallRun"),
         };
