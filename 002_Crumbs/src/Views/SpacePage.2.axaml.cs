@@ -458,7 +458,7 @@ public partial class SpacePage : UserControl
             Child = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("LargeOldRows"),
-                ItemTemplate = new FuncDataTemplate<SpaceFileRow>((_, _) => (Control)SpaceTemplates.Build_6(null!))
+                ItemTemplate = new FuncDataTemplate<SpaceFileRow>((_, _) => (Control)SpaceTemplates.BuildFileRow(null!))
             }
         });
         return section;
@@ -509,7 +509,7 @@ public partial class SpacePage : UserControl
         section.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("DuplicateRows"),
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SpaceTemplates.Build_7(null!)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SpaceTemplates.BuildDuplicatesPanel(null!)),
             ItemTemplate = new FuncDataTemplate<DuplicateGroupRow>((_, _) => new DuplicateGroupCard())
         });
         return section;
