@@ -21,7 +21,7 @@ public partial class ProtectionPage : UserControl
         /// <summary>
         /// Expects a data context with ExePath, Name, Count, OpenPage, CanOpen and Items (an ExtensionBrowserRow).
         /// </summary>
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildBrowserCard(IServiceProvider serviceProvider)
         {
             // ClipToBounds keeps row content from drawing past the card's edges.
             return new Border
@@ -67,7 +67,7 @@ public partial class ProtectionPage : UserControl
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("Items"),
-                            ItemTemplate = new FuncDataTemplate<ExtensionRow>((_, _) => (Control)Build_10(serviceProvider))
+                            ItemTemplate = new FuncDataTemplate<ExtensionRow>((_, _) => (Control)BuildExtensionRow(serviceProvider))
                         }
                     }
                 }
@@ -78,7 +78,7 @@ public partial class ProtectionPage : UserControl
         /// Runs once per file entry, so every row gets its own controls. A control can have only
         /// one parent, so they cannot be shared.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildExtensionRow(IServiceProvider serviceProvider)
         {
             // Kept in a variable because the resource binding below needs the instance before it
             // joins the grid.

@@ -23,7 +23,7 @@ public partial class ProtectionPage : UserControl
         SecurityList.ItemTemplate = CreateProtectionRowTemplate();
         AccessList.ItemTemplate = new FuncDataTemplate<CapabilityRow>((_, _) => BuildAccessCard());
         PrivacyList.ItemTemplate = new FuncDataTemplate<PrivacyRow>((_, _) => BuildGroupCard());
-        ExtensionList.ItemTemplate = new FuncDataTemplate<ExtensionBrowserRow>((_, _) => (Control)ExtensionTemplates.Build_9(null!));
+        ExtensionList.ItemTemplate = new FuncDataTemplate<ExtensionBrowserRow>((_, _) => (Control)ExtensionTemplates.BuildBrowserCard(null!));
         DeviceBackupList.ItemTemplate = new FuncDataTemplate<DeviceBackupRow>((_, _) => BuildBackupRow());
     }
 
