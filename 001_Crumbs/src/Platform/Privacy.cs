@@ -74,17 +74,17 @@ public static class Privacy
             {
                 // Whether Firefox is running is passed on to the history checks and the page
                 // count.
-                var running2 = running.ByProcess("Firefox", ["firefox"]);
+                var runningFirefox = running.ByProcess("Firefox", ["firefox"]);
                 var histories = profiles.Select(p => Path.Combine(p, "places.sqlite")).Where(f => File.Exists(f) && !Folders.IsReparsePoint(f)).ToList();
                 // A history database that cannot be edited is left alone, and the note says so.
-                var supported = histories.Where(f => FirefoxHistory.Supported(f, running2 is not null)).ToList();
+                var supported = histories.Where(f => FirefoxHistory.Supported(f, runningFirefox is not null)).ToList();
                 // The note is null when nothing is skipped, and has one wording when every profile
                 // is skipped and another for some.
                 int skipped = histories.Count - supported.Count;
 
                 var b = new BrowserPrivacy
                 {
-                    Browser = "Firefox", Owner = running2,
+                    Browser = "Firefox", Owner = runningFirefox,
                     HistoryNote = skipped == 0 ? null
                         : histories.Count == skipped ? "This Firefox profile is too old for Crumbs to keep bookmarked pages apart. Clear its history in Firefox: Settings › Privacy & Security › History."
                         : $"{Fmt.Plural(skipped, "older Firefox profile")} left alone: clear {(skipped == 1 ? "its" : "their")} history in Firefox, Settings › Privacy & Security › History."
@@ -94,9 +94,9 @@ public static class Privacy
                 if (supported.Count > 0)
                     b.Items[PrivacyKind.History] = new CleanItem
                     {
-                        Name = "Firefox history and downloads list", Paths = supported, Owner = running2,
+                        Name = "Firefox history and downloads list", Paths = supported, Owner = runningFirefox,
                         Removal = Removal.EditDatabase, EmptyInPlace = false,
-                        Entries = supported.Sum(f => FirefoxHistory.Pages(f, running2 is not null) ?? 0)
+                        Entries = supported.Sum(f => FirefoxHistory.Pages(f, runningFirefox is not null) ?? 0)
                     };
                 // Firefox keeps cookies and site storage inside each profile.
                 Add(b, PrivacyKind.SiteData, profiles.SelectMany(p => Existing(p, ["cookies.sqlite", "cookies.sqlite-wal", "cookies.sqlite-shm", "webappsstore.sqlite", @"storage\default"])));
