@@ -79,12 +79,12 @@ public static partial class Toasts
                 // rewritten on every start.
                 return;
             }
-            using RegistryKey class0 = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{Scheme}");
-            class0.SetValue(null, "URL:Crumbs");
+            using RegistryKey schemeKey = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{Scheme}");
+            schemeKey.SetValue(null, "URL:Crumbs");
             // The empty "URL Protocol" value is what marks this key as a link scheme for the
             // shell.
-            class0.SetValue("URL Protocol", "");
-            using RegistryKey command = class0.CreateSubKey(@"shell\open\command");
+            schemeKey.SetValue("URL Protocol", "");
+            using RegistryKey command = schemeKey.CreateSubKey(@"shell\open\command");
             // Quoted so paths with spaces survive. %1 carries the whole crumbs: link.
             command.SetValue(null, $"\"{exe}\" \"%1\"");
         }
