@@ -382,7 +382,7 @@ internal static partial class SelfTest
         uiStop.Cancel();                   // the window closes if there's still one
         Section("Clean up");
         var left = new List<string>();
-        void Ensure2(bool ok, string what)
+        void CheckGone(bool ok, string what)
         {
             if (!ok) left.Add(what);
         }
@@ -392,14 +392,14 @@ internal static partial class SelfTest
             catch (Exception e) { left.Add(what + " (" + e.Message + ")"); }
         // These checks run whether or not the undos threw, so anything still on disk or in the
         // registry is listed.
-        Ensure2(!Directory.Exists(Root), "temp folder");
-        Ensure2(!Directory.Exists(HomeTest), "test folder in the home folder");
+        CheckGone(!Directory.Exists(Root), "temp folder");
+        CheckGone(!Directory.Exists(HomeTest), "test folder in the home folder");
         using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
-            Ensure2(run is null || !run.GetValueNames().Any(n => n.StartsWith("CrumbsSelfTest-", StringComparison.Ordinal)), "startup entry");
-        Ensure2(Registry.CurrentUser.OpenSubKey(@"Software\SelfTestLeftoverApp") is null
+            CheckGone(run is null || !run.GetValueNames().Any(n => n.StartsWith("CrumbsSelfTest-", StringComparison.Ordinal)), "startup entry");
+        CheckGone(Registry.CurrentUser.OpenSubKey(@"Software\SelfTestLeftoverApp") is null
                 && Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\SelfTestLeftoverApp") is null,
             "fake app's registry keys");
-        Ensure2(Registry.CurrentUser.OpenSubKey(@"Software\CrumbsSelfTest-" + Id) is null
+        CheckGone(Registry.CurrentUser.OpenSubKey(@"Software\CrumbsSelfTest-" + Id) is null
                 && Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\CrumbsSelfTestBroken-" + Id) is null,
             "test registry keys");
         // A clean clean-up prints PASS but doesn't add to the passed count.
