@@ -208,7 +208,7 @@ public sealed class SecurityRow {
     public SecurityRow(Crumbs.Core.SecurityCheck c, bool divider) {
         S = c;
         Div = divider;
-        OpenSettings = new CommunityToolkit.Mvvm.Input.RelayCommand(() => AppModelOpen(S.SettingsUri));
+        OpenSettings = new CommunityToolkit.Mvvm.Input.RelayCommand(() => OpenUri(S.SettingsUri));
     }
 
     public string Title => S.Title;
@@ -226,7 +226,7 @@ public sealed class SecurityRow {
     public bool HasSettings => !string.IsNullOrEmpty(S.SettingsUri);
     public System.Windows.Input.ICommand OpenSettings { get; }
 
-    private static void AppModelOpen(string uri) {
+    private static void OpenUri(string uri) {
         try {
             // Start may return null. Any process handle is released at once, and a failed launch
             // is ignored, so a bad URI cannot crash the app.
