@@ -123,8 +123,8 @@ namespace Crumbs.ViewModels
 
         public string StorageFreeOf => "free of " + Fmt.Bytes(Result.Snapshot.DiskTotal);
 
-        public bool HasJunk => StorageParts.trash > 0;
-        public string ReviewJunkText => "Review " + Fmt.Bytes(StorageParts.trash) + " of junk";
+        public bool HasJunk => StorageParts.Reclaimable > 0;
+        public string ReviewJunkText => "Review " + Fmt.Bytes(StorageParts.Reclaimable) + " of junk";
 
         [RelayCommand]
         private void ReviewJunk() => Page = Page.Cleanup;

@@ -383,7 +383,7 @@ public sealed partial class AppModel : ObservableObject
 
     // -- Storage -------------------------------------------------------------
 
-    private (double Total, double Apps, double trash) StorageParts
+    private (double Used, double Apps, double Reclaimable) StorageParts
     {
         get
         {
@@ -391,15 +391,15 @@ public sealed partial class AppModel : ObservableObject
             // Used space is clamped at zero, apps are capped at used, and reclaimable is capped at
             // what remains, so the parts never exceed used. Example: 500 GB disk with 100 GB free
             // gives 400 used; 150 apps and 20 reclaimable leave 230 for system and files.
-            double total = Math.Max(s.DiskTotal - s.DiskFree, 0);
-            double apps = Math.Min(s.AppsBytes, total);
-            double reclaimable = Math.Min(Result.DefaultCleanBytes, Math.Max(total - apps, 0));
-            return (total, apps, reclaimable);
+            double used = Math.Max(s.DiskTotal - s.DiskFree, 0);
+            double apps = Math.Min(s.AppsBytes, used);
+            double reclaimable = Math.Min(Result.DefaultCleanBytes, Math.Max(used - apps, 0));
+            return (used, apps, reclaimable);
         }
     }
 
     public bool StorageKnown => Result.Snapshot.DiskTotal > 0;
-    public string StorageUsed => Fmt.Bytes(StorageParts.Total);
+    public string StorageUsed => Fmt.Bytes(StorageParts.Used);
     /// <summary>The donut's centre line: the total beneath the used figure.</summary>
     public string StorageUsedOf => StorageKnown ? "used of " + Fmt.Bytes(Result.Snapshot.DiskTotal) : " ";
 
@@ -410,8 +410,8 @@ public sealed partial class AppModel : ObservableObject
     {
         get
         {
-            var (total, apps, reclaimable) = StorageParts;
-            var systemFiles = Math.Max(total - apps - reclaimable, 0);
+            var (used, apps, reclaimable) = StorageParts;
+            var systemFiles = Math.Max(used - apps - reclaimable, 0);
             var free = (double)Result.Snapshot.DiskFree;
             return new()
             {
@@ -444,12 +444,12 @@ public sealed partial class AppModel : ObservableObject
     {
         get
         {
-            var (total, apps, reclaimable) = StorageParts;
+            var (used, apps, reclaimable) = StorageParts;
             return
             [
                 new("Apps", apps, T.Info),
                 new("Reclaimable", reclaimable, T.Accent),
-                new("System & files", Math.Max(total - apps - reclaimable, 0), T.Neutral),
+                new("System & files", Math.Max(used - apps - reclaimable, 0), T.Neutral),
             ];
         }
     }
