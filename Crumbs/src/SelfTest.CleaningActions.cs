@@ -212,7 +212,7 @@ static partial class SelfTest
 
     static async Task<string> FlagsBusyApp()
     {
-        const int looks = 10;
+        const int looks = HeavyApps.BusyLooks;
         // The loop counts from 0 to 1 in steps of 0, so it never ends and keeps one core busy; /d
         // skips any cmd AutoRun, and a single % is right on a command line rather than in a batch
         // file.
