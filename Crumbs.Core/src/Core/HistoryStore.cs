@@ -56,7 +56,7 @@ public sealed class HistoryStore
                 Prune();
             }
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
     }
 
     public void Add(double cpu, double mem, DateTime? at = null)

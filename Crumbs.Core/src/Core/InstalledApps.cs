@@ -152,7 +152,7 @@ public static class UpdateCache
             File.WriteAllText(FilePath, JsonSerializer.Serialize(new FileData(
                 info.LastChecked.Value, info.Windows.Build, info.Windows, info.AppUpdates)));
         }
-        catch (IOException) { /* an unsaved reading only means checking again */ }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* an unsaved reading only means checking again */ }
     }
 
     public static HealthInfo? Load(string currentBuild, TimeSpan maxAge)
@@ -168,14 +168,14 @@ public static class UpdateCache
             if (DateTime.Now - data.Checked > maxAge || data.Build != currentBuild) return null;
             return new HealthInfo { Windows = data.Windows, AppUpdates = data.AppUpdates, LastChecked = data.Checked };
         }
-        catch (Exception e) when (e is IOException or JsonException) { return null; }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { return null; }
     }
 
     public static void Clear()
     {
         // Deleting a file that is not there does not throw.
         try { File.Delete(FilePath); }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     sealed record FileData(DateTime Checked, string Build, WindowsInfo? Windows, List<AppUpdate>? AppUpdates);
