@@ -192,6 +192,29 @@ public class UiTests(UiSession s)
             });
     }
 
+    /// <summary>A scan whose machine readings didn't come back lands partial, and says so on the UI thread, where the
+    /// window reads the toast and its timer.</summary>
+    [Fact]
+    public void PartialScanLandsAndSaysSo()
+    {
+        var m = s.Ui(() => new AppModel(new PartialBackend(), new DemoActions()));
+        var toastOnUi = new List<bool>();
+        m.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppModel.Toast)) lock (toastOnUi) toastOnUi.Add(Dispatcher.UIThread.CheckAccess()); };
+        s.Ui(m.Scan);
+        for (var i = 0; i < 50 && s.Ui(() => m.Scanning); i++) Thread.Sleep(100);
+        Assert.Equal((true, "This scan is partial, and the next one starts fresh."), s.Ui(() => (m.HasScanned, m.Toast)));
+        lock (toastOnUi) Assert.Equal([true], toastOnUi);
+    }
+
+    sealed class PartialBackend : IBackend
+    {
+        readonly DemoBackend demo = new();
+        public LiveStats SampleLive() => demo.SampleLive();
+        public ScanResult FullScan(LiveStats live, Action<string> progress) => new() { Processes = Demo.Result().Processes };
+        public HealthInfo GatherHealth(HealthInfo? previous, bool refreshUpdates) => demo.GatherHealth(previous, refreshUpdates);
+        public HealthInfo? CachedHealth() => demo.CachedHealth();
+    }
+
     /// <summary>A model of its own on the demo, with or without Pro (which the session has on).</summary>
     static AppModel Model(bool pro)
     {

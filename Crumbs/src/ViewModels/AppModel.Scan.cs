@@ -105,9 +105,9 @@ public sealed partial class AppModel : ObservableObject
             LastScanCost = (TimeSpan.FromMilliseconds(cpuUsedMs), TimeSpan.FromMilliseconds(tookMs));
 
             // ??= keeps a toast already showing. The over-budget message on the next line replaces
-            // either one.
-            if (analysis.Processes.Count > 0 && !analysis.Complete) Toast ??= "This scan is partial, and the next one starts fresh.";
-            if (overBudget > 0) Toast = $"Crumbs used more of your PC than it meant to ({cpuUsedMs / 1000:0.#}s of CPU in {overBudget / 1000:0.#}s). Scan again; if this repeats, it is a bug.";
+            // either one. Both are set on the UI thread, in this order.
+            if (analysis.Processes.Count > 0 && !analysis.Complete) Dispatcher.UIThread.Post(() => Toast ??= "This scan is partial, and the next one starts fresh.");
+            if (overBudget > 0) Dispatcher.UIThread.Post(() => Toast = $"Crumbs used more of your PC than it meant to ({cpuUsedMs / 1000:0.#}s of CPU in {overBudget / 1000:0.#}s). Scan again; if this repeats, it is a bug.");
 
             // The last argument is true only when the scan stayed within budget.
             Apply(analysis, health, live, overBudget == 0);
