@@ -131,6 +131,14 @@ public sealed partial class AppModel
         foreach (var n in nodes.Where(n => !Directory.Exists(n.Path) && !File.Exists(n.Path)))
             SpaceScanner.Detach(n);
         largeOld?.RemoveAll(f => !File.Exists(f.Path));
+        // Copies that are gone leave their group, and a group with one file left is no longer a duplicate.
+        if (duplicates is not null)
+            duplicates = new DuplicateResult
+            {
+                Groups = duplicates.Groups.Select(g => new DuplicateGroup(g.Length, g.Files.Where(f => File.Exists(f.Path)).ToList()))
+                                          .Where(g => g.Files.Count > 1).ToList(),
+                FilesChecked = duplicates.FilesChecked,
+            };
         // All picks are cleared, including ones that stayed, so they have to be picked again.
         spacePicked.Clear();
         spacePickedInfo.Clear();
